@@ -1,0 +1,17 @@
+namespace Peltebex.ProofMate.Models;
+
+/// <summary>
+/// 文件列表显示模式
+/// </summary>
+public enum FileListViewMode
+{
+    /// <summary>
+    /// 文本排序模式
+    /// </summary>
+    Text,
+    
+    /// <summary>
+    /// 缩略图模式
+    /// </summary>
+    Thumbnail
+}

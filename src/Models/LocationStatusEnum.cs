@@ -1,0 +1,13 @@
+namespace Peltebex.ProofMate.Models;
+
+/// <summary>
+/// Manual marks locations added by hand and confirmed by the user.
+/// </summary>
+public enum LocationStatusEnum
+{
+    Normal,
+    Edit,
+    Miss,
+    /// <summary>手动添加的定位，用户确认可用</summary>
+    Manual,
+}

@@ -1,0 +1,7 @@
+using CommunityToolkit.Mvvm.ComponentModel;
+
+namespace Peltebex.ProofMate.ViewModels;
+
+public class ViewModelBase : ObservableObject
+{
+}
