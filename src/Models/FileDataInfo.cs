@@ -3,6 +3,7 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using Material.Icons;
 using System;
 using System.Runtime.CompilerServices;
+using Peltebex.ProofMate.Resources;
 
 namespace Peltebex.ProofMate.Models
 {

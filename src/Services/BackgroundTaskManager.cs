@@ -13,6 +13,7 @@ using Peltebex.ProofMate.Abstractions;
 using Peltebex.ProofMate.Features.BackgroundTasks;
 using Peltebex.ProofMate.Features.BackgroundTasks.Views;
 using Peltebex.ProofMate.Models;
+using Peltebex.ProofMate.Resources;
 
 namespace Peltebex.ProofMate.Services;
 

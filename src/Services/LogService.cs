@@ -4,6 +4,7 @@ using Peltebex.ProofMate.Models;
 using Peltebex.ProofMate.Storage.Abstractions;
 using Peltebex.ProofMate.Storage.Models;
 using Peltebex.ProofMate.Storage.Services;
+using Peltebex.ProofMate.Resources;
 
 namespace Peltebex.ProofMate.Services;
 

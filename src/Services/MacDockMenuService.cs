@@ -7,6 +7,7 @@ using CommunityToolkit.Mvvm.Messaging;
 using Peltebex.ProofMate.Abstractions;
 using Peltebex.ProofMate.Controls.MessageBox;
 using Peltebex.ProofMate.Models;
+using Peltebex.ProofMate.Resources;
 
 namespace Peltebex.ProofMate.Services;
 

@@ -1,4 +1,5 @@
 using Peltebex.ProofMate.Storage.Infrastructure;
+using Peltebex.ProofMate.Resources;
 
 namespace Peltebex.ProofMate.Storage;
 

@@ -25,6 +25,7 @@ using Peltebex.ProofMate.Models;
 using Peltebex.ProofMate.Storage;
 using Peltebex.ProofMate.Storage.Services;
 using Peltebex.ProofMate.ViewModels;
+using Peltebex.ProofMate.Resources;
 
 namespace Peltebex.ProofMate.Features.Files;
 

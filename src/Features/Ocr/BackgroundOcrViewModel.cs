@@ -21,6 +21,7 @@ using System.Linq;
 using System.Text;
 using System.Text.Json;
 using System.Threading.Tasks;
+using Peltebex.ProofMate.Resources;
 
 namespace Peltebex.ProofMate.Features.Ocr
 {

@@ -13,6 +13,7 @@ using System.Collections.ObjectModel;
 using System.Linq;
 using System.Text.Json;
 using System.Threading.Tasks;
+using Peltebex.ProofMate.Resources;
 
 namespace Peltebex.ProofMate.Features.ProofAssist;
 

@@ -16,6 +16,7 @@ using Peltebex.ProofMate.Models;
 using Peltebex.ProofMate.Services;
 using Peltebex.ProofMate.ViewModels;
 using Peltebex.ProofMate.Controls.MessageBox;
+using Peltebex.ProofMate.Resources;
 
 namespace Peltebex.ProofMate.Features.Shell;
 

@@ -12,6 +12,7 @@ using Microsoft.Extensions.DependencyInjection;
 using Peltebex.ProofMate.Abstractions;
 using Peltebex.ProofMate.Models;
 using Peltebex.ProofMate.Services;
+using Peltebex.ProofMate.Resources;
 
 namespace Peltebex.ProofMate.Features.Shell;
 

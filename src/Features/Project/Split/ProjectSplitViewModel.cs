@@ -10,6 +10,7 @@ using Peltebex.ProofMate.Features.Dialogs.Views;
 using Peltebex.ProofMate.Storage.Models;
 using Peltebex.ProofMate.Storage.Services;
 using Peltebex.ProofMate.ViewModels;
+using Peltebex.ProofMate.Resources;
 
 namespace Peltebex.ProofMate.Features.Project.Split;
 
