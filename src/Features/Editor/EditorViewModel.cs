@@ -240,7 +240,7 @@ public partial class EditorViewModel : ViewModelBase
         {
             _ = CountTotalCharsAsync();
         }
-        else if (e.PropertyName == "ReadLines")
+        else if (e.PropertyName == nameof(OcrDocument.UnreadLines))
         {
             // The read-line marking is drawn by the editor, so a change to the set of read lines
             // needs a redraw of the current line.
