@@ -4,7 +4,6 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using System.Threading.Tasks;
-using Peltebex.ProofMate.Models;
 using Peltebex.ProofMate.Storage.Services;
 
 namespace Peltebex.ProofMate.Services;
@@ -64,10 +63,10 @@ public static class JsonHelper
     /// <summary>
     /// 把识别结果编码为接口使用的加密文本（拼写检查等请求的 jsonData）
     /// </summary>
-    public static string ResolveResult(OcrResult result, string idStr) => Serialize(result, idStr);
+    public static string ResolveResult<T>(T result, string idStr) where T : class => Serialize(result, idStr);
 
-    /// <inheritdoc cref="ResolveResult(OcrResult, string)"/>
-    public static string ToJson(this OcrResult result, string idStr) => Serialize(result, idStr);
+    /// <inheritdoc cref="ResolveResult{T}(T, string)"/>
+    public static string ToJson<T>(this T result, string idStr) where T : class => Serialize(result, idStr);
 
     /// <summary>
     /// 读取并解码 JsonHelper 写的文件
