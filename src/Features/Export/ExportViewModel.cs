@@ -131,7 +131,7 @@ public partial class ExportViewModel : ViewModelBase
         // Check if we have a valid directory loaded
         if (string.IsNullOrEmpty(Files.CurrentFolderPath) || !_fileSystem.DirectoryExists(Files.CurrentFolderPath))
         {
-            await MessageBox.ShowErrorHostAsync("Error", "No valid directory is currently loaded.", MessageBox.MessageBoxButton.OK);
+            await MessageBox.ShowErrorHostAsync("Error", "No valid directory is currently loaded.", Controls.MessageBox.MessageBoxButton.OK);
             return;
         }
 
@@ -146,7 +146,7 @@ public partial class ExportViewModel : ViewModelBase
 
             if (ocrFiles.Length == 0)
             {
-                await MessageBox.ShowErrorHostAsync("Error", TextTable.GetEntry2851(), MessageBox.MessageBoxButton.OK);
+                await MessageBox.ShowErrorHostAsync("Error", TextTable.GetEntry2851(), Controls.MessageBox.MessageBoxButton.OK);
                 return;
             }
 
@@ -256,7 +256,7 @@ public partial class ExportViewModel : ViewModelBase
                 // Successfully created, now move to the final destination
                 _fileSystem.ReplaceFile(tempOutputPath, outputPath);
 
-                await MessageBox.ShowSuccessAsync("Export Complete", "Data successfully exported.", MessageBox.MessageBoxButton.OK);
+                await MessageBox.ShowSuccessAsync("Export Complete", "Data successfully exported.", Controls.MessageBox.MessageBoxButton.OK);
                 // Runs after the success message. It affects project state only when a .prf
                 // project is open.
                 await OpenPrfAsync();
@@ -272,7 +272,7 @@ public partial class ExportViewModel : ViewModelBase
         catch (System.Exception ex)
         {
             ex.Error();
-            await MessageBox.ShowErrorHostAsync("Error", $"An error occurred while exporting the data: {ex.Message}", MessageBox.MessageBoxButton.OK);
+            await MessageBox.ShowErrorHostAsync("Error", $"An error occurred while exporting the data: {ex.Message}", Controls.MessageBox.MessageBoxButton.OK);
         }
     }
 
@@ -281,7 +281,7 @@ public partial class ExportViewModel : ViewModelBase
     {
         if (string.IsNullOrEmpty(Files.CurrentFolderPath) || !_fileSystem.DirectoryExists(Files.CurrentFolderPath))
         {
-            await MessageBox.ShowErrorHostAsync("Error", "No valid directory is currently loaded.", MessageBox.MessageBoxButton.OK);
+            await MessageBox.ShowErrorHostAsync("Error", "No valid directory is currently loaded.", Controls.MessageBox.MessageBoxButton.OK);
             return;
         }
 
@@ -301,12 +301,12 @@ public partial class ExportViewModel : ViewModelBase
         catch (CryptographicException ex)
         {
             ex.Error();
-            await MessageBox.ShowErrorHostAsync("Error", TextTable.GetEntry2865(), MessageBox.MessageBoxButton.OK);
+            await MessageBox.ShowErrorHostAsync("Error", TextTable.GetEntry2865(), Controls.MessageBox.MessageBoxButton.OK);
         }
         catch (System.Exception ex)
         {
             ex.Error();
-            await MessageBox.ShowErrorHostAsync("Error", TextTable.GetEntry2859() + ex.Message, MessageBox.MessageBoxButton.OK);
+            await MessageBox.ShowErrorHostAsync("Error", TextTable.GetEntry2859() + ex.Message, Controls.MessageBox.MessageBoxButton.OK);
         }
     }
 
@@ -315,7 +315,7 @@ public partial class ExportViewModel : ViewModelBase
     {
         if (string.IsNullOrEmpty(Files.CurrentFolderPath) || !_fileSystem.DirectoryExists(Files.CurrentFolderPath))
         {
-            await MessageBox.ShowErrorHostAsync("Error", "No valid directory is currently loaded.", MessageBox.MessageBoxButton.OK);
+            await MessageBox.ShowErrorHostAsync("Error", "No valid directory is currently loaded.", Controls.MessageBox.MessageBoxButton.OK);
             return;
         }
 
@@ -326,7 +326,7 @@ public partial class ExportViewModel : ViewModelBase
             {
                 // Project export has no folder fallback, unlike review export. It requires a
                 // resolved .prf path.
-                await MessageBox.ShowErrorHostAsync("Error", "No .prf project file is currently open.", MessageBox.MessageBoxButton.OK);
+                await MessageBox.ShowErrorHostAsync("Error", "No .prf project file is currently open.", Controls.MessageBox.MessageBoxButton.OK);
                 return;
             }
 
@@ -335,12 +335,12 @@ public partial class ExportViewModel : ViewModelBase
         catch (CryptographicException ex)
         {
             ex.Error();
-            await MessageBox.ShowErrorHostAsync("Error", TextTable.GetEntry2865(), MessageBox.MessageBoxButton.OK);
+            await MessageBox.ShowErrorHostAsync("Error", TextTable.GetEntry2865(), Controls.MessageBox.MessageBoxButton.OK);
         }
         catch (System.Exception ex)
         {
             ex.Error();
-            await MessageBox.ShowErrorHostAsync("Error", TextTable.GetEntry2859() + ex.Message, MessageBox.MessageBoxButton.OK);
+            await MessageBox.ShowErrorHostAsync("Error", TextTable.GetEntry2859() + ex.Message, Controls.MessageBox.MessageBoxButton.OK);
         }
     }
 
@@ -363,7 +363,7 @@ public partial class ExportViewModel : ViewModelBase
         // check.
         if (files.Length == 0)
         {
-            await MessageBox.ShowErrorHostAsync("Error", TextTable.GetEntry2851(), MessageBox.MessageBoxButton.OK);
+            await MessageBox.ShowErrorHostAsync("Error", TextTable.GetEntry2851(), Controls.MessageBox.MessageBoxButton.OK);
             return;
         }
 
@@ -428,7 +428,7 @@ public partial class ExportViewModel : ViewModelBase
             await progressDialog.CompleteAsync();
             _fileSystem.ReplaceFile(archivePath, outputPath);
 
-            await MessageBox.ShowSuccessAsync("Export Complete", GetExportSuccessMessage(reviewMode), MessageBox.MessageBoxButton.OK);
+            await MessageBox.ShowSuccessAsync("Export Complete", GetExportSuccessMessage(reviewMode), Controls.MessageBox.MessageBoxButton.OK);
             OpenDirectory(outputPath);
         }
         finally
@@ -492,7 +492,7 @@ public partial class ExportViewModel : ViewModelBase
             });
 
             await progressDialog.CompleteAsync();
-            await MessageBox.ShowSuccessAsync("Export Complete", TextTable.GetEntry2869(), MessageBox.MessageBoxButton.OK);
+            await MessageBox.ShowSuccessAsync("Export Complete", TextTable.GetEntry2869(), Controls.MessageBox.MessageBoxButton.OK);
             OpenDirectory(outputFilePath);
         }
         finally
@@ -558,7 +558,7 @@ public partial class ExportViewModel : ViewModelBase
             });
 
             await progressDialog.CompleteAsync();
-            await MessageBox.ShowSuccessAsync("Export Complete", TextTable.GetEntry2869(), MessageBox.MessageBoxButton.OK);
+            await MessageBox.ShowSuccessAsync("Export Complete", TextTable.GetEntry2869(), Controls.MessageBox.MessageBoxButton.OK);
             OpenDirectory(result.Path.LocalPath);
         }
         finally
@@ -631,13 +631,13 @@ public partial class ExportViewModel : ViewModelBase
                 );
 
                 await progressDialog.CompleteAsync();
-                await MessageBox.ShowSuccessAsync("Export Complete", TextTable.GetEntry2869(), MessageBox.MessageBoxButton.OK);
+                await MessageBox.ShowSuccessAsync("Export Complete", TextTable.GetEntry2869(), Controls.MessageBox.MessageBoxButton.OK);
                 OpenDirectory(firstOutputFile);
             }
             catch (System.Exception ex)
             {
                 ex.Error();
-                await MessageBox.ShowErrorHostAsync("Error", $"An error occurred while exporting Word: {ex.Message}", MessageBox.MessageBoxButton.OK);
+                await MessageBox.ShowErrorHostAsync("Error", $"An error occurred while exporting Word: {ex.Message}", Controls.MessageBox.MessageBoxButton.OK);
             }
         }
         finally
@@ -650,7 +650,7 @@ public partial class ExportViewModel : ViewModelBase
     {
         if (string.IsNullOrEmpty(Files.CurrentFolderPath) || !_fileSystem.DirectoryExists(Files.CurrentFolderPath))
         {
-            await MessageBox.ShowErrorHostAsync("Error", "No valid directory is currently loaded.", MessageBox.MessageBoxButton.OK);
+            await MessageBox.ShowErrorHostAsync("Error", "No valid directory is currently loaded.", Controls.MessageBox.MessageBoxButton.OK);
             return null;
         }
         // In project mode the user context has to be set before documents are collected, because
@@ -665,7 +665,7 @@ public partial class ExportViewModel : ViewModelBase
         var documents = await _exportService.CollectDocumentsAsync(_projectStorage, _fileSystem, Files.CurrentFolderPath, GetOcrDataAsync).ConfigureAwait(false);
         if (documents.Count == 0)
         {
-            await MessageBox.ShowErrorHostAsync("Error", TextTable.GetEntry2851(), MessageBox.MessageBoxButton.OK);
+            await MessageBox.ShowErrorHostAsync("Error", TextTable.GetEntry2851(), Controls.MessageBox.MessageBoxButton.OK);
             return null;
         }
         return documents;
@@ -827,7 +827,7 @@ public partial class ExportViewModel : ViewModelBase
             // archived.
             _fileSystem.ReplaceFile(archivePath, outputPath);
 
-            await MessageBox.ShowSuccessAsync("Export Complete", GetExportSuccessMessage(includeReviewData), MessageBox.MessageBoxButton.OK);
+            await MessageBox.ShowSuccessAsync("Export Complete", GetExportSuccessMessage(includeReviewData), Controls.MessageBox.MessageBoxButton.OK);
             OpenDirectory(outputPath);
         }
         finally

@@ -544,12 +544,12 @@ namespace Peltebex.ProofMate.Features.Ocr
                 // choice.
                 TaskMsg taskMsg = await Dispatcher.UIThread.InvokeAsync(async () =>
                 {
-                    MessageBox.MessageBoxResult result = await MessageBox.ShowInfoHostAsync(
+                    Controls.MessageBox.MessageBoxResult result = await MessageBox.ShowInfoHostAsync(
                         ProofMateTasks.InsufficientPointsTitle,
                         string.Format(ProofMateTasks.InsufficientPointsMessage, Math.Abs(points)),
-                        MessageBox.MessageBoxButton.OKCancel);
+                        Controls.MessageBox.MessageBoxButton.OKCancel);
 
-                    if (result != MessageBox.MessageBoxResult.OK)
+                    if (result != Controls.MessageBox.MessageBoxResult.OK)
                     {
                         return new TaskMsg(false, true, null);
                     }
@@ -564,10 +564,10 @@ namespace Peltebex.ProofMate.Features.Ocr
                         return new TaskMsg(false, true, null);
                     }
 
-                    MessageBox.MessageBoxResult pointResult = await MessageBox.ShowQuestionHostAsync(
-                        "导入确认", "积分已更新，是否继续导入？", MessageBox.MessageBoxButton.OKCancel);
+                    Controls.MessageBox.MessageBoxResult pointResult = await MessageBox.ShowQuestionHostAsync(
+                        "导入确认", "积分已更新，是否继续导入？", Controls.MessageBox.MessageBoxButton.OKCancel);
 
-                    return new TaskMsg(pointResult == MessageBox.MessageBoxResult.OK, false, null);
+                    return new TaskMsg(pointResult == Controls.MessageBox.MessageBoxResult.OK, false, null);
                 });
 
                 // Declining the first prompt, or still being short after buying, ends the import
@@ -639,12 +639,12 @@ namespace Peltebex.ProofMate.Features.Ocr
             {
                 TaskMsg taskMsg = await Dispatcher.UIThread.InvokeAsync(async () =>
                 {
-                    MessageBox.MessageBoxResult result = await MessageBox.ShowInfoHostAsync(
+                    Controls.MessageBox.MessageBoxResult result = await MessageBox.ShowInfoHostAsync(
                         ProofMateTasks.InsufficientPointsTitle,
                         string.Format(ProofMateTasks.InsufficientPointsMessage, Math.Abs(points)),
-                        MessageBox.MessageBoxButton.OKCancel);
+                        Controls.MessageBox.MessageBoxButton.OKCancel);
 
-                    if (result != MessageBox.MessageBoxResult.OK)
+                    if (result != Controls.MessageBox.MessageBoxResult.OK)
                     {
                         return new TaskMsg(false, true, null);
                     }
@@ -657,10 +657,10 @@ namespace Peltebex.ProofMate.Features.Ocr
                         return new TaskMsg(false, true, null);
                     }
 
-                    MessageBox.MessageBoxResult pointResult = await MessageBox.ShowQuestionHostAsync(
-                        "导入确认", "积分已更新，是否继续导入？", MessageBox.MessageBoxButton.OKCancel);
+                    Controls.MessageBox.MessageBoxResult pointResult = await MessageBox.ShowQuestionHostAsync(
+                        "导入确认", "积分已更新，是否继续导入？", Controls.MessageBox.MessageBoxButton.OKCancel);
 
-                    return new TaskMsg(pointResult == MessageBox.MessageBoxResult.OK, false, null);
+                    return new TaskMsg(pointResult == Controls.MessageBox.MessageBoxResult.OK, false, null);
                 });
 
                 // A refusal that carries a message reports the shortfall. Any other refusal,
