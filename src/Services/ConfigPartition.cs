@@ -78,8 +78,15 @@ public static class ConfigPartition
         FileListViewMode = config.FileListViewMode,
     };
 
+    /// <summary>
+    /// 旧版单文件配置拆成本机与用户两部分；有用户 id 时本机部分记下它为上次登录的用户。
+    /// </summary>
     public static (MachineConfig Machine, UserProfileConfig Profile) SplitLegacy(AppConfig legacy)
-        => (ToMachine(legacy), ToUser(legacy));
+    {
+        var machine = ToMachine(legacy);
+        machine.LastLoggedInUserId = string.IsNullOrWhiteSpace(legacy.IdStr) ? null : legacy.IdStr;
+        return (machine, ToUser(legacy));
+    }
 
     public static void ApplyMachine(AppConfig config, MachineConfig machine)
     {
