@@ -29,5 +29,6 @@ public sealed class MachineConfig
     public string? SkippedVersion { get; set; }
     public DateTime? LastUpdateCheckUtc { get; set; }
     public string? UpdateSource { get; set; }
+    public string? ServerUrl { get; set; }
     public string? CustomerServiceUrl { get; set; }
 }

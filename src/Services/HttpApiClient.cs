@@ -79,6 +79,9 @@ public sealed class HttpApiClient : IHttpApiClient
         return await response.Content.ReadFromJsonAsync<T>(dtb, cancellationToken);
     }
 
+    public Task<T> GetWithTokenAsync<T>(string url, string token, CancellationToken cancellationToken = default)
+        => GetAsync<T>(url, token, null, cancellationToken);
+
     public async Task<Stream> GetStreamAsync(
         string url,
         IReadOnlyDictionary<string, string>? queryParameters,
@@ -148,6 +151,9 @@ public sealed class HttpApiClient : IHttpApiClient
 
     }
 
+    public Task<ApiResponse<T>> PostFileWithHeaderAsync<T>(string url, Stream fileStream, string fileName, string language, string token, string encryptedType = "2", CancellationToken cancellationToken = default)
+        => PostMultipartAsync<T>(ApiClient.bie(url, new Dictionary<string, string> { ["encryptedType"] = encryptedType }), fileStream, string.Empty, fileName, language, token, token, cancellationToken);
+
     public async Task<HttpResponseMessage> PostRawAsync(string url, HttpContent content, CancellationToken cancellationToken = default)
     {
         var response = await dta.PostAsync(url, content, cancellationToken);
@@ -156,7 +162,7 @@ public sealed class HttpApiClient : IHttpApiClient
         return response;
     }
 
-    public async Task<ApiResponse<Stream>> PostGetStreamAsync<T>(
+    public async Task<ApiResponse<Stream>> PostStreamWithHeaderAsync<T>(
         string url,
         T? payload, string token, CancellationToken cancellationToken = default)
     {
@@ -178,7 +184,7 @@ public sealed class HttpApiClient : IHttpApiClient
         };
     }
 
-    public async Task<ApiResponse<TResponse>> PostInvokeAsync<TRequest, TResponse>(
+    public async Task<ApiResponse<TResponse>> PostWithHeaderAsync<TRequest, TResponse>(
      string url,
      TRequest? payload,
      CancellationToken cancellationToken = default)
