@@ -11,7 +11,7 @@ public interface IDialogService
     /// <summary>
     /// 关闭指定ViewModel对应的窗口
     /// </summary>
-    void Close<TViewModel>() where TViewModel : class;
+    void Close<TViewModel>(object? result = null) where TViewModel : class;
     
     /// <summary>
     /// 关闭指定类型的窗口

@@ -26,16 +26,16 @@ public class DialogService(IServiceProvider serviceProvider, DialogViewRegistry?
     private readonly DialogViewRegistry _viewRegistry = viewRegistry ?? new DialogViewRegistry();
     private readonly Dictionary<Type, Window> _windows = [];
 
-    public async System.Threading.Tasks.Task<TData?> ShowDialogAsync<TViewModel, TData>(TViewModel? viewModel = null, bool useOwner = false) where TViewModel : class
+    public async System.Threading.Tasks.Task<TData?> ShowDialogAsync<TViewModel, TData>(TViewModel? viewModel = null, bool showOnMain = true) where TViewModel : class
     {
         // Without a view model, TViewModel must be registered, or GetRequiredService throws.
         viewModel ??= (TViewModel)_serviceProvider.GetRequiredService(typeof(TViewModel));
         var view = (Window)Activator.CreateInstance(_viewRegistry.ResolveViewType(typeof(TViewModel)))!;
         view.DataContext = viewModel;
 
-        // The owner is the main window when useOwner is set, otherwise the last window. With
+        // The owner is the main window when showOnMain is set, otherwise the last window. With
         // neither, the view opens non-modally and default is returned immediately.
-        if (useOwner && _mainWindow.Value != null)
+        if (showOnMain && _mainWindow.Value != null)
         {
             return await view.ShowDialog<TData?>(_mainWindow.Value);
         }
@@ -50,13 +50,14 @@ public class DialogService(IServiceProvider serviceProvider, DialogViewRegistry?
         return default;
     }
 
-    public void Close<TViewModel>() where TViewModel : class
+    public void Close<TViewModel>(object? result = null) where TViewModel : class
     {
         foreach (var window in GetWindows())
         {
             if (window.DataContext is TViewModel)
             {
-                window.Close();
+                // result is what ShowDialogAsync returns, e.g. true for a confirmed bool dialog.
+                window.Close(result);
                 // Only the first window whose DataContext matches is closed.
                 return;
             }
@@ -70,6 +71,21 @@ public class DialogService(IServiceProvider serviceProvider, DialogViewRegistry?
         {
             window.Close();
         }
+    }
+
+    public void Show<T>() where T : Window
+    {
+        // One window per type: a second call brings the open one to the front.
+        if (_windows.TryGetValue(typeof(T), out var opened) && opened.IsVisible)
+        {
+            opened.Activate();
+            return;
+        }
+
+        var window = (T)_serviceProvider.GetRequiredService(typeof(T));
+        _windows[typeof(T)] = window;
+        window.Closed += (_, _) => _windows.Remove(typeof(T));
+        window.Show(_mainWindow.Value);
     }
 
     public void ShowIndependent<T>() where T : Window

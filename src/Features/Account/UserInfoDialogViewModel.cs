@@ -165,7 +165,7 @@ public partial class UserInfoDialogViewModel : ViewModelBase
     
     private sealed class DesignDialogService : IDialogService
     {
-        public void Close<TViewModel>() where TViewModel : class { }
+        public void Close<TViewModel>(object? result = null) where TViewModel : class { }
         public void CloseByWindow<T>() where T : Avalonia.Controls.Window { }
         public Task<T?> ShowDialogAsync<TViewModel, T>(TViewModel? viewModel = null, bool showOnMain = true) where TViewModel : class 
             => Task.FromResult<T?>(default);

@@ -26,6 +26,7 @@ public partial class BackgroundTaskInfo : ObservableObject
 
     // 任务状态
     [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(IsCompleted), nameof(IsFailed), nameof(IsCancelled))]
     private BackgroundTaskStatus _status;
     
     // 当前进度
@@ -82,6 +83,9 @@ public partial class BackgroundTaskInfo : ObservableObject
         ? EndTime.Value - StartTime 
         : DateTime.Now - StartTime;
     public bool HasMessage => !string.IsNullOrEmpty(Message);
+    public bool IsCompleted => Status == BackgroundTaskStatus.Completed;
+    public bool IsFailed => Status == BackgroundTaskStatus.Failed;
+    public bool IsCancelled => Status == BackgroundTaskStatus.Cancelled;
 
     public BackgroundTaskInfo(IUiDispatcher uiDispatcher)
     {

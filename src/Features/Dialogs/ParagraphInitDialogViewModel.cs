@@ -38,7 +38,7 @@ public partial class ParagraphInitDialogViewModel(IDialogService dialogs) : View
             ToastManager?.ShowWarning(L("statistics.nothing"));
             return;
         }
-        _dialogs.Close<ParagraphInitDialogViewModel>();
+        _dialogs.Close<ParagraphInitDialogViewModel>(true);
     }
 
     [RelayCommand]

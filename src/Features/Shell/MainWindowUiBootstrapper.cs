@@ -113,7 +113,7 @@ public sealed class MainWindowUiBootstrapper : IMainWindowUiBootstrapper
             if (!res.HasUpdate) return;
             var vm = _serviceProvider.GetRequiredService<UpdateViewModel>();
             vm.Load(res);
-            await _dialogs.ShowDialogAsync<UpdateViewModel, bool>(vm, ownerIsMain: true).ConfigureAwait(true);
+            await _dialogs.ShowDialogAsync<UpdateViewModel, bool>(vm, showOnMain: true).ConfigureAwait(true);
         }
         catch (Exception ex)
         {
