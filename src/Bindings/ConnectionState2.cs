@@ -1,11 +1,11 @@
 namespace Bindings
 {
     /// <summary>
-    /// Inactive is the default value, so a new instance starts inactive.
+    /// Side of the anchor a placement goes on.
     /// </summary>
     internal enum ConnectionState2
     {
-        Inactive,
-        Active
+        Above,
+        Below
     }
 }

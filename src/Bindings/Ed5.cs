@@ -1,21 +1,21 @@
 namespace Bindings
 {
     /// <summary>
-    /// Two-state switch for bindings. Disabled is the default value.
+    /// Kind of a DisplayEntry row: a line's header or one change under it.
     /// </summary>
     internal enum ToggleState
     {
-        Disabled,
-        Enabled
+        LineHeader,
+        Change
     }
 
     /// <summary>
-    /// Order runs Low to High, so comparisons depend on the declaration order.
+    /// Direction of a pending file switch; None is the default value.
     /// </summary>
     internal enum ZoomLevel
     {
-        Low,
-        Medium,
-        High
+        None,
+        Previous,
+        Next
     }
 }

@@ -217,7 +217,7 @@ internal static class EditHistoryDiffBuilder
 
         // OriginalBaseline yields one entry per changed display line. The other modes yield one
         // entry per revision.
-        if (compareMode == EditHistoryCompareMode.OriginalBaseline)
+        if (compareMode == EditHistoryCompareMode.OcrOriginal)
         {
             return BuildOriginalBaselineChangeEntries(
                 lines,

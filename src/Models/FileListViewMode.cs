@@ -8,7 +8,7 @@ public enum FileListViewMode
     /// <summary>
     /// 文本排序模式
     /// </summary>
-    Text,
+    List,
     
     /// <summary>
     /// 缩略图模式

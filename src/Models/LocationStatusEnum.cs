@@ -10,4 +10,6 @@ public enum LocationStatusEnum
     Miss,
     /// <summary>手动添加的定位，用户确认可用</summary>
     Manual,
+    /// <summary>尚未判定，首次读取时再定</summary>
+    NotSet,
 }

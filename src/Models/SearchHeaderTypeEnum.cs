@@ -22,4 +22,14 @@ public enum SearchHeaderTypeEnum
     /// Result Node
     /// </summary>
     Result,
+
+    /// <summary>
+    /// Replace Node
+    /// </summary>
+    Replace,
+
+    /// <summary>
+    /// File Node of a replace
+    /// </summary>
+    FileAndReplace,
 }

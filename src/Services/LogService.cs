@@ -26,7 +26,7 @@ public sealed class LogService(IConfigService config, IOcrRepository repository)
 
     public void Initialize(string logDirectory, bool isReviewMode)
     {
-        _activityLogMode = isReviewMode ? ActivityLogMode.Check : ActivityLogMode.Edit;
+        _activityLogMode = isReviewMode ? ActivityLogMode.Review : ActivityLogMode.Proofreading;
         // The consumer loop runs for the life of the process; calling Initialize twice would start
         // a second consumer.
         _ = Task.Run(ConsumeQueueAsync);

@@ -42,7 +42,7 @@ namespace Peltebex.ProofMate.Views.Uc
                     {
                         // Only file rows open a document; double-clicking any other kind of row is
                         // ignored.
-                        if (selection.SelectedItem != null && selection.SelectedItem.HeaderType == SearchHeaderTypeEnum.File)
+                        if (selection.SelectedItem != null && selection.SelectedItem.HeaderType == SearchHeaderTypeEnum.FileHeader)
                         {
                             if (this.DataContext is MainWindowViewModel vm)
                             {

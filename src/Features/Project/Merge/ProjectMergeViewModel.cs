@@ -118,7 +118,7 @@ public partial class ProjectMergeViewModel : ViewModelBase
 
             // A freshly built target has no user edits to protect, so it merges directly. An
             // existing project routes clashes through the conflict policy so the user can decide.
-            var policy = needsOpenTarget ? MergeConflictPolicy.Direct : MergeConflictPolicy.ConflictFolder;
+            var policy = needsOpenTarget ? MergeConflictPolicy.AutoMergeAll : MergeConflictPolicy.LockBased;
             var progress = new Progress<ProjectMergeService.MergeProgress>(ApplyMergeProgress);
             var execution = await _mergeService.ExecuteAsync(
                 _projectStorage.Repository,
