@@ -9,12 +9,12 @@ internal static class FocusLineHelper
     /// </summary>
     public static IReadOnlyList<int> ResolveFocusLines(DisplayEntry entry)
     {
-        if (entry.AffectedLines().Count > 0)
+        if (entry.AffectedLines.Count > 0)
         {
-            return entry.AffectedLines();
+            return entry.AffectedLines;
         }
 
-        return new SingleItemList<int>(entry.LineNumber());
+        return new SingleItemList<int>(entry.LineNumber);
     }
 
     /// <summary>

@@ -1,5 +1,5 @@
 using System;
-using Peltebex.ProofMate.Services.MachineIdentifier;
+using Peltebex.ProofMate.Services;
 
 namespace Peltebex.ProofMate.Models;
 

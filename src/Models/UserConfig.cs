@@ -47,7 +47,7 @@ public partial class UserConfig : BaseObservableObject
     /// 获取或设置一个值，该值指示是否在字数统计后添加背阿
     /// </summary>
     [ObservableProperty]
-    public partial bool PfmRowAlt { get; set; } = false;
+    public partial bool PfmRowBa { get; set; } = false;
 
     /// <summary>
     /// 统计几行（行尾）

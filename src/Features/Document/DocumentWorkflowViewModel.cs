@@ -228,11 +228,11 @@ public partial class DocumentWorkflowViewModel : ViewModelBase
             // command runs. The user gets a warning instead of a silently ignored click.
             if (ImageLockPolicy.IsLocked(this.Host.Files.CurrentOpenFile))
             {
-                this.toastService.ShowWarning(AppText.Document.ImageLockedOperationBlockedMessage, isManual: true);
+                this.toastService.ShowWarning(AppText.Document.ImageLockedOperationBlockedMessage, showClose: true);
                 return;
             }
 
-            this.toastService.ShowInfo(AppText.Document.OcrRecognizingMessage, isManual: true);
+            this.toastService.ShowInfo(AppText.Document.OcrRecognizingMessage, showClose: true);
             this.Host.Image.IsBusy = true;
             try
             {
@@ -258,7 +258,7 @@ public partial class DocumentWorkflowViewModel : ViewModelBase
                 // written and the current document is left unchanged.
                 if (result.IsSuccess && !string.IsNullOrEmpty(result.EncryptedPayload))
                 {
-                    this.toastService.ShowSuccess(AppText.Document.OcrResultParsedMessage, isManual: true);
+                    this.toastService.ShowSuccess(AppText.Document.OcrResultParsedMessage, showClose: true);
 
                     // In project mode the storage merges the raw payload and returns the document
                     // to apply. IsOcr is set before SaveWorkflowAsync so the persisted workflow
@@ -301,13 +301,13 @@ public partial class DocumentWorkflowViewModel : ViewModelBase
                 {
                     this.toastService.ShowWarning(
                         $"{AppText.Document.OcrRecognitionFailedPrefixPrompt}{result.Error}{AppText.Document.OcrFallbackErrorPrompt}",
-                        isManual: true);
+                        showClose: true);
                 }
             }
             catch (Exception ex)
             {
                 AvaloniaLogExt.Error(ex);
-                this.toastService.ShowError(ex.Message, isManual: true);
+                this.toastService.ShowError(ex.Message, showClose: true);
             }
             finally
             {
@@ -366,7 +366,7 @@ public partial class DocumentWorkflowViewModel : ViewModelBase
         catch (Exception ex)
         {
             AvaloniaLogExt.Error($"初始化VM失败{ex.Message}");
-            this.toastService.ShowError($"{AppText.Document.ErrorHandlingPrefix}{ex.Message}", TimeSpan.FromSeconds(3), isManual: true);
+            this.toastService.ShowError($"{AppText.Document.ErrorHandlingPrefix}{ex.Message}", TimeSpan.FromSeconds(3), showClose: true);
         }
         finally
         {
@@ -489,7 +489,7 @@ public partial class DocumentWorkflowViewModel : ViewModelBase
                 if (!file.IsOcr)
                 {
                     this.ResetEditorState();
-                    this.toastService.ShowWarning(AppText.Document.FileNotOcrMessage, isManual: true);
+                    this.toastService.ShowWarning(AppText.Document.FileNotOcrMessage, showClose: true);
                     await this.SaveLastOpenedImageAsync(file);
                     this.logService.LogTime(ActionEnum.OpenFile, file);
                     this.Host.ProofAssist.SetProofAssistStatus(false);
@@ -816,7 +816,7 @@ public partial class DocumentWorkflowViewModel : ViewModelBase
         {
             if (ImageLockPolicy.IsLocked(this.Host.Files.CurrentOpenFile))
             {
-                this.toastService.ShowWarning(AppText.Document.ImageLockedSaveBlockedMessage, isManual: true);
+                this.toastService.ShowWarning(AppText.Document.ImageLockedSaveBlockedMessage, showClose: true);
                 return;
             }
 
@@ -827,7 +827,7 @@ public partial class DocumentWorkflowViewModel : ViewModelBase
             // PassParagraphCount returns true.
             if (UserConfigExtensions.Safe(configSafe, x => x.PfmParagraph) && this.Host.Editor.OcrDocument.PassParagraphCount())
             {
-                this.toastService.ShowWarning(AppText.Document.PleaseCheckParagraphCountMessage, isManual: true);
+                this.toastService.ShowWarning(AppText.Document.PleaseCheckParagraphCountMessage, showClose: true);
                 return;
             }
 
@@ -843,7 +843,7 @@ public partial class DocumentWorkflowViewModel : ViewModelBase
                 !UserConfigExtensions.Safe(configSafe, x => x.PfmProcessTimeBa) &&
                 !passTime)
             {
-                this.toastService.ShowWarning(AppText.Document.ProofreadTooShortMessage, isManual: true);
+                this.toastService.ShowWarning(AppText.Document.ProofreadTooShortMessage, showClose: true);
             }
 
             // The blocking variant asks the user a question. A Yes answer clears CanGoNext only
@@ -863,7 +863,7 @@ public partial class DocumentWorkflowViewModel : ViewModelBase
             if (this.Host.Shell.IsReviewMode &&
                  !passTime)
             {
-                this.toastService.ShowWarning(AppText.Document.ReviewTooShortMessage, isManual: true);
+                this.toastService.ShowWarning(AppText.Document.ReviewTooShortMessage, showClose: true);
             }
 
             // 校对模式下的字词或块数检查
@@ -874,7 +874,7 @@ public partial class DocumentWorkflowViewModel : ViewModelBase
                 if (!UserConfigExtensions.Safe(configSafe, x => x.PfmRowBa) &&
                     unView.Any())
                 {
-                    this.toastService.ShowWarning($"{unView.Length}{AppText.Document.DoYouCheck}", isManual: true);
+                    this.toastService.ShowWarning($"{unView.Length}{AppText.Document.DoYouCheck}", showClose: true);
                     // The unviewed rows are marked in the UI so the user can find them after the
                     // warning.
                     this.Host.Editor.OcrDocument.FlushViewToUi(true, false);
@@ -974,7 +974,7 @@ public partial class DocumentWorkflowViewModel : ViewModelBase
                 }
             }
 
-            this.toastService.ShowSuccess(AppText.Document.SaveSuccessMessage, isManual: true);
+            this.toastService.ShowSuccess(AppText.Document.SaveSuccessMessage, showClose: true);
         }
     }
 }

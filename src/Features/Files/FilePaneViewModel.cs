@@ -274,7 +274,7 @@ public partial class FilePaneViewModel : ViewModelBase
         {
             SelectedFile = file;
             CurrentOpenFile = file;
-            await Host.ReloadOpenFileAsync(forceReload: true);
+            await Host.ReloadOpenFileAsync(reopen: true);
         }
 
         _toast.ShowSuccess(I18nKeys.Toasts.ImageReplacedPrefix.Translate() + file.FileName);
@@ -495,7 +495,7 @@ public partial class FilePaneViewModel : ViewModelBase
             SelectedFile = DisplayFileList.FirstOrDefault();
             if (SelectedFile != null)
             {
-                await Host.ReloadOpenFileAsync(forceReload: true);
+                await Host.ReloadOpenFileAsync(reopen: true);
             }
         }
 

@@ -48,7 +48,7 @@ public sealed class MainWindowComposition : IMainWindowComposition
                 // The first slot of the argument array is left null; the payload travels in the
                 // second.
                 await main.ProjectFolder.OpenHisDataFolderAsync(new object?[] { null, m.Data },
-                    copyFile: copy);
+                    confirmBeforeSwitch: copy);
             }
             catch (Exception ex)
             {

@@ -109,7 +109,7 @@ public sealed class MainWindowUiBootstrapper : IMainWindowUiBootstrapper
             if (!_configService.Config.AutoCheckUpdate) return;
             // ConfigureAwait(true) keeps the continuation on the UI thread, which the dialog that
             // follows needs.
-            UpdateCheckResult res = await _updateService.CheckAsync(manual: false).ConfigureAwait(true);
+            UpdateCheckResult res = await _updateService.CheckAsync(force: false).ConfigureAwait(true);
             if (!res.HasUpdate) return;
             var vm = _serviceProvider.GetRequiredService<UpdateViewModel>();
             vm.Load(res);

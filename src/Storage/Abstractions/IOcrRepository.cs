@@ -223,7 +223,7 @@ namespace Peltebex.ProofMate.Storage.Abstractions
         Task SaveMigrationCheckpointAsync(string sourceFolder, string targetPath, string lastProcessedFileName, int processedCount, int totalCount, string status, string errorMessage, CancellationToken cancellationToken = default);
 
         /// <summary>读取指定文件夹的迁移断点；无则返回 null。</summary>
-        Task<(int lastProcessedIndex, string lastProcessedFileName, string status)?> LoadMigrationCheckpointAsync(string sourceFolder, CancellationToken cancellationToken = default);
+        Task<(int ProcessedCount, string? LastProcessedFileName, string Status)?> LoadMigrationCheckpointAsync(string sourceFolder, CancellationToken cancellationToken = default);
 
         /// <summary>
         /// 获取图片版本工作流状态。

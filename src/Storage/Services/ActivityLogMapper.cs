@@ -5,7 +5,7 @@ namespace Peltebex.ProofMate.Storage.Services;
 
 internal static class ActivityLogMapper
 {
-    public static ActivityLogRecord ToRecord(ActiveLog log, ActivityLogMode mode)
+    public static ActivityLogRecord ToRecord(this ActiveLog log, ActivityLogMode mode)
     {
         return new ActivityLogRecord
         {

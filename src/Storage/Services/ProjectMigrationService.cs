@@ -386,7 +386,7 @@ public sealed class ProjectMigrationService : IProjectMigrationService
         return row is null ? null : new MigrationCheckpointRow
         {
             ProcessedCount = row.Value.ProcessedCount,
-            LastProcessedFileName = row.Value.LastFile,
+            LastProcessedFileName = row.Value.LastProcessedFileName,
             Status = row.Value.Status
         };
     }
