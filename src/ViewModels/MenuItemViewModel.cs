@@ -17,5 +17,6 @@ namespace Peltebex.ProofMate.ViewModels
         public List<MenuItemViewModel> Items { get; set; }
         public bool IsSeparator { get; set; }
         public bool IsParameter { get; set; }
+        public bool WrapHeader { get; set; }
     }
 }

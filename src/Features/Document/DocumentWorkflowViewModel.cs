@@ -136,7 +136,7 @@ public partial class DocumentWorkflowViewModel : ViewModelBase
     {
         // IsOcr and LockMode are the only file properties that the OCR, Save and SaveAndNext
         // CanExecute checks read. Any other property change leaves the command states as they are.
-        if (args.PropertyName is nameof(FileDataInfo.IsOcr) or nameof(FileDataInfo.LockMode))
+        if (args.PropertyName is nameof(FileDataInfo.IsOcr) or nameof(FileDataInfo.IsLock))
         {
             this.RaiseWorkflowCommandsCanExecuteChanged();
         }

@@ -193,7 +193,7 @@ public partial class EditorViewModel : ViewModelBase
 
     private void CurrentOpenFile_PropertyChanged(object? sender, PropertyChangedEventArgs e)
     {
-        if (e.PropertyName is nameof(FileDataInfo.LockStatus) or nameof(FileDataInfo.IsOcr))
+        if (e.PropertyName is nameof(FileDataInfo.IsLock) or nameof(FileDataInfo.IsOcr))
         {
             NotifyEditorLockStateChanged();
         }

@@ -79,7 +79,7 @@ public sealed class ProjectSplitService
             await laneRepository.CloseProjectAsync(cancellationToken).ConfigureAwait(false);
 
             var preparedPrf = await _reviewPackage
-                .PreparePrfProjectExportAsync(lanePrfPath, exporterUserId, null, inlineImageData: false, cancellationToken)
+                .PreparePrfProjectExportAsync(lanePrfPath, exporterUserId, null, stripAnalyzableData: false, cancellationToken)
                 .ConfigureAwait(false);
 
             var exportFolder = AppTempPathHelper.NewSessionDirectory("split-zip");

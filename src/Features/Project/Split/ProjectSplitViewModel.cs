@@ -365,7 +365,7 @@ public partial class ProjectSplitViewModel(
                         _host.Config.IdStr,
                         baseDir,
                         lanes,
-                        (_, _, _, _) => { }).ConfigureAwait(false);
+                        MessageBox.bms).ConfigureAwait(false);
                     // The progress loop runs only after ExecuteAsync has returned, so the per-part
                     // steps are all reported after the export is done; the callback passed to the
                     // service is empty.
