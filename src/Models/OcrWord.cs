@@ -90,6 +90,10 @@ public class OcrWord:BaseObservableObject
             this.Raise(x=>x.AdjustedTopPopR130);
             this.Raise(x=>x.AdjustedWidth);
             this.Raise(x=>x.AdjustedWidthOver);
+            this.Raise(x => x.AdjustedRight);
+            this.Raise(x => x.AdjustedBottom);
+            this.Raise(x => x.LeftOffset);
+            this.Raise(x => x.BottomOffset);
         }
         
         private LocationStatusEnum _locationStatus = LocationStatusEnum.NotSet;
@@ -230,6 +234,11 @@ public class OcrWord:BaseObservableObject
         [JsonIgnore] public double AdjustedTopOver => Location.Top + AdjustedHeight * 0.95 + GlobalConstants.BorderExpansion;
         public double AdjustedTopOver2 => Location.Top - AdjustedHeight130 * 0.95 - GlobalConstants.BorderExpansion;
         [JsonIgnore] public double AdjustedHeightOver => AdjustedHeight * 1.5;
+        [JsonIgnore] public double AdjustedRight => AdjustedLeft + AdjustedWidth;
+        [JsonIgnore] public double AdjustedBottom => AdjustedTop + AdjustedHeight;
+        // 框与文字之间的左、下边距
+        [JsonIgnore] public double LeftOffset => Location.Left - AdjustedLeft;
+        [JsonIgnore] public double BottomOffset => AdjustedBottom - (Location.Top + Location.Height);
 
         #endregion
 

@@ -20,7 +20,7 @@ public partial class SpellErrorViewer : UserControl
 
         // The observable emits the current value on subscribe, so an initial selection is handled
         // too.
-        SelectSpellErrorProperty.GetObservable(this)
+        this.GetObservable(SelectSpellErrorProperty)
             .Subscribe(tibetErrorRsp =>
             {
                 // A cleared selection leaves the grid where it is.
