@@ -1,4 +1,5 @@
 using Microsoft.Extensions.DependencyInjection;
+using Peltebex.ProofMate.Features.Files;
 using Peltebex.ProofMate.Storage.Abstractions;
 using Peltebex.ProofMate.Storage.Caching;
 using Peltebex.ProofMate.Storage.Infrastructure;
@@ -19,6 +20,7 @@ public static class StorageServiceCollectionExtensions
         services.AddSingleton<LazyImageLoader>();
         services.AddSingleton<EditTextRevisionService>();
         services.AddSingleton<IDebouncedTextSaver, DebouncedTextSaver>();
+        services.AddSingleton<ActiveLogFileReader>();
         services.AddSingleton<ActivityLogMigrationService>();
         services.AddSingleton<IProjectMigrationService, ProjectMigrationService>();
         services.AddSingleton<IPdfImportService, PdfImportService>();
@@ -27,6 +29,7 @@ public static class StorageServiceCollectionExtensions
         services.AddSingleton<ProjectSplitService>();
         services.AddSingleton<ProjectMergeService>();
         services.AddSingleton<ProjectStorageFacade>();
+        services.AddSingleton<FilePaneThumbnailService>();
         return services;
     }
 }
