@@ -1,0 +1,47 @@
+using Peltebex.ProofMate.Storage.Services;
+using Xunit;
+
+namespace Peltebex.ProofMate.Tests;
+
+public class SplitMergeTests
+{
+    [Fact]
+    public void MergeIntoOpenProject_PageEditableOnBothSidesIsAConflict_OneSideIsNot()
+    {
+        const MergeConflictPolicy userDecides = MergeConflictPolicy.LockBased;
+
+        Assert.Equal(MergeConflictKind.ManualConflict,
+            MergeConflictDetector.Classify(userDecides, targetExists: true, targetLocked: false, importLocked: false));
+        // Only the package could edit it (the source was locked by the split): take the package's page.
+        Assert.Equal(MergeConflictKind.AutoReplaceImport,
+            MergeConflictDetector.Classify(userDecides, targetExists: true, targetLocked: true, importLocked: false));
+        // The package had it locked (another lane's page): the project's page stays.
+        Assert.Equal(MergeConflictKind.AutoKeepCurrent,
+            MergeConflictDetector.Classify(userDecides, targetExists: true, targetLocked: false, importLocked: true));
+        Assert.Equal(MergeConflictKind.AutoInsert,
+            MergeConflictDetector.Classify(userDecides, targetExists: false, targetLocked: false, importLocked: true));
+    }
+
+    [Fact]
+    public void MergeIntoNewTarget_NeverAsksAndNeverOverwritesWithAnotherLanesCopy()
+    {
+        const MergeConflictPolicy direct = MergeConflictPolicy.AutoMergeAll;
+
+        Assert.Equal(MergeConflictKind.AutoReplaceImport,
+            MergeConflictDetector.Classify(direct, targetExists: true, targetLocked: false, importLocked: false));
+        Assert.Equal(MergeConflictKind.AutoKeepCurrent,
+            MergeConflictDetector.Classify(direct, targetExists: true, targetLocked: false, importLocked: true));
+    }
+
+    [Fact]
+    public void SplitByLaneCount_SpreadsTheRemainderOverTheFirstLanesAndKeepsPageOrder()
+    {
+        var pages = Enumerable.Range(1, 10).ToList();
+
+        var lanes = ProjectSplitPlanner.SplitByLaneCount(pages, 3);
+
+        Assert.Equal(new[] { 4, 3, 3 }, lanes.Select(l => l.Count));
+        Assert.Equal(pages, lanes.SelectMany(l => l));
+        Assert.Equal("Book-002", ProjectSplitPlanner.GetLaneName("Book", 1));
+    }
+}
