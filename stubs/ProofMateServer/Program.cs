@@ -5,8 +5,8 @@
 //
 // Protocol names shared with the client (EditHistoryStrings.TextTable members, read by
 // src/Services/HttpApiClient.cs and src/Bindings/EventStreamClient.cs):
-//   header pym = "token", pyn = "version", pwc / GetClientTypeHeaderName = "clientType",
-//   pyo = "appId" with value ohq = "proofmate"; query qsf = "version";
+//   header pym = "Authorization" (the token), pyn = "Version", pwc / GetClientTypeHeaderName =
+//   "ClientType", pyo = "AppName"; query qsf = "version";
 //   multipart parts GetEntry287 = "file" (media type qsg = "application/octet-stream"),
 //   qsh = "language", qsi = "token"; event stream GetEventStreamMediaType = "text/event-stream",
 //   GetDataFieldPrefix = "data:". The sign-in calls send ids and tokens in "Authorization".
