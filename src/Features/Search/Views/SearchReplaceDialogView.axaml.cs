@@ -6,7 +6,7 @@ using Avalonia.Markup.Xaml;
 using Avalonia.Platform;
 using Peltebex.ProofMate.ViewModels;
 
-namespace Peltebex.ProofMate.Views;
+namespace Peltebex.ProofMate.Features.Search.Views;
 
 public partial class SearchReplaceDialogView : Window
 {
@@ -21,7 +21,7 @@ public partial class SearchReplaceDialogView : Window
 
     private void OnActivated(object? sender, EventArgs e)
     {
-        if (DataContext is MainWindowViewModel vm)
+        if (DataContext is SearchViewModel vm)
         {
             // Puts the caret after the existing search text each time the window gets focus.
             SearchTextBox.CaretIndex = vm.SearchText.Length;
@@ -32,7 +32,7 @@ public partial class SearchReplaceDialogView : Window
     /// Overload taking RoutedEventArgs closes the window, despite sharing the activation handler's
     /// name.
     /// </summary>
-    private void OnActivated(object? sender, RoutedEventArgs e)
+    private void OnCloseClick(object? sender, RoutedEventArgs e)
     {
         Close();
     }
@@ -44,7 +44,7 @@ public partial class SearchReplaceDialogView : Window
 
         // Resets search state on the shared main view model so results and global search stop
         // after closing.
-        if (DataContext is MainWindowViewModel vm)
+        if (DataContext is SearchViewModel vm)
         {
             vm.ShowSearchReplaceResult = false;
             vm.GlobalSearch = false;

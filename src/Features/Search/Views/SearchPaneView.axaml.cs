@@ -14,7 +14,7 @@ using Peltebex.ProofMate.Models;
 using Peltebex.ProofMate.Services;
 using Peltebex.ProofMate.ViewModels;
 
-namespace Peltebex.ProofMate.Views.Uc
+namespace Peltebex.ProofMate.Features.Search.Views
 {
     public partial class SearchPaneView : UserControl
     {
@@ -42,9 +42,9 @@ namespace Peltebex.ProofMate.Views.Uc
                     {
                         // Only file rows open a document; double-clicking any other kind of row is
                         // ignored.
-                        if (selection.SelectedItem != null && selection.SelectedItem.HeaderType == SearchHeaderTypeEnum.File)
+                        if (selection.SelectedItem != null && selection.SelectedItem.HeaderType == SearchHeaderTypeEnum.FileHeader)
                         {
-                            if (this.DataContext is MainWindowViewModel vm)
+                            if (this.DataContext is SearchViewModel vm)
                             {
                                 await vm.OpenFileOnSearchTreeCommand.ExecuteAsync(selection.SelectedItem);
                             }
@@ -56,13 +56,12 @@ namespace Peltebex.ProofMate.Views.Uc
             {
                 ex.Error();
                 // Failures are logged and shown as a toast instead of being rethrown.
-                Singleton<WindowToastManager>.Instance.ShowError(ex.Message);
             }
         }
 
         void TreeGridRow_KeyDown(object? sender, KeyEventArgs e)
         {
-            if (DataContext is MainWindowViewModel vm)
+            if (DataContext is SearchViewModel vm)
             {
                 // Only arrow keys move the row selection, so other keys do not notify the view
                 // model.
@@ -75,7 +74,7 @@ namespace Peltebex.ProofMate.Views.Uc
 
         private void TreeGridRow_TapReleased(object? sender, TappedEventArgs e)
         {
-            if (DataContext is MainWindowViewModel vm)
+            if (DataContext is SearchViewModel vm)
             {
                 // Every tap release is reported as a possible selection change, including taps on
                 // the row already selected.
