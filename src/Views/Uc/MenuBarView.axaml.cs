@@ -8,10 +8,9 @@ using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Threading;
-using Peltebex.ProofMate.Models.Log;
+using Peltebex.ProofMate.Features.Shell;
 using Peltebex.ProofMate.Services;
 using Peltebex.ProofMate.ViewModels;
-using Peltebex.ProofMate.Views.Dialog;
 using Material.Icons;
 using Material.Icons.Avalonia;
 using Peltebex.ProofMate.Controls.Toast;
@@ -47,7 +46,7 @@ public partial class MenuBarView : UserControl
             var window = this.VisualRoot as Window;
             // Runs on every Loaded event, so reattaching the view builds the menu again from the
             // view model's entries.
-            PopulateMenu(Menu, viewModel.GetMenuItems(), window);
+            PopulateMenu(Menu, viewModel.Shell.GetMenuItems(), window);
         }
     }
 
