@@ -9,6 +9,8 @@ using CommunityToolkit.Mvvm.DependencyInjection;
 using Peltebex.ProofMate.Models;
 using Peltebex.ProofMate.Services;
 using Peltebex.ProofMate.ViewModels;
+using Peltebex.ProofMate.Features.BackgroundTasks;
+using Peltebex.ProofMate.Features.Shell;
 using System.Windows.Input;
 
 namespace Peltebex.ProofMate.Views.Uc;
@@ -335,7 +337,10 @@ public partial class ToolbarView : UserControl
 
         // The manager is a process-wide singleton, so every toolbar instance reads and follows the
         // same task state rather than holding its own.
-        var taskManager = Singleton<BackgroundTaskManager>.Instance;
+        // 任务状态来自主窗口视图模型的 ToolbarViewModel（DataContext 在构造之后才设置）
+        DataContextChanged += (_, _) =>
+        {
+        if (DataContext is not MainWindowViewModel { Toolbar: var taskManager }) return;
         // The current values are copied before subscribing, so the toolbar shows the task state at
         // once instead of waiting for the first change event.
         HasActiveTasks = taskManager.HasActiveTasks;
@@ -347,7 +352,7 @@ public partial class ToolbarView : UserControl
         {
             // Only these three property names are forwarded. Any other change notification from
             // the manager is ignored, and a null or empty name matches none of them.
-            if (e.PropertyName == nameof(BackgroundTaskManager.HasActiveTasks))
+            if (e.PropertyName == nameof(ToolbarViewModel.HasActiveTasks))
             {
                 // The event may be raised on a worker thread, and styled properties must be set on
                 // the UI thread, so the update is posted to the dispatcher instead of applied
@@ -360,7 +365,7 @@ public partial class ToolbarView : UserControl
                     HasActiveTasks = taskManager.HasActiveTasks;
                 });
             }
-            else if (e.PropertyName == nameof(BackgroundTaskManager.HasRunningTasks))
+            else if (e.PropertyName == nameof(ToolbarViewModel.HasRunningTasks))
             {
                 // Marshalled to the UI thread for the same reason as above, and it also re-reads
                 // the live value when it runs.
@@ -369,7 +374,7 @@ public partial class ToolbarView : UserControl
                     HasRunningTasks = taskManager.HasRunningTasks;
                 });
             }
-            else if (e.PropertyName == nameof(BackgroundTaskManager.RunningTask))
+            else if (e.PropertyName == nameof(ToolbarViewModel.RunningTask))
             {
                 // Same pattern as above. The running task may already have changed again by the
                 // time this runs, so the value read then is the one shown.
@@ -378,6 +383,7 @@ public partial class ToolbarView : UserControl
                     RunningTask = taskManager.RunningTask;
                 });
             }
+        };
         };
     }
 }
