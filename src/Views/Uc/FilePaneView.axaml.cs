@@ -15,7 +15,7 @@ using AvaloniaEdit.Rendering;
 using Peltebex.ProofMate.Models;
 using Peltebex.ProofMate.Services;
 using Peltebex.ProofMate.ViewModels;
-using Peltebex.ProofMate.Views.Dialog;
+using Peltebex.ProofMate.Features.Shell;
 
 namespace Peltebex.ProofMate.Views.Uc;
 
@@ -61,6 +61,25 @@ public partial class FilePaneView : UserControl
     public FilePaneView()
     {
         InitializeComponent();
+    }
+
+    /// <summary>
+    /// 缩略图模式：列表项（含复用的容器）换数据时按 ImageId 异步加载缩略图
+    /// </summary>
+    private async void OnThumbnailDataContextChanged(object? sender, EventArgs e)
+    {
+        if (sender is not Image image) return;
+        image.Source = null;
+        if (image.DataContext is not FileDataInfo file || DataContext is not MainWindowViewModel vm) return;
+        try
+        {
+            var thumbnail = await vm.Files.LoadThumbnailAsync(file.ImageId);
+            if (ReferenceEquals(image.DataContext, file)) image.Source = thumbnail;
+        }
+        catch (Exception ex)
+        {
+            ex.Error();
+        }
     }
 
     public bool IsPaneOpen
