@@ -4,6 +4,9 @@ using System;
 using System.Windows.Input;
 using Avalonia;
 using Peltebex.ProofMate.ViewModels;
+using Avalonia.Interactivity;
+using Peltebex.ProofMate.Features.ImageViewer;
+using Peltebex.ProofMate.Features.Shell;
 using Peltebex.ProofMate.Models;
 
 namespace Peltebex.ProofMate.Controls.ImageViewer
@@ -145,7 +148,7 @@ namespace Peltebex.ProofMate.Controls.ImageViewer
         /// viewer's top-left corner and then translated, so the fitted image's left edge sits at
         /// TranslateX + px0 * zoom. Nothing changes while the viewer has no size yet.
         /// </summary>
-        private void ClampTranslation(MainWindowViewModel vm, double? overrideZoom = null)
+        private void ClampTranslation(ImageViewerViewModel vm, double? overrideZoom = null)
         {
             var vw = ViewerArea.Bounds.Width;
             var vh = ViewerArea.Bounds.Height;
@@ -229,7 +232,7 @@ namespace Peltebex.ProofMate.Controls.ImageViewer
 
         private void OnImagePointerWheelChanged(object? sender, PointerWheelEventArgs e)
         {
-            if (DataContext is MainWindowViewModel vm)
+            if (DataContext is MainWindowViewModel { Image: var vm })
             {
                 double oldZoom = vm.ZoomFactor;
                 double scaleDelta = e.Delta.Y > 0 ? 0.1 : -0.1;
@@ -339,7 +342,7 @@ namespace Peltebex.ProofMate.Controls.ImageViewer
 
         private void OnImageDoubleTapped(object? sender, TappedEventArgs e)
         {
-            if (DataContext is MainWindowViewModel vm)
+            if (DataContext is MainWindowViewModel { Image: var vm })
             {
                 // Reset zoom and pan on double click (100% scale centered)
                 vm.ZoomFactor = 1.0;
@@ -380,7 +383,7 @@ namespace Peltebex.ProofMate.Controls.ImageViewer
                 // just stops updating.
                 if (e.GetCurrentPoint(null).Properties.IsLeftButtonPressed)
                 {
-                    if (DataContext is MainWindowViewModel vm)
+                    if (DataContext is MainWindowViewModel { Image: var vm })
                     {
                         Point currentPos = e.GetPosition(ViewerArea);
                         Vector delta = currentPos - _lastDragPoint.Value;
