@@ -8,7 +8,6 @@ using CommunityToolkit.Mvvm.Input;
 using Microsoft.Extensions.DependencyInjection;
 using Peltebex.ProofMate.Abstractions;
 using Peltebex.ProofMate.Controls;
-using Peltebex.ProofMate.Exceptions;
 using Peltebex.ProofMate.Features.BackgroundTasks.Views;
 using Peltebex.ProofMate.Features.Project.Merge;
 using Peltebex.ProofMate.Features.Project.Split;

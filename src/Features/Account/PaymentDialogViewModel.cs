@@ -10,7 +10,6 @@ using Bindings;
 using Microsoft.Extensions.DependencyInjection;
 using Peltebex.ProofMate.Abstractions;
 using Peltebex.ProofMate.Controls.MessageBox;
-using Peltebex.ProofMate.Extensions;
 using Peltebex.ProofMate.Models;
 using Peltebex.ProofMate.Services;
 using Peltebex.ProofMate.ViewModels;

@@ -2,7 +2,6 @@ using Avalonia.Controls;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using EditHistoryStrings;
-using LoadingIndicators.Avalonia;
 using Peltebex.ProofMate.Abstractions;
 using Peltebex.ProofMate.Controls;
 using Peltebex.ProofMate.Controls.MessageBox;

@@ -1,7 +1,6 @@
 using System;
 using Avalonia.Controls;
 using Avalonia.Interactivity;
-using Peltebex.ProofMate.Utilities;
 
 namespace Peltebex.ProofMate.Features.Account.Views
 {
