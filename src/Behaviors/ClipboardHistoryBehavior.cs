@@ -11,7 +11,6 @@ using System.Collections.Generic;
 using System.Windows.Input;
 using CommunityToolkit.Mvvm.Input;
 using CommunityToolkit.Mvvm.Messaging;
-using Peltebex.ProofMate.Messages;
 using Peltebex.ProofMate.Services;
 using Peltebex.ProofMate.Models;
 

@@ -1,6 +1,7 @@
 using Avalonia.Data.Converters;
 using Avalonia.Media;
 using Peltebex.ProofMate.Models;
+using Peltebex.ProofMate.Services;
 using System;
 using System.ComponentModel;
 using System.Globalization;

@@ -33,11 +33,6 @@ namespace Peltebex.ProofMate.Resources
         public const string ProjectFileName = "info.json";
     }
 
-    public static class ProjectFileConstants
-    {
-        public const string PrfExtension = ".prf";
-    }
-
     public static class IOPath
     {
         // File-picker patterns for images.

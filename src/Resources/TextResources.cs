@@ -211,11 +211,6 @@ public static class MessageConstants
     public const string AccountSubscriptionRequiredSentinel = "积分不足";
 }
 
-public static class TaskMsg
-{
-    public const string ContinueErrorMsg = "积分不足，还差 ";
-}
-
 public static class Errors
 {
     public const string editHistoryLoadFailed = "加载编辑历史失败：";

@@ -19,4 +19,10 @@ public static class EnumExtensions
         }
         return result;
     }
+
+    /// <summary>
+    /// 枚举值的 Description 特性文字（无特性时用名称）
+    /// </summary>
+    public static string GetDescription(this Enum value)
+        => value.GetType().GetField(value.ToString())?.GetCustomAttribute<DescriptionAttribute>()?.Description ?? value.ToString();
 }

@@ -116,6 +116,11 @@ public sealed class UpdateService : IUpdateService
         await _configStore.WriteAllTextAsync(root.ToJsonString(), cancellationToken);
     }
 
+    /// <summary>
+    /// 设置页显示的更新通道：按运行平台区分
+    /// </summary>
+    public static string GetUpdateChannel(string runtimeIdentifier) => "正式版 " + runtimeIdentifier;
+
     private static string SourceUrl(MachineConfig machine)
         => (string.IsNullOrWhiteSpace(machine.UpdateSource) ? AppDefaults.UpdateSourceRoot : machine.UpdateSource).TrimEnd('/') + "/";
 

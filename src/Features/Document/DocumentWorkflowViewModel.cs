@@ -15,9 +15,9 @@ using Peltebex.ProofMate.Common;
 using Peltebex.ProofMate.Controls.MessageBox;
 using Peltebex.ProofMate.Features.Dialogs;
 using Peltebex.ProofMate.Configuration;
+using Peltebex.ProofMate.Features.Files;
 using Peltebex.ProofMate.Features.ProofAssist;
 using Peltebex.ProofMate.Language;
-using Peltebex.ProofMate.Models.Api;
 using Peltebex.ProofMate.Storage.Services;
 using Peltebex.ProofMate.ViewModels;
 using Peltebex.ProofMate.Models;
@@ -101,7 +101,7 @@ public partial class DocumentWorkflowViewModel : ViewModelBase
 
     private void OnFilesPropertyChanged(object? sender, PropertyChangedEventArgs args)
     {
-        if (args.PropertyName is nameof(FilesTreeViewModel.CurrentOpenFile) or nameof(FilesTreeViewModel.SelectedFile))
+        if (args.PropertyName is nameof(FilePaneViewModel.CurrentOpenFile) or nameof(FilePaneViewModel.SelectedFile))
         {
             this.OnCurrentOpenFileChanged(this.Host.Files.CurrentOpenFile);
             this.RaiseWorkflowCommandsCanExecuteChanged();

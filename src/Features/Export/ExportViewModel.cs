@@ -16,7 +16,6 @@ using ICSharpCode.SharpZipLib.Zip;
 
 using Peltebex.ProofMate.Features.Files;
 using Peltebex.ProofMate.Features.Dialogs.Views;
-using Peltebex.ProofMate.Features.Dialogs.ViewModels;
 using Peltebex.ProofMate.Services;
 
 using Avalonia.Controls;

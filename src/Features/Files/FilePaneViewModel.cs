@@ -19,7 +19,6 @@ using Peltebex.ProofMate.Abstractions;
 using Peltebex.ProofMate.Controls.MessageBox;
 using Peltebex.ProofMate.Features.EditHistory;
 using Peltebex.ProofMate.Features.EditHistory.Views;
-using Peltebex.ProofMate.Features.Ocr.Services;
 using Peltebex.ProofMate.Features.Shell;
 using Peltebex.ProofMate.Models;
 using Peltebex.ProofMate.Storage;

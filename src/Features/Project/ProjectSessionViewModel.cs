@@ -114,8 +114,8 @@ public class ProjectSessionViewModel : ViewModelBase
 
         _toast.ShowWarning(
             $"已导入 {result.ImportedCount} 个文件，另有 {skipped.Count} 个因平台/编码限制被跳过：{sample}{more}。详情已写入日志。",
-            duration: TimeSpan.FromSeconds(8),
-            isClosable: true);
+            expiration: TimeSpan.FromSeconds(8),
+            showClose: true);
     }
 
     public async Task ReloadFileListAsync(CancellationToken cancellationToken = default)

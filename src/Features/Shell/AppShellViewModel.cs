@@ -11,7 +11,6 @@ using CommunityToolkit.Mvvm.Input;
 using EditHistoryStrings;
 using Peltebex.ProofMate.Abstractions;
 using Peltebex.ProofMate.Features.Analytics.Views;
-using Peltebex.ProofMate.Features.Fetch.Models;
 using Peltebex.ProofMate.Models;
 using Peltebex.ProofMate.Services;
 using Peltebex.ProofMate.ViewModels;

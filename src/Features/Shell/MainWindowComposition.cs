@@ -1,6 +1,7 @@
 using Avalonia.Controls;
 using CommunityToolkit.Mvvm.Messaging;
 using Peltebex.ProofMate.Abstractions;
+using Peltebex.ProofMate.Features.Files;
 using Peltebex.ProofMate.Models;
 using Peltebex.ProofMate.Services;
 
@@ -69,13 +70,13 @@ public sealed class MainWindowComposition : IMainWindowComposition
         // knowing about the files panel.
         main.Files.PropertyChanged += (_, e) =>
         {
-            if (e.PropertyName == nameof(FileStorageViewModel.IsShopVisible))
+            if (e.PropertyName == nameof(FilePaneViewModel.IsPaneOpen))
             {
                 // Any change to shop visibility, shown or hidden, leaves location marking mode.
                 main.Image.ExitLocationMarkingMode(false);
             }
 
-            if (e.PropertyName == nameof(FileStorageViewModel.IsBigMapVisible))
+            if (e.PropertyName == nameof(FilePaneViewModel.CurrentOpenFile))
             {
                 // Only re-queries whether marking can be toggled; the current mode is left as it
                 // is.

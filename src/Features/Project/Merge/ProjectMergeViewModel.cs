@@ -8,7 +8,6 @@ using CommunityToolkit.Mvvm.Input;
 using EditHistoryStrings;
 using Peltebex.ProofMate.Abstractions;
 using Peltebex.ProofMate.Features.Project.Merge.Views;
-using Peltebex.ProofMate.Infrastructure;
 using Peltebex.ProofMate.Storage.Services;
 using Peltebex.ProofMate.ViewModels;
 
