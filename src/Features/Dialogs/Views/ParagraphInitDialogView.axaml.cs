@@ -4,7 +4,6 @@ using Avalonia.Interactivity;
 using Peltebex.ProofMate.Controls;
 using Peltebex.ProofMate.Controls.Toast;
 using Peltebex.ProofMate.Controls.OverlayShared;
-using Peltebex.ProofMate.Controls.Extension;
 
 namespace Peltebex.ProofMate.Features.Dialogs.Views;
 
