@@ -10,6 +10,7 @@ using Bindings;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using EditHistoryStrings;
+using Peltebex.ProofMate.Features.Analytics.Views;
 using Peltebex.ProofMate.Features.Files;
 using Peltebex.ProofMate.Services;
 using Peltebex.ProofMate.Storage.Models;
