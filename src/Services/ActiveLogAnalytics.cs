@@ -1,4 +1,5 @@
 using System.Globalization;
+using Peltebex.ProofMate.Features.Shell;
 using Peltebex.ProofMate.Models;
 
 namespace Peltebex.ProofMate.Services;
