@@ -49,6 +49,9 @@ public partial class AppConfig : BaseObservableObject
     public partial string? UpdateSource { get; set; }
 
     [ObservableProperty]
+    public partial string? ServerUrl { get; set; }
+
+    [ObservableProperty]
     public partial string? CustomerServiceUrl { get; set; }
 
     #endregion

@@ -46,6 +46,7 @@ public static class ConfigPartition
         SkippedVersion = config.SkippedVersion,
         LastUpdateCheckUtc = config.LastUpdateCheckUtc,
         UpdateSource = config.UpdateSource,
+        ServerUrl = config.ServerUrl,
         CustomerServiceUrl = config.CustomerServiceUrl,
     };
 
@@ -101,6 +102,7 @@ public static class ConfigPartition
         config.SkippedVersion = machine.SkippedVersion;
         config.LastUpdateCheckUtc = machine.LastUpdateCheckUtc;
         config.UpdateSource = machine.UpdateSource;
+        config.ServerUrl = machine.ServerUrl;
         config.CustomerServiceUrl = machine.CustomerServiceUrl;
     }
 

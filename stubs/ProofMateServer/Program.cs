@@ -59,7 +59,7 @@ void AddPoints(User u, int change, string remark)
 {
     wallets.AddOrUpdate(u.IdString, change, (_, p) => p + change);
     var log = pointLogs.GetOrAdd(u.IdString, _ => new List<object>());
-    lock (log) log.Add(new { changeType = change > 0 ? 1 : 2, changeValue = change, relatedType = 0, relatedId = 0, pointId = log.Count + 1, remark, createTime = DateTime.UtcNow });
+    lock (log) log.Add(new { changeType = change > 0 ? 0 : 1, changeValue = Math.Abs(change), relatedType = 0, relatedId = 0, pointId = log.Count + 1, remark, createTime = DateTime.UtcNow });
 }
 IResult SignIn(HttpContext ctx, User u)
 {
@@ -152,7 +152,7 @@ app.MapGet("/api/UserConfig", (HttpContext ctx) =>
 // ---- billing: unpaid unless a test says otherwise ----
 app.MapGet("/api/Wap/UserWallet/GetAvailable", (HttpContext ctx) =>
     Caller(ctx) is { } u
-        ? Results.Json(Envelope(Ok, "ok", new { points = wallets.GetValueOrDefault(u.IdString), adPoints = 0, vipExpireDate = (DateTime?)null, roleType = u.Role, pointsExpireDay = new Dictionary<string, int>() }))
+        ? Results.Json(Envelope(Ok, "ok", new { points = wallets.GetValueOrDefault(u.IdString), adPoints = 0, vipExpireDate = u.VipExpireDate, roleType = u.Role, pointsExpireDay = new Dictionary<string, int>() }))
         : Unauthorized());
 
 app.MapGet("/api/Wap/UserPointsLog/Get", (HttpContext ctx, int? page, int? limit) =>
@@ -280,7 +280,7 @@ app.MapGet("/software/update/proofmate/{file}", (string file) =>
 
 app.Run();
 
-record User(string Name, string Password, string Phone, string IdString, string Role, JsonObject? Config);
+record User(string Name, string Password, string Phone, string IdString, string Role, DateTime? VipExpireDate, JsonObject? Config);
 record SmsRequest(string ClientId, string CaptchaMd5);
 record LoginBody(string? Name, string? Password, string? ClientId, string? Captcha, string? ScanCode, string? Phone, int LoginType);
 record OrderBody(string PromoItemCode);

@@ -176,7 +176,7 @@ public partial class SettingsViewModel : ViewModelBase
 
         // Only OK counts as confirmation here, while sign-out checks for Yes; both dialogs use
         // YesNo buttons, so the two checks depend on which result the message box returns.
-        if (confirmed != MessageBoxResult.OK)
+        if (confirmed is not (MessageBoxResult.OK or MessageBoxResult.Yes))
             return;
 
         var result = _appTempCleanup.CleanupSessionAndLegacy();

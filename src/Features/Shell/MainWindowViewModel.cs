@@ -100,7 +100,7 @@ public sealed class MainWindowViewModel : ViewModelBase,
     public bool IsReviewMode => Shell.IsReviewMode;
     public void SetReviewMode(bool isReviewMode) => Shell.SetReviewMode(isReviewMode);
     public string CurrentProjectName => ProjectSession.CurrentProjectName ?? string.Empty;
-    public Task ShowLoginAsync() => AppCommands.ShowLogin();
+    public Task ShowLoginAsync() => AppCommands.TryVerifySessionAsync();
     public Task RunBuyAsync() => AppCommands.Buy();
     public void OpenDirectory(string path) => WindowHelper.RevealPathOrOpenDirectory(path);
 
