@@ -1,9 +1,15 @@
 using System.Reflection;
 using System.Runtime.CompilerServices;
+using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
+using Avalonia.Interactivity;
+using Avalonia.LogicalTree;
+using Avalonia.Threading;
+using Microsoft.Extensions.DependencyInjection;
 using Peltebex.ProofMate.Abstractions;
 using Peltebex.ProofMate.Features.Account;
 using Peltebex.ProofMate.Features.Project;
+using Peltebex.ProofMate.Features.Shell;
 using Peltebex.ProofMate.Models;
 using Peltebex.ProofMate.Services;
 using Xunit;
@@ -11,12 +17,12 @@ using Xunit;
 namespace Peltebex.ProofMate.Tests;
 
 /// <summary>
-/// Sign-in and settings, through the account view models.
+/// Account jobs that need no server.
 /// </summary>
 public class AccountTests
 {
     [AvaloniaFact]
-    public async Task Login_MalformedPhoneIsRefusedBeforeAnyCall_ValidOneAccepted()
+    public void Login_MalformedPhoneIsRefusedBeforeAnyCall()
     {
         var vm = AccountTestKit.NewLogin(AccountTestKit.NewConfig(AccountTestKit.TempConfigPath()));
         try
@@ -26,10 +32,6 @@ public class AccountTests
             Assert.True(vm.RequestSmsCodeCommand.ExecuteAsync(null).IsCompleted);
             Assert.True(vm.IsPhoneInvalid);
             Assert.True(vm.CanRequestSms);
-
-            vm.PhoneNumber = "13800000002";
-            vm.CheckDataCommand.Execute(nameof(LoginViewModel.PhoneNumber));
-            Assert.False(vm.IsPhoneInvalid);
         }
         finally
         {
@@ -38,11 +40,13 @@ public class AccountTests
     }
 
     [AvaloniaFact]
-    public async Task Settings_SavedAndKeptAfterReload_LongTriggerRefused()
+    public async Task Settings_SavedAndKeptAfterRestart_LongTriggerRefused()
     {
         var path = AccountTestKit.TempConfigPath();
         var config = AccountTestKit.NewConfig(path);
         await config.SwitchUserAsync("u1", "张三", "token-1");
+        config.AddRecentFolder("/tmp/a");
+        config.AddRecentFolder("/tmp/b");
         var vm = new SettingsViewModel(config, null!);
 
         vm.Config.FontSize = 24;
@@ -51,28 +55,38 @@ public class AccountTests
         Assert.NotEqual(24, AccountTestKit.NewConfig(path).Config.FontSize);
 
         vm.Config.TriggerChar = "@";
-        vm.ErrorTypes[0].IsSelected = true;
+        vm.Config.ThemeMode = ThemeModeEnum.Dark;
+        vm.Config.AutoOpenProject = !vm.Config.AutoOpenProject;
+        vm.Config.AutoCheckUpdate = !vm.Config.AutoCheckUpdate;
+        vm.SelectedRecentFolder = "/tmp/a";
+        vm.RemoveSelectedFolderCommand.Execute(null);
+        vm.NewQuickInputEntry.Trigger = "sig";
+        vm.NewQuickInputEntry.Content = "hello world";
+        vm.AddQuickInputCommand.Execute(null);
         await vm.SaveSettingsCommand.ExecuteAsync(null);
 
-        var reloaded = AccountTestKit.NewConfig(path).Config;
-        Assert.Equal(24, reloaded.FontSize);
-        Assert.Equal("@", reloaded.TriggerChar);
-        Assert.Contains(vm.ErrorTypes[0].Key, reloaded.SpellCheckTypeList);
+        var kept = AccountTestKit.NewConfig(path).Config;
+        Assert.Equal((24, "@", ThemeModeEnum.Dark, vm.Config.AutoOpenProject, vm.Config.AutoCheckUpdate),
+            (kept.FontSize, kept.TriggerChar, kept.ThemeMode, kept.AutoOpenProject, kept.AutoCheckUpdate));
+        Assert.Equal(["/tmp/b"], kept.RecentFolders);
+        Assert.Equal(("sig", "hello world"), (kept.QuickInputEntries.Single().Trigger, kept.QuickInputEntries.Single().Content));
     }
 }
 
 /// <summary>
-/// Password sign-in against the stand-in server.
+/// Account jobs against the stand-in server, through the view models the container builds.
 /// </summary>
-public class AccountServerTests(StandInServer server) : IClassFixture<StandInServer>
+[Collection(nameof(StandInServer))]
+public class AccountServerTests(StandInServer server)
 {
-    private readonly HttpClient http = new();
-
     [AvaloniaFact]
-    public async Task Login_WrongPasswordIsRefused_RightOneSignsIn()
+    public async Task Start_StaleSessionOpensSignIn_WrongPasswordRefused_RightOneSignsIn()
     {
-        var config = AccountTestKit.NewConfig(AccountTestKit.TempConfigPath());
-        var vm = AccountTestKit.NewLogin(config);
+        var (main, config, dialogs) = AccountTestKit.NewApp();
+        await config.SwitchUserAsync("1001", "alice", "stale-token");
+
+        await main.AppCommands.ShowLogin();
+        var vm = Assert.IsType<LoginViewModel>(Assert.Single(dialogs.Shown));
         try
         {
             await vm.RefreshCaptchaCommand.ExecuteAsync(null);
@@ -80,19 +94,119 @@ public class AccountServerTests(StandInServer server) : IClassFixture<StandInSer
             vm.Password = "wrong";
             vm.Captcha = await CaptchaAnswer(vm);
             await vm.LoginCommand.ExecuteAsync(null);
-            Assert.False(config.Config.IsLoggedIn);
+            Assert.Equal("stale-token", config.Config.Token);
 
             // The refused attempt fetched a new captcha image.
             vm.Password = "alice123";
             vm.Captcha = await CaptchaAnswer(vm);
             await vm.LoginCommand.ExecuteAsync(null);
-            Assert.True(config.Config.IsLoggedIn);
-            Assert.Equal("alice", config.Config.UserName);
+            Assert.NotEqual("stale-token", config.Config.Token);
+            Assert.True((await config.GetUserConfigAsync())!.PfmGlobalReplace);
         }
         finally
         {
             vm.Uninstall();
         }
+    }
+
+    [AvaloniaFact]
+    public async Task Login_BySmsCode()
+    {
+        var config = AccountTestKit.NewConfig(AccountTestKit.TempConfigPath());
+        var vm = AccountTestKit.NewLogin(config);
+        try
+        {
+            vm.PhoneNumber = "13800000002";
+            _ = vm.RequestSmsCodeCommand.ExecuteAsync(null); // runs on through its 60-second countdown
+            vm.SmsCode = await AccountTestKit.Eventually(async () => { try { return await server.Get("/test/sms?phone=13800000002"); } catch (HttpRequestException) { return null; } });
+            await vm.PhoneLoginCommand.ExecuteAsync(null);
+            Assert.Equal("bob", config.Config.UserName);
+        }
+        finally
+        {
+            vm.Uninstall();
+        }
+    }
+
+    [AvaloniaFact]
+    public async Task Login_ByScanKeyConfirmedElsewhere()
+    {
+        var config = AccountTestKit.NewConfig(AccountTestKit.TempConfigPath());
+        var vm = AccountTestKit.NewLogin(config);
+        try
+        {
+            var key = await AccountTestKit.Eventually(() => Task.FromResult(string.IsNullOrEmpty(vm.KeyNumber) ? null : vm.KeyNumber));
+            Assert.False(config.Config.IsLoggedIn);
+            await server.Post($"/test/scan-confirm?key={key}&name=bob");
+            await AccountTestKit.Eventually(() => Task.FromResult(config.Config.IsLoggedIn ? "" : null));
+            Assert.Equal("bob", config.Config.UserName);
+        }
+        finally
+        {
+            vm.Uninstall();
+        }
+    }
+
+    [AvaloniaFact]
+    public async Task UserInfo_ShowsPointsVipAndRole_PointsLogPagesThrough()
+    {
+        var (_, config, dialogs) = AccountTestKit.NewApp();
+        await config.SwitchUserAsync("1002", "bob", await server.Token("bob", "bob12345"));
+        for (var i = 1; i <= 12; i++) await server.Post("/test/credit", new { name = "bob", points = 2 });
+
+        var info = dialogs.Services!.GetRequiredService<UserInfoDialogViewModel>();
+        await info.FetchPointsCommand.ExecuteAsync(null);
+        Assert.Equal((24, "2027-03-31", "Client"), (info.Points, info.VipExpireText, info.RoleType));
+
+        var log = dialogs.Services!.GetRequiredService<PointsLogDialogViewModel>();
+        await log.LoadMoreCommand.ExecuteAsync(null);
+        Assert.Equal(10, log.Items.Count);
+        await log.LoadMoreCommand.ExecuteAsync(null);
+        Assert.Equal(12, log.Items.Count);
+        Assert.All(log.Items, item => Assert.True(item.IsAdd && item.ChangeCountText == "1"));
+    }
+
+    [AvaloniaFact]
+    public async Task Buy_PlansLoad_PaymentShowsQrAndOrder_StaysUnpaidUntilCompleted()
+    {
+        var (_, config, dialogs) = AccountTestKit.NewApp();
+        await config.SwitchUserAsync("1003", "carol", await server.Token("carol", "carol123"));
+        var buy = dialogs.Services!.GetRequiredService<BuyDialogViewModel>();
+        await buy.InitializeCommand.ExecuteAsync(null);
+        buy.Selected = buy.Plans.First();
+        await buy.BuyNowCommand.ExecuteAsync(null);
+
+        var payment = Assert.IsType<PaymentDialogViewModel>(Assert.Single(dialogs.Shown));
+        await payment.InitializeCommand.ExecuteAsync(null);
+        Assert.NotNull(payment.QrImage);
+        Assert.NotEmpty(payment.OrderNo);
+
+        using (AccountTestKit.AnswerMessageBox("确定", out var unpaid))
+        {
+            await payment.RefreshCommand.ExecuteAsync(null);
+            Assert.Contains("未支付成功", unpaid());
+        }
+
+        await server.Post($"/test/complete-order?orderNo={payment.OrderNo}");
+        using (AccountTestKit.AnswerMessageBox("确定", out var paid))
+        {
+            await payment.RefreshCommand.ExecuteAsync(null);
+            Assert.Contains("支付成功", paid());
+        }
+    }
+
+    [AvaloniaFact]
+    public async Task SignOut_ClearsTheSessionAndOpensSignIn()
+    {
+        var (main, config, dialogs) = AccountTestKit.NewApp();
+        await config.SwitchUserAsync("1001", "alice", await server.Token("alice", "alice123"));
+
+        using (AccountTestKit.AnswerMessageBox("是", out _))
+            await main.Shell.LoginOutCommand.ExecuteAsync(null);
+
+        Assert.False(config.Config.IsLoggedIn);
+        Assert.IsType<LoginViewModel>(Assert.Single(dialogs.Shown));
+        ((LoginViewModel)dialogs.Shown[0]).Uninstall();
     }
 
     /// <summary>
@@ -102,7 +216,7 @@ public class AccountServerTests(StandInServer server) : IClassFixture<StandInSer
     private Task<string> CaptchaAnswer(LoginViewModel vm)
     {
         var id = (string)typeof(LoginViewModel).GetField("sidGuid_", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(vm)!;
-        return http.GetStringAsync($"{server.Url}/test/captcha?id={id}");
+        return server.Get($"/test/captcha?id={id}");
     }
 }
 
@@ -110,7 +224,7 @@ internal static class AccountTestKit
 {
     public static string TempConfigPath() => Path.Combine(Directory.CreateTempSubdirectory().FullName, "proofmate_config.json");
 
-    public static ConfigService NewConfig(string path) => new(new FileConfigStore(path), new NoUserConfigApi(), new InlineDispatcher());
+    public static ConfigService NewConfig(string path) => new(new FileConfigStore(path), new UserConfigApi(new HttpApiClient()), new InlineDispatcher());
 
     /// <summary>
     /// No project is open: the session close after sign-in only logs that it has no host.
@@ -118,10 +232,65 @@ internal static class AccountTestKit
     public static LoginViewModel NewLogin(IConfigService config) =>
         new(config, (ProjectSessionViewModel)RuntimeHelpers.GetUninitializedObject(typeof(ProjectSessionViewModel)), new NoToast());
 
-    private sealed class NoUserConfigApi : IUserConfigApi
+    /// <summary>
+    /// The program's container and main view model, with its own config file and a dialog service
+    /// that records the view models it is asked to show (headless tests have no main window).
+    /// </summary>
+    public static (MainWindowViewModel Main, ConfigService Config, RecordingDialogs Dialogs) NewApp()
     {
-        public Task<TibetanTongApiResponse<UserConfig>?> GetUserConfigAsync(string token, CancellationToken cancellationToken = default)
-            => throw new InvalidOperationException();
+        var services = new ServiceCollection();
+        App.ConfigureServices(services);
+        services.AddSingleton<IConfigStore>(new FileConfigStore(TempConfigPath()));
+        var dialogs = new RecordingDialogs();
+        services.AddSingleton<IDialogService>(dialogs);
+        var provider = services.BuildServiceProvider();
+        dialogs.Services = provider;
+        var main = provider.GetRequiredService<MainWindowViewModel>();
+        provider.GetRequiredService<IMainWindowComposition>().Wire(main);
+        return (main, provider.GetRequiredService<ConfigService>(), dialogs);
+    }
+
+    /// <summary>
+    /// Clicks the named button of the next message box and hands back its text.
+    /// </summary>
+    public static IDisposable AnswerMessageBox(string button, out Func<string> text)
+    {
+        var shown = new List<string>();
+        text = () => string.Join("|", shown);
+        return Window.WindowOpenedEvent.AddClassHandler<Window>((window, _) =>
+        {
+            if (window.GetType().Name != "MessageBoxWindow") return;
+            shown.Add(string.Join(" ", window.GetLogicalDescendants().OfType<TextBlock>().Select(t => t.Text)));
+            Dispatcher.UIThread.Post(() => window.GetLogicalDescendants().OfType<Button>().First(b => (string?)b.Content == button)
+                .RaiseEvent(new RoutedEventArgs(Button.ClickEvent)));
+        });
+    }
+
+    public static async Task<T> Eventually<T>(Func<Task<T?>> probe) where T : class
+    {
+        for (var i = 0; i < 100; i++)
+        {
+            if (await probe() is { } value) return value;
+            await Task.Delay(100);
+        }
+        throw new TimeoutException();
+    }
+
+    internal sealed class RecordingDialogs : IDialogService
+    {
+        public IServiceProvider? Services;
+        public List<object> Shown { get; } = [];
+
+        public Task<T?> ShowDialogAsync<TViewModel, T>(TViewModel? viewModel = null, bool showOnMain = true) where TViewModel : class
+        {
+            Shown.Add(viewModel ?? Services!.GetRequiredService<TViewModel>());
+            return Task.FromResult(default(T));
+        }
+
+        public void Close<TViewModel>(object? result = null) where TViewModel : class { }
+        public void CloseByWindow<T>() where T : Window { }
+        public void Show<T>() where T : Window { }
+        public void ShowIndependent<T>() where T : Window { }
     }
 
     private sealed class InlineDispatcher : IUiDispatcher

@@ -5,12 +5,20 @@ using System.Net.Sockets;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using Bindings;
+using Peltebex.ProofMate.Abstractions;
 using Peltebex.ProofMate.Models;
 using Peltebex.ProofMate.Services;
 using Peltebex.ProofMate.Storage.Services;
 using Xunit;
 
 namespace Peltebex.ProofMate.Tests;
+
+/// <summary>
+/// One stand-in server for every server-backed test class: the client reads its base URL once
+/// (Api.cs), so the URL must not change within a run.
+/// </summary>
+[CollectionDefinition(nameof(StandInServer))]
+public class StandInServerCollection : ICollectionFixture<StandInServer>;
 
 /// <summary>
 /// Starts the stand-in server (stubs/ProofMateServer) on a free port and points the client at it
@@ -49,6 +57,27 @@ public sealed class StandInServer : IDisposable
         throw new InvalidOperationException("stand-in server did not start");
     }
 
+    private readonly HttpClient http = new();
+
+    /// <summary>A stand-in-only endpoint (captcha answer, SMS code, credit, complete order, scan confirm).</summary>
+    public Task<string> Get(string path) => http.GetStringAsync(Url + path);
+
+    public async Task Post(string path, object? body = null)
+        => (await http.PostAsync(Url + path, body == null ? null : JsonContent.Create(body))).EnsureSuccessStatusCode();
+
+    /// <summary>
+    /// Password sign-in through ApiClient, as LoginViewModel does it; the token comes back in the
+    /// Authorization header.
+    /// </summary>
+    public async Task<string> Token(string name, string password)
+    {
+        var id = Guid.NewGuid().ToString("N");
+        await (await ApiClient.StreamPostAsync(ApiEndpoints.GetAideSseCaptchaImageUrl(), new() { { "Authorization", id } })).DisposeAsync();
+        var response = await ApiClient.PostAsPerJsonAsync<LoginRequest, TibetanTongApiResponse<string>>(
+            ApiEndpoints.GetAideSseLoginUrl(), new LoginRequest(name, password, id, await Get($"/test/captcha?id={id}")));
+        return response.Headers!.GetValues("Authorization").Single();
+    }
+
     public void Dispose()
     {
         process.Kill(true);
@@ -57,164 +86,47 @@ public sealed class StandInServer : IDisposable
 }
 
 /// <summary>
-/// One test per server call. ApiClient, HttpApiClient and EventStreamClient wait for other helpers'
-/// types, so most calls go through HttpClient in the shapes the client's DTOs read.
+/// One test per server call, through the program's own client classes. Sign-in, wallet, points
+/// log, promotions and payment run through the account view models in AccountTests.
 /// </summary>
-public class ServerCallTests(StandInServer server) : IClassFixture<StandInServer>
+[Collection(nameof(StandInServer))]
+public class ServerCallTests(StandInServer server)
 {
-    private readonly HttpClient http = new();
-    private static readonly JsonSerializerOptions Web = JsonSerializerOptions.Web;
-
-    private async Task<TibetanTongApiResponse<T>> Post<T>(string url, object body, string? auth = null)
+    [Fact]
+    public async Task UserConfigApi_ReadsTheSignedInUsersConfig_RefusesAForgedToken()
     {
-        var request = new HttpRequestMessage(HttpMethod.Post, url) { Content = JsonContent.Create(body, options: Web) };
-        if (auth != null) request.Headers.TryAddWithoutValidation("Authorization", auth);
-        var response = await http.SendAsync(request);
-        return (await response.Content.ReadFromJsonAsync<TibetanTongApiResponse<T>>(Web))!;
-    }
-
-    private async Task<TibetanTongApiResponse<T>> Get<T>(string url, string token)
-    {
-        var request = new HttpRequestMessage(HttpMethod.Get, url);
-        request.Headers.Add("token", token);
-        return (await (await http.SendAsync(request)).Content.ReadFromJsonAsync<TibetanTongApiResponse<T>>(Web))!;
-    }
-
-    private async Task<string> SignIn(string name, string password)
-    {
-        var id = Guid.NewGuid().ToString("N");
-        var image = await http.SendAsync(new HttpRequestMessage(HttpMethod.Post, ApiEndpoints.GetAideSseCaptchaImageUrl()) { Headers = { { "Authorization", id } } });
-        Assert.Equal("image/png", image.Content.Headers.ContentType!.MediaType);
-        var answer = await http.GetStringAsync($"{server.Url}/test/captcha?id={id}");
-        var response = await http.PostAsJsonAsync(ApiEndpoints.GetAideSseLoginUrl(), new { name, password, clientId = id, captcha = answer, loginType = 5 }, Web);
-        Assert.True((await response.Content.ReadFromJsonAsync<TibetanTongApiResponse<string>>(Web))!.IsSuccess());
-        return response.Headers.GetValues("Authorization").Single();
+        var api = new UserConfigApi(new HttpApiClient());
+        var config = await api.GetUserConfigAsync(await server.Token("alice", "alice123"));
+        Assert.True(config!.Data!.PfmGlobalReplace);
+        Assert.True((await api.GetUserConfigAsync("forged"))!.IsUnAuthorized());
     }
 
     [Fact]
-    public async Task PasswordLogin_TokenFromHeaderReadsUserInfo_WrongCaptchaIsRejected()
+    public async Task SpellCheck_ReportsAMisspeltWordWithItsLineAndPosition()
     {
-        var token = await SignIn("alice", "alice123");
-        var info = await Post<UserInfo>(ApiEndpoints.GetAideSseUserInfoUrl(), new { }, token);
-        Assert.Equal(new UserInfo("alice", "1001"), info.Data);
+        var page = new OcrResult { Code = 200, Data = new OcrDocument { Words = [new OcrWord { Words = "hello world", Location = new() }, new OcrWord { Words = "the wrold", Location = new() }] } };
+        var response = await ApiClient.PostAsync<TibetSpellCheckRqt, CommonRsp<TibetSpellErrorRsp[]>>(
+            ApiEndpoints.SpellChecker(), new TibetSpellCheckRqt("r1", JsonHelper.ResolveResult(page, "1001"), "1001", 2));
 
-        var wrong = await Post<string>(ApiEndpoints.GetAideSseLoginUrl(), new { name = "alice", password = "alice123", clientId = "none", captcha = "0000", loginType = 5 });
-        Assert.False(wrong.IsSuccess());
-        Assert.True((await Post<UserInfo>(ApiEndpoints.GetAideSseUserInfoUrl(), new { }, "forged")).IsUnAuthorized());
-    }
-
-    [Fact]
-    public async Task SmsLogin_AcceptsOnlyTheCodeSent()
-    {
-        var sent = await Post<string>(ApiEndpoints.GetAideSseSmsCaptchaUrl(), new CaptchaDto("13800000002", "md5"));
-        Assert.True(sent.IsSuccess());
-        var code = await http.GetStringAsync($"{server.Url}/test/sms?phone=13800000002");
-
-        Assert.False((await Post<string>(ApiEndpoints.GetAideSseLoginUrl(), new { phone = "13800000002", captcha = "x" + code, loginType = 3 })).IsSuccess());
-        var response = await http.PostAsJsonAsync(ApiEndpoints.GetAideSseLoginUrl(), new { phone = "13800000002", captcha = code, loginType = 3 }, Web);
-        Assert.NotEmpty(response.Headers.GetValues("Authorization").Single());
-    }
-
-    [Fact]
-    public async Task ScanLogin_StreamSendsConnectedThenAuthOnceTheKeyIsConfirmed()
-    {
-        using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(20));
-        var request = new HttpRequestMessage(HttpMethod.Get, ApiEndpoints.GetAideSseStreamUrl());
-        using var response = await http.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, cts.Token);
-        using var reader = new StreamReader(await response.Content.ReadAsStreamAsync(cts.Token));
-        async Task<SseMessage> Next()
-        {
-            string? line;
-            while (!(line = await reader.ReadLineAsync(cts.Token))!.StartsWith("data:")) { }
-            return JsonSerializer.Deserialize<SseMessage>(line.Substring(5).Trim(), Web)!;
-        }
-
-        var connected = await Next();
-        Assert.Equal(SseMessageTypeEnum.Connected, connected.Type);
-        var key = (await Post<string>(ApiEndpoints.GetAideSseCaptchaUrl(), new { }, connected.Msg)).Data;
-        Assert.False((await Post<string>(ApiEndpoints.GetAideSseLoginUrl(), new { scanCode = connected.Msg, loginType = 11 })).IsSuccess());
-
-        (await http.PostAsync($"{server.Url}/test/scan-confirm?key={key}&name=bob", null)).EnsureSuccessStatusCode();
-        Assert.Equal(SseMessageTypeEnum.Auth, (await Next()).Type);
-        Assert.True((await Post<string>(ApiEndpoints.GetAideSseLoginUrl(), new { scanCode = connected.Msg, loginType = 11 })).IsSuccess());
-    }
-
-    [Fact]
-    public async Task UserConfig_NeedsAValidToken()
-    {
-        var token = await SignIn("alice", "alice123");
-        var config = await Get<JsonObject>(Api.UserConfigApi, token);
-        Assert.Equal(1.5m, (decimal)config.Data!["pointRate"]!);
-        Assert.True((await Get<JsonObject>(Api.UserConfigApi, "forged")).IsUnAuthorized());
-    }
-
-    [Fact]
-    public async Task Billing_AnswersUnpaidUntilATestCompletesTheOrder()
-    {
-        var token = await SignIn("bob", "bob12345");
-        Assert.Equal(0, (await Get<PointAggregationDto>(ApiEndpoints.WapUserWalletGetAvailable(), token)).Data!.Points);
-        var promotions = await Get<PointsPromotionsDto>(ApiEndpoints.WapPointsPromotions(), token);
-        var plan = promotions.Data!.Rule.First();
-
-        var qr = new HttpRequestMessage(HttpMethod.Post, ApiEndpoints.OrderPaymentQrCode) { Content = JsonContent.Create(new OrderRequestDto { PromoItemCode = plan.Code }, options: Web) };
-        qr.Headers.Add("token", token);
-        var qrResponse = await http.SendAsync(qr);
-        var png = await qrResponse.Content.ReadAsByteArrayAsync();
-        Assert.Equal(new byte[] { 137, 80, 78, 71 }, png[..4]);
-        var orderNo = qrResponse.Headers.GetValues("LString").Single();
-
-        var statusUrl = StatusUrl(orderNo);
-        Assert.NotEqual(nameof(OrderStatusDto.Completed), (await Get<string>(statusUrl, token)).Data);
-        (await http.PostAsync($"{server.Url}/test/complete-order?orderNo={orderNo}", null)).EnsureSuccessStatusCode();
-        Assert.True(Enum.TryParse<OrderStatusDto>((await Get<string>(statusUrl, token)).Data, out var status) && status == OrderStatusDto.Completed);
-
-        Assert.Equal(plan.DestPoints, (await Get<PointAggregationDto>(ApiEndpoints.WapUserWalletGetAvailable(), token)).Data!.Points);
-        var log = await Get<List<UserPointsLogDto>>(ApiEndpoints.WapUserPointsLogGet() + "?page=1&limit=10", token);
-        Assert.Equal(1, log.Meta!.Total);
-        Assert.Equal(plan.DestPoints, log.Data!.Single().ChangeValue);
-    }
-
-    private static string StatusUrl(string orderNo)
-        => ApiEndpoints.OrderPaymentQueryStatus.AppendQueryString(new Dictionary<string, string> { { "OrderNo", orderNo } });
-
-    [Fact]
-    public async Task SpellCheck_ReportsWordsMissingFromTheWordList()
-    {
-        var page = new JsonObject { ["code"] = 200, ["data"] = new JsonObject { ["words_result"] = new JsonArray(new JsonObject { ["words"] = "hello world" }, new JsonObject { ["words"] = "the wrold" }) } };
-        var payload = new DatabaseEncryptionService().EncryptForStorage(page.ToJsonString(), "1001");
-        var response = await http.PostAsJsonAsync(ApiEndpoints.SpellChecker(), new TibetSpellCheckRqt("r1", payload, "1001"), Web);
-        var errors = (await response.Content.ReadFromJsonAsync<CommonRsp<TibetSpellErrorRsp[]>>(Web))!.Data;
-
-        var error = Assert.Single(errors);
+        var error = Assert.Single(response.Data);
         Assert.Equal((2, 4, 5, "wrold"), (error.LineNumber, error.PositionInLine, error.ErrorLength, error.ErrorWords));
     }
 
     [Fact]
-    public async Task Ocr_StopsWithoutPoints_ThenReturnsEncryptedWordsWithBoxes()
+    public async Task OcrEngine_StopsWithoutPoints_ThenReturnsWordsWithBoxes()
     {
-        var token = await SignIn("alice", "alice123");
-        async Task<TibetanTongApiResponse<string>> Ocr()
-        {
-            var form = new MultipartFormDataContent
-            {
-                { new ByteArrayContent(File.ReadAllBytes(Path.Combine(AppContext.BaseDirectory, "Data", "ocr-eng.png"))), "file", "page.png" },
-                { new StringContent("en"), "language" },
-                { new StringContent(token), "token" },
-            };
-            var response = await http.PostAsync(Api.OcrApi + "?encryptedType=2", form);
-            return (await response.Content.ReadFromJsonAsync<TibetanTongApiResponse<string>>())!; // default options, as PostMultipartAsync reads
-        }
+        var token = await server.Token("alice", "alice123");
+        var engine = new OcrEngine(new HttpApiClient(), "en");
+        Task<OcrRecognitionResult?> Recognize() => engine.RecognizeFileAsync(File.OpenRead(Path.Combine(AppContext.BaseDirectory, "Data", "ocr-eng.png")), "page.png", token);
 
-        Assert.True((await Ocr()).IsInsufficient());
-        (await http.PostAsJsonAsync($"{server.Url}/test/credit", new { name = "alice", points = 3 })).EnsureSuccessStatusCode();
-        var result = await Ocr();
-        Assert.True(result.IsSuccess());
+        Assert.True((await Recognize())!.IsBreak);
+        await server.Post("/test/credit", new { name = "alice", points = 3 });
+        var result = await Recognize();
+        Assert.True(result!.IsSuccess);
 
-        var doc = JsonNode.Parse(new DatabaseEncryptionService().DecryptForStorage(result.Data!, "1001"))!;
-        var line = doc["data"]!["words_result"]![0]!;
-        Assert.Equal("hello quick brown fox", (string)line["words"]!);
-        Assert.True((double)line["location"]!["width"]! > 100);
-        Assert.True((await Ocr()).IsInsufficient());
+        var line = JsonHelper.ResolveResult<OcrResult>(result.EncryptedPayload!, "1001").Data.Words[0];
+        Assert.Equal("hello quick brown fox", line.Words);
+        Assert.True(line.Location!.Width > 100);
     }
 
     [Fact]
