@@ -298,6 +298,11 @@ public partial class EditorViewModel : ViewModelBase
         {
             currentFile.HasUnsavedEdits = isModified;
         }
+        // 有未保存修改时交给防抖自动保存，停顿后写入 .prf。
+        if (isModified && currentFile.ImageId > 0 && _projectStorage.IsPrfProjectOpen)
+        {
+            _projectStorage.ScheduleAutoSave(currentFile.ImageId, OcrDocument, Config.UserName);
+        }
     }
 
     private void RefreshEditorBindings()

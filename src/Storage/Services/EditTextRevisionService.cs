@@ -21,7 +21,7 @@ public sealed class EditTextRevisionService
     }
 
     /// <summary>
-    /// 记录一次保存。还没有基线时，以保存前的文本作为基线；文本未变化时不记录。
+    /// 记录一次保存。还没有基线时，以保存前的文本作为基线；与上次保存相比文本未变化时不记录。
     /// </summary>
     public async Task RecordSaveRevisionAsync(
         int imageId,
@@ -33,6 +33,19 @@ public sealed class EditTextRevisionService
         string? userId,
         CancellationToken cancellationToken = default)
     {
+        // 自动保存可能已把当前文本写入库，所以旧的一侧取上次保存的修订，没有修订时取基线。
+        var lastRevision = (await GetRevisionsAsync(imageId, userId, cancellationToken).ConfigureAwait(false)).LastOrDefault();
+        if (lastRevision is not null)
+        {
+            previousText = lastRevision.SnapshotText;
+            previousLineIds = SplitLineIds(lastRevision.SnapshotLineIds);
+        }
+        else if (await GetBaselineTextAsync(imageId, userId, cancellationToken).ConfigureAwait(false) is { } baselineText)
+        {
+            previousText = baselineText;
+            previousLineIds = (await GetBaselineLineIdsAsync(imageId, userId, cancellationToken).ConfigureAwait(false))!;
+        }
+
         if (string.Equals(previousText, currentText, StringComparison.Ordinal))
             return;
 

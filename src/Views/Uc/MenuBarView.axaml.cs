@@ -47,8 +47,14 @@ public partial class MenuBarView : UserControl
             // Runs on every Loaded event, so reattaching the view builds the menu again from the
             // view model's entries.
             PopulateMenu(Menu, viewModel.Shell.GetMenuItems(), window);
+            // 最近打开的目录变化时重建菜单，使刚打开的项目出现在列表中。
+            viewModel.Shell.Config.RecentFolders.CollectionChanged -= _recentChanged;
+            _recentChanged = (_, _) => Dispatcher.UIThread.Post(() => PopulateMenu(Menu, viewModel.Shell.GetMenuItems(), window));
+            viewModel.Shell.Config.RecentFolders.CollectionChanged += _recentChanged;
         }
     }
+
+    private System.Collections.Specialized.NotifyCollectionChangedEventHandler? _recentChanged;
 
 
     /// <summary>
