@@ -1,0 +1,53 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using Avalonia.Styling;
+using AvaloniaEdit;
+using Microsoft.Extensions.DependencyInjection;
+using Peltebex.ProofMate.Abstractions;
+using Peltebex.ProofMate.Features.Search.Views;
+using Peltebex.ProofMate.Features.Shell;
+using Peltebex.ProofMate.ViewModels;
+using Xunit;
+
+namespace Peltebex.ProofMate.Tests;
+
+public class MainWindowTests
+{
+    [AvaloniaFact]
+    public void ComposedWindow_ShowsItsPanes_EveryMenuItemReachesACommand_AndThemeAndFullScreenSwitch()
+    {
+        // The App built the container in OnFrameworkInitializationCompleted, as at a real start.
+        var services = ((App)Application.Current!).Services!;
+        var main = services.GetRequiredService<MainWindowViewModel>();
+        services.GetRequiredService<IMainWindowComposition>().Wire(main);
+        var window = services.GetRequiredService<MainWindow>();
+        window.Show();
+
+        Assert.NotNull(window.FindControl<TextEditor>("TextEditor"));
+        Assert.NotNull(window.FindControl<SearchPaneView>("SearchPaneView")?.MyTreeGridControl);
+        Assert.NotNull(main.EditorSession.TextMarker);
+
+        static IEnumerable<MenuItemViewModel> Leaves(IEnumerable<MenuItemViewModel> items) =>
+            items.Where(i => !i.IsSeparator).SelectMany(i => i.Items is { Count: > 0 } ? Leaves(i.Items) : [i]);
+        var leaves = Leaves(main.Shell.GetMenuItems()).Where(i => i.Header != "最近打开的目录").ToList();
+        Assert.NotEmpty(leaves);
+        Assert.All(leaves, item => Assert.NotNull(item.Command));
+
+        for (var i = 0; i < 3; i++)
+        {
+            main.Shell.SwitchThemeCommand.Execute(null);
+            var expected = main.Config.ThemeMode switch
+            {
+                Models.ThemeModeEnum.Light => ThemeVariant.Light,
+                Models.ThemeModeEnum.Dark => ThemeVariant.Dark,
+                _ => ThemeVariant.Default
+            };
+            Assert.Equal(expected, Application.Current!.RequestedThemeVariant);
+        }
+
+        main.Shell.ToggleFullScreenCommand.Execute(window);
+        Assert.Equal(WindowState.FullScreen, window.WindowState);
+        window.Close();
+    }
+}
