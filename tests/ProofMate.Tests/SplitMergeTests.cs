@@ -1,3 +1,5 @@
+using Peltebex.ProofMate.Storage.Infrastructure;
+using Peltebex.ProofMate.Storage.Repositories;
 using Peltebex.ProofMate.Storage.Services;
 using Xunit;
 
@@ -43,5 +45,17 @@ public class SplitMergeTests
         Assert.Equal(new[] { 4, 3, 3 }, lanes.Select(l => l.Count));
         Assert.Equal(pages, lanes.SelectMany(l => l));
         Assert.Equal("Book-002", ProjectSplitPlanner.GetLaneName("Book", 1));
+    }
+
+    [Fact]
+    public async Task MergeWithNoTargetProjectOpen_IsRefusedWithItsMessage()
+    {
+        var service = new ProjectMergeService(new ReviewPackageService(new DatabaseEncryptionService()));
+        using var closed = new OcrRepository(new SqliteConnectionFactory());
+
+        var error = await Assert.ThrowsAsync<InvalidOperationException>(() => service.ExecuteAsync(
+            closed, "1002", ["lane.zip"], 0, MessageBox.bms, MergeConflictPolicy.LockBased, null));
+
+        Assert.Equal("请先打开或创建合并目标工程。", error.Message);
     }
 }

@@ -11,9 +11,11 @@ public static class ExportTextFormatter
     public static string Format(OcrDocument document, AppConfig config)
     {
         var sb = new StringBuilder();
-        foreach (var word in document.Words)
+        for (var i = 0; i < document.Words.Count; i++)
         {
-            if (sb.Length > 0 && !config.RemoveAllLineBreaks
+            var word = document.Words[i];
+            // 首行前不换行；按行号判断，首行为空时后面的行仍换行
+            if (i > 0 && !config.RemoveAllLineBreaks
                 && (!config.RemoveLineBreaksButKeepParagraphs || word.IsParagraphStart))
                 sb.Append('\n');
             sb.Append(word.Words);
