@@ -64,6 +64,7 @@ public class AccountTests
 /// <summary>
 /// Password sign-in against the stand-in server.
 /// </summary>
+[Collection("StandInServer")] // one server at a time: each fixture sets the process-wide server URL
 public class AccountServerTests(StandInServer server) : IClassFixture<StandInServer>
 {
     private readonly HttpClient http = new();

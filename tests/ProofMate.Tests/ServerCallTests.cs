@@ -60,6 +60,7 @@ public sealed class StandInServer : IDisposable
 /// One test per server call. ApiClient, HttpApiClient and EventStreamClient wait for other helpers'
 /// types, so most calls go through HttpClient in the shapes the client's DTOs read.
 /// </summary>
+[Collection("StandInServer")]
 public class ServerCallTests(StandInServer server) : IClassFixture<StandInServer>
 {
     private readonly HttpClient http = new();
