@@ -2,18 +2,19 @@ using System;
 using System.IO;
 using Avalonia.Logging;
 using Bindings;
+using Peltebex.ProofMate.Resources;
 
 namespace Peltebex.ProofMate.Services;
 
 /// <summary>
-/// 程序日志：写到控制台和按天滚动的日志文件（FileLogSink）。
+/// 程序日志：写到控制台和按天滚动的日志文件（FileLogSink），放在“打开日志目录”打开的当天目录里。
 /// </summary>
 public static class AvaloniaLogExt
 {
     private const string Area = "ProofMate";
 
     private static readonly Lazy<FileLogSink> Sink = new(() => new FileLogSink(
-        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ProofMate", "logs")));
+        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), Constant.lilyData, Constant.log, $"{DateTime.Now:yy年MM月dd号}日志")));
 
     public static void Info(string message) => Write(LogEventLevel.Information, message);
 

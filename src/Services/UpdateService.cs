@@ -1,11 +1,9 @@
 using System;
 using System.Diagnostics;
 using System.IO;
-using System.Linq;
 using System.Net.Http;
 using System.Net.Http.Json;
 using System.Text.Json;
-using System.Text.Json.Nodes;
 using System.Threading;
 using System.Threading.Tasks;
 using Peltebex.ProofMate.Abstractions;
@@ -20,15 +18,13 @@ namespace Peltebex.ProofMate.Services;
 public sealed class UpdateService : IUpdateService
 {
     private const string FeedFileName = "latest.json";
-    private static readonly JsonSerializerOptions ConfigReadOptions = new() { PropertyNameCaseInsensitive = true };
-
-    private readonly IConfigStore _configStore;
+    private readonly IConfigService _configService;
     private readonly HttpClient _httpClient;
     private UpdateFeed? _latest;
 
-    public UpdateService(IConfigStore configStore, HttpClient? httpClient = null)
+    public UpdateService(IConfigService configService, HttpClient? httpClient = null)
     {
-        _configStore = configStore ?? throw new ArgumentNullException(nameof(configStore));
+        _configService = configService ?? throw new ArgumentNullException(nameof(configService));
         _httpClient = httpClient ?? new HttpClient { Timeout = TimeSpan.FromSeconds(60) };
     }
 
@@ -40,13 +36,13 @@ public sealed class UpdateService : IUpdateService
     {
         try
         {
-            var machine = ReadMachineConfig();
-            var feed = await _httpClient.GetFromJsonAsync<UpdateFeed>(SourceUrl(machine) + FeedFileName, JsonSerializerOptions.Web, cancellationToken);
+            var config = _configService.Config;
+            var feed = await _httpClient.GetFromJsonAsync<UpdateFeed>(SourceUrl(config.UpdateSource) + FeedFileName, JsonSerializerOptions.Web, cancellationToken);
             _latest = feed;
             var hasUpdate = feed != null
                             && Version.TryParse(feed.Version, out var latest)
                             && latest > Version.Parse(CurrentVersion)
-                            && feed.Version != machine.SkippedVersion;
+                            && feed.Version != config.SkippedVersion;
             return new UpdateCheckResult(hasUpdate, hasUpdate && File.Exists(PackagePath(feed!)), CurrentVersion, feed?.Version, feed?.ReleaseNotes);
         }
         catch (Exception ex) when (ex is HttpRequestException or JsonException or TaskCanceledException or IOException or UriFormatException)
@@ -58,7 +54,7 @@ public sealed class UpdateService : IUpdateService
     public async Task DownloadAsync(IProgress<double>? progress = null, CancellationToken cancellationToken = default)
     {
         var feed = _latest ?? throw new InvalidOperationException("请先检查更新");
-        var url = new Uri(new Uri(SourceUrl(ReadMachineConfig())), feed.Url);
+        var url = new Uri(new Uri(SourceUrl(_configService.Config.UpdateSource)), feed.Url);
         using var response = await _httpClient.GetAsync(url, HttpCompletionOption.ResponseHeadersRead, cancellationToken);
         response.EnsureSuccessStatusCode();
 
@@ -97,23 +93,13 @@ public sealed class UpdateService : IUpdateService
     public Task ClearSkippedVersionAsync(CancellationToken cancellationToken = default)
         => WriteSkippedVersionAsync(null, cancellationToken);
 
-    private MachineConfig ReadMachineConfig()
-    {
-        if (!_configStore.Exists())
-            return new MachineConfig();
-        return JsonSerializer.Deserialize<MachineConfig>(_configStore.ReadAllText(), ConfigReadOptions) ?? new MachineConfig();
-    }
-
     /// <summary>
-    /// 只改配置文件里的 SkippedVersion 一项，其余内容原样保留。
+    /// 跳过的版本记在设置里（本机部分），随设置一起保存，之后的保存不会把它丢掉。
     /// </summary>
-    private async Task WriteSkippedVersionAsync(string? version, CancellationToken cancellationToken)
+    private Task WriteSkippedVersionAsync(string? version, CancellationToken cancellationToken)
     {
-        var root = (_configStore.Exists() ? JsonNode.Parse(_configStore.ReadAllText()) as JsonObject : null) ?? new JsonObject();
-        var key = root.Select(p => p.Key).FirstOrDefault(k => string.Equals(k, nameof(MachineConfig.SkippedVersion), StringComparison.OrdinalIgnoreCase))
-                  ?? nameof(MachineConfig.SkippedVersion);
-        root[key] = version;
-        await _configStore.WriteAllTextAsync(root.ToJsonString(), cancellationToken);
+        _configService.Config.SkippedVersion = version;
+        return _configService.SaveConfigAsync(cancellationToken);
     }
 
     /// <summary>
@@ -121,8 +107,8 @@ public sealed class UpdateService : IUpdateService
     /// </summary>
     public static string GetUpdateChannel(string runtimeIdentifier) => "正式版 " + runtimeIdentifier;
 
-    private static string SourceUrl(MachineConfig machine)
-        => (string.IsNullOrWhiteSpace(machine.UpdateSource) ? AppDefaults.UpdateSourceRoot : machine.UpdateSource).TrimEnd('/') + "/";
+    private static string SourceUrl(string? updateSource)
+        => (string.IsNullOrWhiteSpace(updateSource) ? AppDefaults.UpdateSourceRoot : updateSource).TrimEnd('/') + "/";
 
     private static string PackagePath(UpdateFeed feed)
         => Path.Combine(Path.GetTempPath(), "ProofMate", "update", Path.GetFileName(feed.Url));

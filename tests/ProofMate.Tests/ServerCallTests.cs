@@ -5,6 +5,9 @@ using System.Net.Sockets;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using Bindings;
+using Microsoft.Extensions.DependencyInjection;
+using Peltebex.ProofMate.Abstractions;
+using Peltebex.ProofMate.Features.Update;
 using Peltebex.ProofMate.Models;
 using Peltebex.ProofMate.Services;
 using Peltebex.ProofMate.Storage.Services;
@@ -218,21 +221,32 @@ public class ServerCallTests(StandInServer server) : IClassFixture<StandInServer
     }
 
     [Fact]
-    public async Task UpdateService_ReadsTheFeedNamedByUpdateSource_AndHonoursASkippedVersion()
+    public async Task Update_NewVersionIsShownWithNotes_SkipHidesItEvenAfterANormalConfigSave()
     {
-        var dir = Directory.CreateTempSubdirectory();
-        var store = new FileConfigStore(Path.Combine(dir.FullName, "proofmate_config.json"));
-        store.WriteAllText(JsonSerializer.Serialize(new MachineConfig { UpdateSource = server.Url + "/software/update/proofmate/" }));
-        var updates = new UpdateService(store);
+        var dir = Directory.CreateTempSubdirectory().FullName;
+        IServiceProvider Start()
+        {
+            var services = new ServiceCollection();
+            App.ConfigureServices(services);
+            services.AddSingleton<IConfigStore>(new FileConfigStore(Path.Combine(dir, "proofmate_config.json")));
+            return services.BuildServiceProvider();
+        }
+
+        var app = Start();
+        var config = app.GetRequiredService<IConfigService>();
+        config.Config.UpdateSource = server.Url + "/software/update/proofmate/";
+        var updates = app.GetRequiredService<IUpdateService>();
 
         var result = await updates.CheckAsync(true);
-        Assert.True(result.HasUpdate);
-        Assert.Equal("1.1.0", result.LatestVersion);
+        Assert.Equal((true, "1.1.0", "修复若干问题，提升识别速度。"), (result.HasUpdate, result.LatestVersion, result.ReleaseNotes));
         await updates.DownloadAsync();
         Assert.True((await updates.CheckAsync(true)).ReadyToApply);
 
-        await updates.SkipVersionAsync("1.1.0");
-        Assert.False((await updates.CheckAsync(true)).HasUpdate);
-        Assert.Contains(server.Url, store.ReadAllText());
+        var dialog = app.GetRequiredService<UpdateViewModel>();
+        dialog.Load(result);
+        await dialog.SkipVersionCommand.ExecuteAsync(null);
+        config.AddRecentFolder(dir); // an ordinary save afterwards
+
+        Assert.False((await Start().GetRequiredService<IUpdateService>().CheckAsync()).HasUpdate);
     }
 }

@@ -9,8 +9,6 @@ namespace Peltebex.ProofMate.Storage.Services;
 /// </summary>
 public sealed class EditTextRevisionService
 {
-    private const char LineIdSeparator = ',';
-
     private readonly IOcrRepository _repository;
     private readonly IDatabaseEncryptionService _encryption;
 
@@ -161,10 +159,8 @@ public sealed class EditTextRevisionService
         }
     }
 
-    private static string JoinLineIds(IReadOnlyList<Guid> lineIds) => string.Join(LineIdSeparator, lineIds);
+    // 行 ID 存为 JSON 数组，编辑历史窗口用 LineIdJson 读回。
+    private static string JoinLineIds(IReadOnlyList<Guid> lineIds) => System.Text.Json.JsonSerializer.Serialize(lineIds);
 
-    private static IReadOnlyList<Guid> SplitLineIds(string value)
-    {
-        return value.Split(LineIdSeparator, StringSplitOptions.RemoveEmptyEntries).Select(Guid.Parse).ToList();
-    }
+    private static IReadOnlyList<Guid> SplitLineIds(string value) => Bindings.LineIdJson.Deserialize(value);
 }
