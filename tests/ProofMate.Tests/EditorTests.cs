@@ -1,4 +1,13 @@
+using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Input;
+using Avalonia.LogicalTree;
+using AvaloniaEdit.CodeCompletion;
+using Microsoft.Extensions.DependencyInjection;
+using Peltebex.ProofMate.Abstractions;
+using Peltebex.ProofMate.Features.Shell;
+using Peltebex.ProofMate.Services;
 using Avalonia.Headless.XUnit;
 using Avalonia.Media;
 using Avalonia.Threading;
@@ -72,5 +81,105 @@ public class EditorTests
         // A range past the document end is cut back instead of throwing.
         accessor.SelectTextWithCrossLine(3, 1, 50);
         Assert.Equal("j", accessor.GetSelectionText());
+    }
+
+    /// <summary>
+    /// The program's view models from the App's container (with a config file of its own) and a
+    /// real TextEditor joined to them by MainWindowEditorHost, showing an OCR page of the given lines.
+    /// </summary>
+    internal static (MainWindowViewModel Vm, TextEditor Editor, Window Window) OpenPage(params string[] lines)
+    {
+        var services = new ServiceCollection();
+        App.ConfigureServices(services);
+        var configPath = Path.Combine(Directory.CreateTempSubdirectory().FullName, "proofmate_config.json");
+        services.AddSingleton<IConfigStore>(_ => new FileConfigStore(configPath));
+        var provider = services.BuildServiceProvider();
+        ConfigService.SetInstance(provider.GetRequiredService<ConfigService>());
+        var vm = provider.GetRequiredService<MainWindowViewModel>();
+        provider.GetRequiredService<IMainWindowComposition>().Wire(vm);
+
+        var editor = new TextEditor { ShowLineNumbers = true }; // as in MainWindow.axaml
+        var window = new Window { Width = 800, Height = 400, Content = editor };
+        new MainWindowEditorHost().Attach(editor, vm);
+        window.Show();
+
+        var file = new FileDataInfo { IsOcr = true, FileName = "p1", FilePath = "p1.png" };
+        vm.Files.CurrentOpenFile = file;
+        var document = new OcrDocument();
+        foreach (var line in lines) document.AddWord(line);
+        foreach (var word in document.Words) word.IsView = false;
+        vm.Editor.OcrDocument = document;
+        editor.TextArea.Focus();
+        Dispatcher.UIThread.RunJobs();
+        editor.TextArea.TextView.EnsureVisualLines();
+        return (vm, editor, window);
+    }
+
+    [AvaloniaFact]
+    public void EditingAPage_FollowsCaretAndEdits_AndColoursUnreadLinesUntilVisited()
+    {
+        var (vm, editor, window) = OpenPage("abc", "de");
+        Assert.NotNull(editor.TextArea.TextView.GetVisualLine(2)!.Elements[0].BackgroundBrush);
+
+        editor.TextArea.Caret.Line = 2;
+        editor.TextArea.Caret.Column = 3;
+        window.KeyTextInput("f");
+        Dispatcher.UIThread.RunJobs();
+        editor.TextArea.TextView.EnsureVisualLines();
+
+        Assert.Equal(["abc", "def"], vm.Editor.OcrDocument.Words.Select(w => w.Words));
+        Assert.True(vm.Editor.OcrDocument.IsModified);
+        Assert.True(vm.Files.CurrentOpenFile!.HasUnsavedEdits);
+        // The status bar text is throttled to one update per 50 ms.
+        var frame = new DispatcherFrame();
+        DispatcherTimer.RunOnce(() => frame.Continue = false, TimeSpan.FromMilliseconds(120));
+        Dispatcher.UIThread.PushFrame(frame);
+        Assert.StartsWith("L: 2  Col: 4", vm.Editor.StatusText);
+        Assert.Null(editor.TextArea.TextView.GetVisualLine(2)!.Elements[0].BackgroundBrush);
+    }
+
+    [AvaloniaFact]
+    public void CtrlP_MarksTheCaretLineAsParagraphStart()
+    {
+        var (vm, editor, window) = OpenPage("a", "b", "c");
+        editor.TextArea.Caret.Line = 3;
+        var before = vm.Editor.OcrDocument.ActualParagraphCount;
+
+        window.KeyPress(Key.P, RawInputModifiers.Control, PhysicalKey.P, "p");
+
+        Assert.True(vm.Editor.OcrDocument.Words[2].IsParagraphStart);
+        Assert.Equal(before + 1, vm.Editor.OcrDocument.ActualParagraphCount);
+    }
+
+    [AvaloniaFact]
+    public void TriggerCharacter_OpensTheConfiguredEntries_AndCompletesOne()
+    {
+        var (vm, editor, window) = OpenPage("ab");
+        vm.Config.TriggerChar = "/"; // a signed-in user's profile default
+        vm.Config.AddQuickInput(new QuickInputEntry { Trigger = "ks", Content = "ཀཁ", Description = "d" });
+        editor.TextArea.Caret.Column = 3;
+
+        window.KeyTextInput(vm.Config.TriggerChar);
+        window.KeyTextInput("k");
+        Dispatcher.UIThread.RunJobs();
+        window.KeyPress(Key.Enter, RawInputModifiers.None, PhysicalKey.Enter, null);
+
+        Assert.Equal("abཀཁ", editor.Document.Text);
+    }
+
+    [AvaloniaFact]
+    public void CtrlWheel_ChangesFontSize_AndShowSpacesShowsTheGlyph()
+    {
+        var (vm, editor, window) = OpenPage("a b");
+        var size = vm.Config.FontSize;
+
+        window.MouseWheel(new Point(100, 20), new Vector(0, 1), RawInputModifiers.Control);
+        Assert.Equal(size + 1, vm.Config.FontSize);
+        window.MouseWheel(new Point(100, 20), new Vector(0, 1));
+        Assert.Equal(size + 1, vm.Config.FontSize);
+
+        vm.Editor.ToggleShowSpaceCommand.Execute(null);
+        Assert.True(editor.Options.ShowSpaces);
+        Assert.False(string.IsNullOrEmpty(editor.Options.ShowSpacesGlyph));
     }
 }
