@@ -64,7 +64,8 @@ public class AccountTests
 /// <summary>
 /// Password sign-in against the stand-in server.
 /// </summary>
-public class AccountServerTests(StandInServer server) : IClassFixture<StandInServer>
+[Collection(nameof(StandInServer))]
+public class AccountServerTests(StandInServer server)
 {
     private readonly HttpClient http = new();
 

@@ -57,10 +57,17 @@ public sealed class StandInServer : IDisposable
 }
 
 /// <summary>
+/// One stand-in server for every test class that needs it: PROOFMATE_SERVER_URL is process-wide.
+/// </summary>
+[CollectionDefinition(nameof(StandInServer))]
+public sealed class StandInServerCollection : ICollectionFixture<StandInServer>;
+
+/// <summary>
 /// One test per server call. ApiClient, HttpApiClient and EventStreamClient wait for other helpers'
 /// types, so most calls go through HttpClient in the shapes the client's DTOs read.
 /// </summary>
-public class ServerCallTests(StandInServer server) : IClassFixture<StandInServer>
+[Collection(nameof(StandInServer))]
+public class ServerCallTests(StandInServer server)
 {
     private readonly HttpClient http = new();
     private static readonly JsonSerializerOptions Web = JsonSerializerOptions.Web;
@@ -80,7 +87,9 @@ public class ServerCallTests(StandInServer server) : IClassFixture<StandInServer
         return (await (await http.SendAsync(request)).Content.ReadFromJsonAsync<TibetanTongApiResponse<T>>(Web))!;
     }
 
-    private async Task<string> SignIn(string name, string password)
+    private Task<string> SignIn(string name, string password) => SignIn(http, server, name, password);
+
+    internal static async Task<string> SignIn(HttpClient http, StandInServer server, string name, string password)
     {
         var id = Guid.NewGuid().ToString("N");
         var image = await http.SendAsync(new HttpRequestMessage(HttpMethod.Post, ApiEndpoints.GetAideSseCaptchaImageUrl()) { Headers = { { "Authorization", id } } });

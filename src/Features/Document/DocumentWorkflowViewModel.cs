@@ -823,11 +823,12 @@ public partial class DocumentWorkflowViewModel : ViewModelBase
             // The user config is re-read here instead of using the cached UserConfig, so the save
             // checks use the current settings.
             var configSafe = await this.configService.GetUserConfigAsync();
-            // The save is refused outright whenever paragraph checking is on and
-            // PassParagraphCount returns true.
-            if (UserConfigExtensions.Safe(configSafe, x => x.PfmParagraph) && this.Host.Editor.OcrDocument.PassParagraphCount())
+            // The save is refused whenever paragraph checking is on and the marked paragraphs
+            // differ from the paragraph count; the paragraph dialog is offered instead.
+            if (UserConfigExtensions.Safe(configSafe, x => x.PfmParagraph) && !this.Host.Editor.OcrDocument.PassParagraphCount())
             {
                 this.toastService.ShowWarning(AppText.Document.PleaseCheckParagraphCountMessage, showClose: true);
+                await this.ShowParagraphInitDialogAsync();
                 return;
             }
 
