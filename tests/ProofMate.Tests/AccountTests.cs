@@ -64,7 +64,7 @@ public class AccountTests
 /// <summary>
 /// Password sign-in against the stand-in server.
 /// </summary>
-[Collection(nameof(StandInServer))]
+[Collection("StandInServer")] // one server at a time: each fixture sets the process-wide server URL
 public class AccountServerTests(StandInServer server)
 {
     private readonly HttpClient http = new();

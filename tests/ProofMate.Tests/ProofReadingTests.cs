@@ -9,7 +9,7 @@ using static Peltebex.ProofMate.Tests.EditorTests;
 
 namespace Peltebex.ProofMate.Tests;
 
-[Collection(nameof(StandInServer))]
+[Collection("StandInServer")]
 public class ProofReadingTests(StandInServer server)
 {
     [AvaloniaFact]

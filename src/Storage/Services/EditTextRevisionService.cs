@@ -9,8 +9,6 @@ namespace Peltebex.ProofMate.Storage.Services;
 /// </summary>
 public sealed class EditTextRevisionService
 {
-    private const char LineIdSeparator = ',';
-
     private readonly IOcrRepository _repository;
     private readonly IDatabaseEncryptionService _encryption;
 
@@ -21,7 +19,7 @@ public sealed class EditTextRevisionService
     }
 
     /// <summary>
-    /// 记录一次保存。还没有基线时，以保存前的文本作为基线；文本未变化时不记录。
+    /// 记录一次保存。还没有基线时，以保存前的文本作为基线；与上次保存相比文本未变化时不记录。
     /// </summary>
     public async Task RecordSaveRevisionAsync(
         int imageId,
@@ -33,6 +31,19 @@ public sealed class EditTextRevisionService
         string? userId,
         CancellationToken cancellationToken = default)
     {
+        // 自动保存可能已把当前文本写入库，所以旧的一侧取上次保存的修订，没有修订时取基线。
+        var lastRevision = (await GetRevisionsAsync(imageId, userId, cancellationToken).ConfigureAwait(false)).LastOrDefault();
+        if (lastRevision is not null)
+        {
+            previousText = lastRevision.SnapshotText;
+            previousLineIds = SplitLineIds(lastRevision.SnapshotLineIds);
+        }
+        else if (await GetBaselineTextAsync(imageId, userId, cancellationToken).ConfigureAwait(false) is { } baselineText)
+        {
+            previousText = baselineText;
+            previousLineIds = (await GetBaselineLineIdsAsync(imageId, userId, cancellationToken).ConfigureAwait(false))!;
+        }
+
         if (string.Equals(previousText, currentText, StringComparison.Ordinal))
             return;
 
@@ -161,10 +172,8 @@ public sealed class EditTextRevisionService
         }
     }
 
-    private static string JoinLineIds(IReadOnlyList<Guid> lineIds) => string.Join(LineIdSeparator, lineIds);
+    // 行 ID 存为 JSON 数组，编辑历史窗口用 LineIdJson 读回。
+    private static string JoinLineIds(IReadOnlyList<Guid> lineIds) => System.Text.Json.JsonSerializer.Serialize(lineIds);
 
-    private static IReadOnlyList<Guid> SplitLineIds(string value)
-    {
-        return value.Split(LineIdSeparator, StringSplitOptions.RemoveEmptyEntries).Select(Guid.Parse).ToList();
-    }
+    private static IReadOnlyList<Guid> SplitLineIds(string value) => Bindings.LineIdJson.Deserialize(value);
 }
