@@ -244,7 +244,7 @@ app.MapPost("/api/Ocr/Ocr", async (HttpContext ctx) =>
         "en" => "eng",
         "zh-hans-cn" => "chi_sim",
         "bo-cn-zh" => "bod+chi_sim",
-        null or "" or "bo-cn" => "bod",
+        null or "" or "bo-cn" => "bod+eng",
         var other => other,
     };
     var path = Path.GetTempFileName();
