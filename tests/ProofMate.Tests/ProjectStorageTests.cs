@@ -19,19 +19,20 @@ namespace Peltebex.ProofMate.Tests;
 /// </summary>
 public class ProjectStorageTests : IDisposable
 {
-    private readonly string _root = Directory.CreateTempSubdirectory("proofmate-project-").FullName;
-    private MainWindowViewModel _main = null!;
-    private ProjectStorageFacade _storage = null!;
+    internal readonly string _root = Directory.CreateTempSubdirectory("proofmate-project-").FullName;
+    internal MainWindowViewModel _main = null!;
+    internal ProjectStorageFacade _storage = null!;
+    internal IServiceProvider _provider = null!;
 
     public void Dispose() => Directory.Delete(_root, recursive: true);
 
-    private void Start()
+    internal void Start()
     {
         var services = new ServiceCollection();
         App.ConfigureServices(services);
         services.AddSingleton<IConfigStore>(_ => new FileConfigStore(Path.Combine(_root, "proofmate_config.json")));
         services.AddSingleton<IUserConfigApi, DefaultUserConfigApi>();
-        var provider = services.BuildServiceProvider();
+        var provider = _provider = services.BuildServiceProvider();
         _main = provider.GetRequiredService<MainWindowViewModel>();
         provider.GetRequiredService<IMainWindowComposition>().Wire(_main);
         provider.GetRequiredService<MainWindow>().Show();
@@ -39,7 +40,7 @@ public class ProjectStorageTests : IDisposable
         (_main.Config.IdStr, _main.Config.UserName, _main.Config.Token) = ("1001", "alice", "token");
     }
 
-    private string Folder(string name, params string[] images)
+    internal string Folder(string name, params string[] images)
     {
         var folder = Directory.CreateDirectory(Path.Combine(_root, name)).FullName;
         foreach (var image in images) WritePng(Path.Combine(folder, image), 120);
@@ -52,7 +53,7 @@ public class ProjectStorageTests : IDisposable
         bitmap.Save(path);
     }
 
-    private Task OpenRecentAsync(string folder) =>
+    internal Task OpenRecentAsync(string folder) =>
         _main.ProjectFolder.OpenHisDataFolderAsync(new object?[] { null, folder }, confirmBeforeSwitch: false);
 
     private string[] Names() => _main.Files.DisplayFileList.Select(f => f.FileName).ToArray();
