@@ -1,3 +1,10 @@
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using Microsoft.Extensions.DependencyInjection;
+using Peltebex.ProofMate.Features.Project.Merge;
+using Peltebex.ProofMate.Features.Project.Split;
+using Peltebex.ProofMate.Features.Project.Split.Views;
+using Peltebex.ProofMate.Storage.Abstractions;
 using Peltebex.ProofMate.Storage.Infrastructure;
 using Peltebex.ProofMate.Storage.Repositories;
 using Peltebex.ProofMate.Storage.Services;
@@ -57,5 +64,63 @@ public class SplitMergeTests
             closed, "1002", ["lane.zip"], 0, MessageBox.bms, MergeConflictPolicy.LockBased, null));
 
         Assert.Equal("请先打开或创建合并目标工程。", error.Message);
+    }
+
+    /// <summary>
+    /// The split window as the user works it: lanes by count, then each (page, lane) move, then
+    /// execute into a folder. Gives the written packages.
+    /// </summary>
+    private static async Task<string[]> SplitAsync(ProjectStorageTests project, int laneCount, params (string Page, int Lane)[] moves)
+    {
+        var split = project._provider.GetRequiredService<ProjectSplitViewModel>();
+        split.AttachHost(project._main.ProjectSplit);
+        await split.InitializeAsync();
+        split.SubProjectCount = laneCount;
+        split.ApplySplitByCountCommand.Execute(null);
+        foreach (var (page, lane) in moves)
+            split.MoveFilesToLaneCommand.Execute(new ProjectSplitMoveRequest { Files = [split.Lanes.SelectMany(l => l.Files).Single(f => f.FileName == page)], TargetLane = split.Lanes[lane] });
+
+        var window = new ProjectSplitView { DataContext = split };
+        window.Show();
+        var output = Path.Combine(project._root, "lanes");
+        Pickers.Answer(window, output);
+        using (AccountTestKit.AnswerMessageBox("是", out _))
+            await split.ConfirmSplitCommand.ExecuteAsync(window);
+        return Directory.GetFiles(output, "*.zip").Order().ToArray();
+    }
+
+    /// <summary>Each page's name and text, as the project holds them (locked pages left out).</summary>
+    private static async Task<string[]> PagesAsync(ProjectStorageTests project, IOcrRepository? repository = null)
+    {
+        var images = (await (repository ?? project._storage.Repository).GetImagesAsync()).Where(i => !i.IsLock).OrderBy(i => i.PageIndex);
+        return await Task.WhenAll(images.Select(async i => $"{i.FileName}:{await project._storage.GetDocumentTextByBizIdFromRepositoryAsync(repository ?? project._storage.Repository, i.ImageBizId)}"));
+    }
+
+    private static async Task EditAsync(ProjectStorageTests project, string page, string text)
+    {
+        var main = project._main;
+        main.Files.SelectedFile = main.Files.FileList.Single(f => f.FileName == page);
+        await main.Document.OpenFileAsync();
+        main.Editor.OcrDocument.SyncLineText(0, text);
+        await main.Document.SaveAsync();
+    }
+
+    [AvaloniaFact]
+    public async Task Split_IntoThreeLanesWithAPageMoved_WritesOnePackagePerLaneHoldingItsPages()
+    {
+        using var project = await ExportTests.ProjectWithText("one", "two", "three", "four", "five");
+
+        var zips = await SplitAsync(project, 3, ("p2", 2));
+
+        Assert.Equal(["book-001.zip", "book-002.zip", "book-003.zip"], zips.Select(Path.GetFileName));
+        var lanes = new List<string[]>();
+        foreach (var zip in zips)
+        {
+            using var lane = await project._provider.GetRequiredService<ProjectMergeService>().OpenImportZipAsync(zip, 0, "1001", MessageBox.bms);
+            lanes.Add(await PagesAsync(project, lane.Repository));
+        }
+        Assert.Equal([["p1:one"], ["p3:three", "p4:four"], ["p2:two", "p5:five"]], lanes);
+        // The project itself is handed out: every page is locked until the lanes come back.
+        Assert.Empty(await PagesAsync(project));
     }
 }
