@@ -2,6 +2,7 @@ using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Microsoft.Extensions.DependencyInjection;
 using Peltebex.ProofMate.Features.Project.Merge;
+using Peltebex.ProofMate.Features.Project.Merge.Views;
 using Peltebex.ProofMate.Features.Project.Split;
 using Peltebex.ProofMate.Features.Project.Split.Views;
 using Peltebex.ProofMate.Storage.Abstractions;
@@ -122,5 +123,56 @@ public class SplitMergeTests
         Assert.Equal([["p1:one"], ["p3:three", "p4:four"], ["p2:two", "p5:five"]], lanes);
         // The project itself is handed out: every page is locked until the lanes come back.
         Assert.Empty(await PagesAsync(project));
+    }
+
+    /// <summary>The merge window's work once packages are picked: merge into the open project.</summary>
+    private static async Task<ProjectMergeViewModel> MergeAsync(ProjectStorageTests project, params string[] zips)
+    {
+        var merge = project._provider.GetRequiredService<ProjectMergeViewModel>();
+        merge.AttachHost(project._main.ProjectMerge);
+        merge.SetZipPaths(zips);
+        await merge.InitializeAndMergeAsync();
+        return merge;
+    }
+
+    [AvaloniaFact]
+    public async Task Merge_LanesReturnTheirPages_APageEditedOnBothSidesIsAConflictWithBothTexts_TheChosenSideIsKept()
+    {
+        using var project = await ExportTests.ProjectWithText("one", "two", "three");
+        var main = project._main;
+        var (book, window) = (main.Files.CurrentFolderPath, project._provider.GetRequiredService<MainWindow>());
+        var zips = await SplitAsync(project, 2);
+
+        // The first lane's worker opens its package, edits p1 and sends a project package back.
+        var edited = Path.Combine(project._root, "lane1-edited.zip");
+        Pickers.Answer(window, zips[0]);
+        await main.ProjectFolder.OpenProjectZipFileCommand.ExecuteAsync(window);
+        await EditAsync(project, "p1", "one (lane)");
+        using (AccountTestKit.AnswerMessageBox("确定", out _))
+        {
+            Pickers.Answer(window, edited);
+            await main.Export.ExportProjectDataCommand.ExecuteAsync(window);
+        }
+
+        await project.OpenRecentAsync(book);
+        var merge = await MergeAsync(project, edited, zips[1]);
+        Assert.Empty(merge.Conflicts);
+        Assert.Equal(["p1:one (lane)", "p2:two", "p3:three"], await PagesAsync(project));
+
+        // The owner goes on with p1 and p2, then the lane's package comes in again.
+        await EditAsync(project, "p1", "one (owner)");
+        await EditAsync(project, "p2", "two (owner)");
+        merge = await MergeAsync(project, edited);
+        Assert.Equal(["p1", "p2"], merge.Conflicts.Select(c => c.FileName));
+
+        ProjectMergeCompareViewModel? compare = null;
+        using (Window.WindowOpenedEvent.AddClassHandler<ProjectMergeCompareView>((view, _) => compare = (ProjectMergeCompareViewModel)view.DataContext!))
+            await merge.OpenCompareCommand.ExecuteAsync(merge.Conflicts[0]);
+        Assert.Equal(("one (owner)", "one (lane)"), (compare!.LeftDocumentText.Trim(), compare.RightDocumentText.Trim()));
+
+        merge.AdoptImportCommand.Execute(merge.Conflicts[0]);
+        merge.KeepCurrentCommand.Execute(merge.Conflicts[1]);
+        await merge.ConfirmConflictsCommand.ExecuteAsync(null);
+        Assert.Equal(["p1:one (lane)", "p2:two (owner)", "p3:three"], await PagesAsync(project));
     }
 }

@@ -2,7 +2,7 @@ using ICSharpCode.SharpZipLib.Zip;
 
 namespace Peltebex.ProofMate.Storage.Services;
 
-/// <summary>把目录打包成以密码（AES-256）保护的 ZIP。</summary>
+/// <summary>把目录打包成以密码（ZipCrypto）保护的 ZIP：打开工程包时按 ZipInputStream 解压，它不支持 AES。</summary>
 public static class PasswordProtectedZipWriter
 {
     public static void CreateFromDirectory(string sourceDirectory, string zipPath, string password)
@@ -10,7 +10,6 @@ public static class PasswordProtectedZipWriter
         var fastZip = new FastZip
         {
             Password = password,
-            EntryEncryptionMethod = ZipEncryptionMethod.AES256,
             CreateEmptyDirectories = true
         };
         fastZip.CreateZip(zipPath, sourceDirectory, recurse: true, fileFilter: null);
