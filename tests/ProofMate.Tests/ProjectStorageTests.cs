@@ -17,7 +17,7 @@ namespace Peltebex.ProofMate.Tests;
 /// The project jobs as the running program does them: the App's container, the composed main
 /// window, a real .prf in a temp folder.
 /// </summary>
-public class ProjectStorageTests : IDisposable
+public partial class ProjectStorageTests : IDisposable
 {
     private readonly string _root = Directory.CreateTempSubdirectory("proofmate-project-").FullName;
     private MainWindowViewModel _main = null!;
