@@ -257,7 +257,7 @@ public partial class SearchViewModel(
     [RelayCommand]
     private async Task ReplaceInAllPages(Window? owner)
     {
-        if (string.IsNullOrEmpty(SearchText) || Host.Files.FileList.Count == 0)
+        if (!CanReplaceAll || string.IsNullOrEmpty(SearchText) || Host.Files.FileList.Count == 0)
             return;
         
         // Only an explicit No aborts; closing the box any other way proceeds with the bulk
