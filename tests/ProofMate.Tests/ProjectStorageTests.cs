@@ -46,7 +46,7 @@ public class ProjectStorageTests : IDisposable
         return folder;
     }
 
-    private static void WritePng(string path, int width)
+    internal static void WritePng(string path, int width)
     {
         using var bitmap = new WriteableBitmap(new PixelSize(width, 160), new Vector(96, 96), PixelFormat.Bgra8888, AlphaFormat.Premul);
         bitmap.Save(path);

@@ -462,13 +462,23 @@ public partial class SearchViewModel(
     [RelayCommand(AllowConcurrentExecutions = false)]
     private async Task Search(Window? owner)
     {
-        if (GlobalSearch)
+        try
         {
-            await SearchAll(owner);
+            if (GlobalSearch)
+            {
+                await SearchAll(owner);
+            }
+            else
+            {
+                SearchCurrentPage(owner);
+            }
         }
-        else
+        catch (RegexParseException ex)
         {
-            SearchCurrentPage(owner);
+            // 无效的正则表达式：提示其错误信息，结束搜索状态
+            ((Exception)ex).Error();
+            _toastService.ShowError("SearchText不是有效的正则表达式！" + ex.Message);
+            IsReplaceInProgress = false;
         }
     }
 
