@@ -257,7 +257,7 @@ public partial class SearchViewModel(
     [RelayCommand]
     private async Task ReplaceInAllPages(Window? owner)
     {
-        if (string.IsNullOrEmpty(SearchText) || Host.Files.FileList.Count == 0)
+        if (!CanReplaceAll || string.IsNullOrEmpty(SearchText) || Host.Files.FileList.Count == 0)
             return;
         
         // Only an explicit No aborts; closing the box any other way proceeds with the bulk
@@ -462,13 +462,23 @@ public partial class SearchViewModel(
     [RelayCommand(AllowConcurrentExecutions = false)]
     private async Task Search(Window? owner)
     {
-        if (GlobalSearch)
+        try
         {
-            await SearchAll(owner);
+            if (GlobalSearch)
+            {
+                await SearchAll(owner);
+            }
+            else
+            {
+                SearchCurrentPage(owner);
+            }
         }
-        else
+        catch (RegexParseException ex)
         {
-            SearchCurrentPage(owner);
+            // 无效的正则表达式：提示其错误信息，结束搜索状态
+            ((Exception)ex).Error();
+            _toastService.ShowError("SearchText不是有效的正则表达式！" + ex.Message);
+            IsReplaceInProgress = false;
         }
     }
 
