@@ -5,6 +5,7 @@ using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.Interactivity;
 using Avalonia.LogicalTree;
+using Avalonia.VisualTree;
 using Avalonia.Threading;
 using Microsoft.Extensions.DependencyInjection;
 using Peltebex.ProofMate.Abstractions;
@@ -40,6 +41,10 @@ public class OcrTests(StandInServer server) : IClassFixture<StandInServer>
         await provider.GetRequiredService<ConfigService>().SwitchUserAsync(id, name, login.Headers.GetValues("Authorization").Single());
         var main = provider.GetRequiredService<MainWindowViewModel>();
         provider.GetRequiredService<IMainWindowComposition>().Wire(main);
+        // Other tests of this class may have credited the same user: the run starts unpaid.
+        var wallet = new HttpRequestMessage(HttpMethod.Get, ApiEndpoints.WapUserWalletGetAvailable()) { Headers = { { "token", main.Config.Token } } };
+        var points = (await (await http.SendAsync(wallet)).Content.ReadFromJsonAsync<TibetanTongApiResponse<PointAggregationDto>>(JsonSerializerOptions.Web))!.Data!.Points;
+        await Credit(name, -points);
         return (main, provider.GetRequiredService<IBackgroundTaskManager>());
     }
 
@@ -70,8 +75,16 @@ public class OcrTests(StandInServer server) : IClassFixture<StandInServer>
     /// <summary>The message box the background task shows, answered with the given button.</summary>
     private static async Task Answer(List<Window> windows, string question, string button)
     {
-        var box = await Until(() => windows.FirstOrDefault(w => w.GetLogicalDescendants().OfType<TextBlock>().Any(t => t.Text?.Contains(question) == true)));
+        var box = await Until(() => windows.FirstOrDefault(w => w.IsVisible && w.GetLogicalDescendants().OfType<TextBlock>().Any(t => t.Text?.Contains(question) == true)));
         box.GetLogicalDescendants().OfType<Button>().Single(b => (string?)b.Content == button).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+    }
+
+    /// <summary>Opens a one-page project through the folder task, stopped at the unpaid points check.</summary>
+    private static async Task OpenUnpaid(MainWindowViewModel main, IBackgroundTaskManager tasks, List<Window> windows)
+    {
+        Run(main.BackgroundOcr, "RunOpenFolderTask", PageFolder("book") + Path.DirectorySeparatorChar);
+        await Answer(windows, "积分不足", "取消");
+        await Until(() => tasks.TaskList.SingleOrDefault(t => t.Status == BackgroundTaskStatus.Completed));
     }
 
     [AvaloniaFact]
@@ -80,19 +93,72 @@ public class OcrTests(StandInServer server) : IClassFixture<StandInServer>
         var windows = new List<Window>();
         using var opened = Window.WindowOpenedEvent.AddClassHandler(typeof(Window), (s, _) => windows.Add((Window)s!));
         var (main, tasks) = await SignedInMain("bob", "bob12345", "1002");
-        var folder = PageFolder("book");
 
-        Run(main.BackgroundOcr, "RunOpenFolderTask", folder + Path.DirectorySeparatorChar);
-        await Answer(windows, "积分不足", "取消");
-        await Until(() => tasks.TaskList.SingleOrDefault(t => t.Status == BackgroundTaskStatus.Completed));
+        await OpenUnpaid(main, tasks, windows);
         Assert.Empty(main.Editor.OcrDocument.Words);
 
         await Credit("bob", 30);
-        Run(main.BackgroundOcr, "RunOpenFolderTask", folder + Path.DirectorySeparatorChar);
+        Run(main.BackgroundOcr, "RunOpenFolderTask", main.Files.CurrentFolderPath + Path.DirectorySeparatorChar);
         // The program asks for Tibetan (bo-cn), so tesseract's bod reading of the English page is
         // what comes back; it comes back as lines with their boxes.
         var line = await Until(() => main.Editor.OcrDocument.Words.FirstOrDefault());
         Assert.True(line.Location!.Width > 100);
         Assert.Equal("p1", main.Files.CurrentOpenFile!.FileName);
+    }
+
+    [AvaloniaFact]
+    public async Task OcrOfTheCurrentPage_InsufficientAnswerLeavesItEmpty_AfterCreditItGetsItsWords()
+    {
+        var windows = new List<Window>();
+        using var opened = Window.WindowOpenedEvent.AddClassHandler(typeof(Window), (s, _) => windows.Add((Window)s!));
+        var (main, tasks) = await SignedInMain("alice", "alice123", "1001");
+        await OpenUnpaid(main, tasks, windows);
+        main.Files.CurrentOpenFile = main.Files.FileList[0];
+        await main.Document.OpenImageCommand.ExecuteAsync(null);
+
+        await main.Document.OcrCommand.ExecuteAsync(null);
+        Assert.Empty(main.Editor.OcrDocument.Words);
+
+        await Credit("alice", 3);
+        await main.Document.OcrCommand.ExecuteAsync(null);
+        Assert.NotEmpty(main.Editor.OcrDocument.Words);
+    }
+
+    [AvaloniaFact]
+    public async Task TaskWindow_OffersThePausedRemainder_ContinuePauseCancelDelete()
+    {
+        var windows = new List<Window>();
+        using var opened = Window.WindowOpenedEvent.AddClassHandler(typeof(Window), (s, _) => windows.Add((Window)s!));
+        var (main, tasks) = await SignedInMain("bob", "bob12345", "1002");
+        await OpenUnpaid(main, tasks, windows);
+        var view = new Features.BackgroundTasks.Views.BackTaskView(tasks);
+        view.Show();
+        void Click(string button)
+        {
+            Dispatcher.UIThread.RunJobs();
+            var b = view.GetVisualDescendants().OfType<Button>().Single(b => (string?)b.Content == button);
+            b.Command!.Execute(b.CommandParameter);
+            Dispatcher.UIThread.RunJobs();
+        }
+
+        // The stopped run is shown full, not past 100%.
+        Assert.Equal(100, Assert.Single(tasks.TaskList).ProgressPercentage);
+        Click("删除");
+        Assert.Empty(tasks.TaskList);
+        await main.TryCreatePausedRemainingOcrTaskIfAnyAsync();
+        var task = Assert.Single(tasks.TaskList);
+        Assert.Equal((BackgroundTaskStatus.Paused, 1), (task.Status, task.Total));
+
+        Click("继续");
+        await Until(() => task.Status == BackgroundTaskStatus.Running ? task : null);
+        Click("暂停");
+        await Answer(windows, "积分不足", "取消");
+        await Until(() => tasks.HasRunningTasks ? null : task);
+        Assert.Equal(BackgroundTaskStatus.Paused, task.Status);
+
+        Click("取消");
+        Assert.Equal(BackgroundTaskStatus.Cancelled, task.Status);
+        Click("删除");
+        Assert.Empty(tasks.TaskList);
     }
 }

@@ -75,7 +75,7 @@ public partial class BackgroundTaskInfo : ObservableObject
     /// Progress over Total as a percent, e.g. 30 of 120 gives 25; with Total 0 it stays 0 rather
     /// than dividing by zero.
     /// </summary>
-    public double ProgressPercentage => Total > 0 ? (Progress / Total) * 100 : 0;
+    public double ProgressPercentage => Total > 0 ? Math.Min(Progress / Total * 100, 100) : 0;
     /// <summary>
     /// While EndTime is unset this is the live elapsed time since StartTime.
     /// </summary>
