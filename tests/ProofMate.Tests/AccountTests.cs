@@ -65,7 +65,7 @@ public class AccountTests
 /// Password sign-in against the stand-in server.
 /// </summary>
 [Collection("StandInServer")] // one server at a time: each fixture sets the process-wide server URL
-public class AccountServerTests(StandInServer server) : IClassFixture<StandInServer>
+public class AccountServerTests(StandInServer server)
 {
     private readonly HttpClient http = new();
 

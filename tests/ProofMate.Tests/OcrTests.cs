@@ -23,7 +23,8 @@ namespace Peltebex.ProofMate.Tests;
 /// pickers are native dialogs, so the tests call the task the picker's command starts with the
 /// picked path.
 /// </summary>
-public class OcrTests(StandInServer server) : IClassFixture<StandInServer>
+[Collection("StandInServer")] // one server at a time: each fixture sets the process-wide server URL
+public class OcrTests(StandInServer server)
 {
     private readonly HttpClient http = new();
 
@@ -97,13 +98,14 @@ public class OcrTests(StandInServer server) : IClassFixture<StandInServer>
         await OpenUnpaid(main, tasks, windows);
         Assert.Empty(main.Editor.OcrDocument.Words);
 
-        await Credit("bob", 30);
+        await Credit("bob", 6);
         Run(main.BackgroundOcr, "RunOpenFolderTask", main.Files.CurrentFolderPath + Path.DirectorySeparatorChar);
         // The program asks for Tibetan (bo-cn), so tesseract's bod reading of the English page is
         // what comes back; it comes back as lines with their boxes.
         var line = await Until(() => main.Editor.OcrDocument.Words.FirstOrDefault());
         Assert.True(line.Location!.Width > 100);
         Assert.Equal("p1", main.Files.CurrentOpenFile!.FileName);
+        await Credit("bob", -3); // the other classes sharing the server start bob unpaid
     }
 
     [AvaloniaFact]

@@ -60,11 +60,17 @@ public sealed class StandInServer : IDisposable
 }
 
 /// <summary>
+/// One server for every server-backed class: Api reads the server URL once per process.
+/// </summary>
+[CollectionDefinition("StandInServer")]
+public class StandInServerCollection : ICollectionFixture<StandInServer>;
+
+/// <summary>
 /// One test per server call. ApiClient, HttpApiClient and EventStreamClient wait for other helpers'
 /// types, so most calls go through HttpClient in the shapes the client's DTOs read.
 /// </summary>
 [Collection("StandInServer")]
-public class ServerCallTests(StandInServer server) : IClassFixture<StandInServer>
+public class ServerCallTests(StandInServer server)
 {
     private readonly HttpClient http = new();
     private static readonly JsonSerializerOptions Web = JsonSerializerOptions.Web;
