@@ -17,7 +17,7 @@ namespace Peltebex.ProofMate.Tests;
 /// The project jobs as the running program does them: the App's container, the composed main
 /// window, a real .prf in a temp folder.
 /// </summary>
-public class ProjectStorageTests : IDisposable
+public partial class ProjectStorageTests : IDisposable
 {
     internal readonly string _root = Directory.CreateTempSubdirectory("proofmate-project-").FullName;
     internal MainWindowViewModel _main = null!;
@@ -47,7 +47,7 @@ public class ProjectStorageTests : IDisposable
         return folder;
     }
 
-    private static void WritePng(string path, int width)
+    internal static void WritePng(string path, int width)
     {
         using var bitmap = new WriteableBitmap(new PixelSize(width, 160), new Vector(96, 96), PixelFormat.Bgra8888, AlphaFormat.Premul);
         bitmap.Save(path);
