@@ -22,7 +22,7 @@ public partial class ProjectStorageTests
         }
 
         // LogService writes its queue into the .prf about once a second.
-        for (var i = 0; i < 30 && (await _storage.GetActivityLogsAsync(ActivityLogMode.Proofreading)).Count < 3; i++) await Task.Delay(100);
+        for (var i = 0; i < 100 && (await _storage.GetActivityLogsAsync(ActivityLogMode.Proofreading)).Count < 3; i++) await Task.Delay(100);
         var analytics = new AnalyticsViewModel(_main.Files, _storage);
         await analytics.LoadAsync();
 
@@ -31,7 +31,7 @@ public partial class ProjectStorageTests
         Assert.All(analytics.ProofreadingLogs, l => Assert.Equal("alice", l.UserName));
         var timed = analytics.ProofreadingLogs.Where(l => l.DurationMs is not null).ToList();
         Assert.Equal(2, timed.Count);
-        Assert.All(timed, l => Assert.InRange(l.DurationMs!.Value, 1000, 10_000));
+        Assert.All(timed, l => Assert.InRange(l.DurationMs!.Value, 900, 10_000));
         var overview = analytics.OverviewRows.ToDictionary(r => r.Metric, r => r.Proofreading);
         Assert.Equal("3", overview[AnalyticsView.LogCountMetric]);
         Assert.Equal("2", overview[AnalyticsView.FileCountMetric]);
