@@ -16,6 +16,17 @@ public class StorageEncryptionTests
         Assert.NotEqual("བཀྲ་ཤིས་ 校对文本", SafeDecrypt(service, cipher, "user-2"));
     }
 
+    [Fact]
+    public void PackageText_IsReadIntactByEveryOtherUser_ThroughTheDefaultKeyFallback()
+    {
+        var service = new DatabaseEncryptionService();
+        var cipher = service.EncryptForExport("{\"words_result\":[]} 校对");
+
+        // A wrong user key passes AES padding about once in 256 tries; the fallback must still win.
+        Assert.All(Enumerable.Range(0, 3000), i =>
+            Assert.Equal("{\"words_result\":[]} 校对", service.DecryptForStorage(cipher, "user-" + i)));
+    }
+
     private static string? SafeDecrypt(DatabaseEncryptionService service, string cipher, string user)
     {
         try { return service.DecryptForStorage(cipher, user); }

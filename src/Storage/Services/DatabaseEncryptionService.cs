@@ -73,8 +73,19 @@ public sealed class DatabaseEncryptionService : IDatabaseEncryptionService
     {
         var bytes = Convert.FromBase64String(cipherText);
         var keyBytes = StorageKeyBuilder.GetUserKeyBytes(userId);
-        return Encoding.UTF8.GetString(DecryptBytes(bytes, keyBytes));
+        try
+        {
+            // A wrong key still passes the padding check about once in 256 tries; its output is
+            // then not UTF-8, and failing here lets the caller fall back to the default key.
+            return StrictUtf8.GetString(DecryptBytes(bytes, keyBytes));
+        }
+        catch (DecoderFallbackException ex)
+        {
+            throw new CryptographicException("Decrypted data is not UTF-8 text.", ex);
+        }
     }
+
+    private static readonly Encoding StrictUtf8 = new UTF8Encoding(false, true);
 
     private static byte[] EncryptBytes(byte[] plainBytes, byte[] key)
     {
