@@ -11,6 +11,11 @@ public interface ILogService
     /// 初始化日志服务（启动时调用一次）
     /// </summary>
     void Initialize(string logDirectory, bool isReviewMode);
+
+    /// <summary>
+    /// 关闭当前文件的计时并把队列写入仍打开的项目（项目关闭或切换前调用）
+    /// </summary>
+    Task CloseAsync();
     
     /// <summary>
     /// 记录操作日志（使用枚举）

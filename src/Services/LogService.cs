@@ -33,6 +33,34 @@ public sealed class LogService(IConfigService config, IOcrRepository repository)
         _ = Task.Run(ConsumeQueueAsync);
     }
 
+    public async Task CloseAsync()
+    {
+        // The open page's window is closed with the project, so its close time and duration go
+        // into that project and the next project starts a window of its own.
+        if (_currentFile != null)
+        {
+            var endTime = DateTime.Now;
+            _logQueue.Enqueue(new ActiveLog()
+            {
+                FileName = _currentFile.FileName,
+                ImageBizId = _currentFile.ImageBizId <= 0 ? null : _currentFile.ImageBizId,
+                MachineGuid = _machineGuid,
+                Action = nameof(ActionEnum.OpenFolder),
+                CreateTime = _operationStartTime,
+                CloseTime = endTime,
+                UserName = _iConfigService.Config.UserName,
+                ProcessingDuration = (long)(endTime - _operationStartTime).TotalMilliseconds
+            });
+            _currentFile = null;
+        }
+
+        // Everything queued so far belongs to the project still open, so it is written now.
+        while (!_logQueue.IsEmpty && _repository.IsOpen)
+        {
+            await WriteBatchAsync();
+        }
+    }
+
     public void LogOperation(ActionEnum action, FileDataInfo? file = null)
     {
         LogOperation(action.ToString(), null, file);
@@ -163,35 +191,43 @@ public sealed class LogService(IConfigService config, IOcrRepository repository)
                 continue;
             }
 
-            await _writeSemaphore.WaitAsync();
-            try
-            {
-                // While the repository is closed, queued logs stay queued and the loop retries
-                // after the short delay.
-                if (!_repository.IsOpen) continue;
-                var logs = new List<ActivityLogRecord>();
-                // At most 100 logs per batch; a longer queue drains over several passes 100 ms
-                // apart.
-                for (var i = 0; i < 100 && _logQueue.TryDequeue(out var log); i++)
-                {
-                    logs.Add(log.ToRecord(_activityLogMode));
-                }
-
-                if (logs.Count > 0)
-                    await _repository.AddActivityLogBatchAsync(logs).ConfigureAwait(false);
-            }
-            catch (Exception ex)
-            {
-                // A failed batch is logged and dropped; its dequeued entries are not requeued.
-                AvaloniaLogExt.Error(ex.Message);
-            }
-            finally
-            {
-                _writeSemaphore.Release();
-            }
+            await WriteBatchAsync();
 
             // Brief pause between batches so a full queue does not monopolise the database.
             await Task.Delay(100);
+        }
+    }
+
+    /// <summary>
+    /// Writes one batch of queued logs into the open project.
+    /// </summary>
+    private async Task WriteBatchAsync()
+    {
+        await _writeSemaphore.WaitAsync();
+        try
+        {
+            // While the repository is closed, queued logs stay queued and the loop retries
+            // after the short delay.
+            if (!_repository.IsOpen) return;
+            var logs = new List<ActivityLogRecord>();
+            // At most 100 logs per batch; a longer queue drains over several passes 100 ms
+            // apart.
+            for (var i = 0; i < 100 && _logQueue.TryDequeue(out var log); i++)
+            {
+                logs.Add(log.ToRecord(_activityLogMode));
+            }
+
+            if (logs.Count > 0)
+                await _repository.AddActivityLogBatchAsync(logs).ConfigureAwait(false);
+        }
+        catch (Exception ex)
+        {
+            // A failed batch is logged and dropped; its dequeued entries are not requeued.
+            AvaloniaLogExt.Error(ex.Message);
+        }
+        finally
+        {
+            _writeSemaphore.Release();
         }
     }
 }

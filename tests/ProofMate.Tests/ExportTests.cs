@@ -7,6 +7,7 @@ using Avalonia.Headless.XUnit;
 using Avalonia.Platform.Storage;
 using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Wordprocessing;
+using ICSharpCode.SharpZipLib.Zip;
 using Microsoft.Extensions.DependencyInjection;
 using Peltebex.ProofMate.Features.Export;
 using Peltebex.ProofMate.Models;
@@ -84,10 +85,12 @@ public class ExportTests
         using var project = await ProjectWithText("first page", "second page");
         var main = project._main;
         var window = project._provider.GetRequiredService<MainWindow>();
-        var (review, whole) = (Path.Combine(project._root, "review.zip"), Path.Combine(project._root, "whole.zip"));
+        var (folder, whole) = (Directory.CreateDirectory(Path.Combine(project._root, "review")).FullName, Path.Combine(project._root, "whole.zip"));
         using var _ = AccountTestKit.AnswerMessageBox("确定", out var shown);
-        Pickers.Answer(window, review);
+        // The review package is saved under the name its save dialog suggests.
+        Pickers.Answer(window, folder);
         await main.Export.ExportReviewDataCommand.ExecuteAsync(window);
+        var review = Directory.GetFiles(folder).Single();
         Pickers.Answer(window, whole);
         await main.Export.ExportProjectDataCommand.ExecuteAsync(window);
 
@@ -103,12 +106,40 @@ public class ExportTests
         (main.Config.IdStr, main.Config.UserName) = ("1002", "bob");
         foreach (var (zip, reviewMode) in new[] { (review, true), (whole, false) })
         {
-            Pickers.Answer(window, zip);
+            // The review package is the file the 复核包 picker lists in its folder.
+            Pickers.Answer(window, zip == review ? folder : zip);
             await (zip == review ? main.ProjectFolder.OpenReviewZipFileCommand : main.ProjectFolder.OpenProjectZipFileCommand).ExecuteAsync(window);
 
             Assert.Equal(["first page", "second page"], await Task.WhenAll(main.Files.FileList.Select(async f => (await project._storage.LoadOcrDocumentAsync(f.ImageId))!.GetDocument())));
             Assert.Equal(reviewMode, main.Shell.IsReviewMode);
         }
+    }
+
+    [AvaloniaFact]
+    public async Task APackageThatFailsToOpen_LeavesTheOpenProjectCurrent_ItStillExports()
+    {
+        using var project = await ProjectWithText("first page");
+        var main = project._main;
+        var window = project._provider.GetRequiredService<MainWindow>();
+        var book = main.Files.CurrentFolderPath;
+        var content = Directory.CreateDirectory(Path.Combine(project._root, "content")).FullName;
+        File.WriteAllText(Path.Combine(content, "note.txt"), "no project here");
+        var (locked, plain, review) = (Path.Combine(project._root, "locked.zip"), Path.Combine(project._root, "plain.zip"), Path.Combine(project._root, "review.zip"));
+        new FastZip { Password = "another password" }.CreateZip(locked, content, false, null);
+        new FastZip().CreateZip(plain, content, false, null);
+        using var _ = AccountTestKit.AnswerMessageBox("确定", out var shown);
+
+        // A wrong password, then a zip without a .prf.
+        foreach (var zip in new[] { locked, plain })
+        {
+            Pickers.Answer(window, zip);
+            await main.ProjectFolder.OpenReviewZipFileCommand.ExecuteAsync(window);
+            Assert.Equal(book, main.Files.CurrentFolderPath);
+        }
+
+        Pickers.Answer(window, review);
+        await main.Export.ExportReviewDataCommand.ExecuteAsync(window);
+        Assert.True(File.Exists(review));
     }
 
     [AvaloniaFact]
@@ -131,7 +162,8 @@ public class ExportTests
 
 /// <summary>
 /// The system file pickers of a test's window: the next picker opened on it answers with the paths
-/// the test gives (a picker on any other window answers "cancelled").
+/// the test gives (a picker on any other window answers "cancelled"). Given a folder, a save picker
+/// answers with its suggested name there and an open picker with the files its filter lists there.
 /// </summary>
 internal class Pickers : DispatchProxy
 {
@@ -164,9 +196,11 @@ internal class Pickers : DispatchProxy
         var paths = Answers.TryGetValue(_window!, out var queue) && queue.TryDequeue(out var next) ? next : [];
         return method.Name switch
         {
-            "OpenFilePickerAsync" => Task.FromResult<IReadOnlyList<IStorageFile>>(paths.Select(Item<IStorageFile>).ToList()),
+            "OpenFilePickerAsync" => Task.FromResult<IReadOnlyList<IStorageFile>>(paths.SelectMany(p => !Directory.Exists(p) ? [p]
+                : ((FilePickerOpenOptions)args![0]!).FileTypeFilter!.SelectMany(f => f.Patterns!).SelectMany(f => Directory.GetFiles(p, f))).Select(Item<IStorageFile>).ToList()),
             "OpenFolderPickerAsync" => Task.FromResult<IReadOnlyList<IStorageFolder>>(paths.Select(Item<IStorageFolder>).ToList()),
-            "SaveFilePickerAsync" => Task.FromResult(paths.Select(Item<IStorageFile>).FirstOrDefault()),
+            "SaveFilePickerAsync" => Task.FromResult(paths.Select(p => Directory.Exists(p) ? Path.Combine(p, ((FilePickerSaveOptions)args![0]!).SuggestedFileName!) : p)
+                .Select(Item<IStorageFile>).FirstOrDefault()),
             _ => throw new NotSupportedException(method.Name),
         };
     }

@@ -40,4 +40,28 @@ public partial class ProjectStorageTests
         analytics.ProofreadingLogFilter.FileName = "p2";
         Assert.Equal(["p2"], analytics.ProofreadingLogs.Select(l => l.FileName));
     }
+
+    [AvaloniaFact]
+    public async Task OpenAnotherProject_ClosesTheOpenPageInTheOldProjectsLog_NotInTheNewOnes()
+    {
+        Start();
+        var book1 = Folder("book1", "a1.png");
+        async Task OpenWithItsPage(string folder)
+        {
+            await OpenRecentAsync(folder);
+            _main.Files.SelectedFile = _main.Files.FileList[0];
+            await _main.Document.OpenFileAsync();
+        }
+        await OpenWithItsPage(book1);
+        await OpenWithItsPage(Folder("book2", "b1.png"));
+
+        // The new project's log holds only its own page.
+        for (var i = 0; i < 100 && (await _storage.GetActivityLogsAsync(ActivityLogMode.Proofreading)).Count == 0; i++) await Task.Delay(100);
+        Assert.Equal(["b1"], (await _storage.GetActivityLogsAsync(ActivityLogMode.Proofreading)).Select(l => l.FileName));
+
+        await OpenRecentAsync(book1);
+        var logs = await _storage.GetActivityLogsAsync(ActivityLogMode.Proofreading);
+        Assert.All(logs, l => Assert.Equal("a1", l.FileName));
+        Assert.Contains(logs, l => l.CloseTime is not null);
+    }
 }

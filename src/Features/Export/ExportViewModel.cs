@@ -367,7 +367,7 @@ public partial class ExportViewModel : ViewModelBase
         }
 
         var storageProvider = window.StorageProvider;
-        string suggestedFileName = $"{_fileSystem.GetFileName(Files.CurrentFolderPath.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar))}_OCR_Data{Services.EditorService.OcrFileExtension}";
+        string suggestedFileName = $"{_fileSystem.GetFileName(Files.CurrentFolderPath.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar))}_OCR_Data.zip";
         var result = await storageProvider.SaveFilePickerAsync(new FilePickerSaveOptions
         {
             Title = TextTable.GetEntry2853(),
@@ -764,10 +764,10 @@ public partial class ExportViewModel : ViewModelBase
 
         var storageProvider = window.StorageProvider;
         string folderName = _fileSystem.GetFileName(Files.CurrentFolderPath.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar));
-        // A review package reuses the OCR-data naming. A project package gets the folder name plus
-        // a project suffix.
+        // A review package reuses the OCR-data naming, as a zip so the review-package picker lists
+        // it. A project package gets the folder name plus a project suffix.
         string suggestedFileName = useReviewPackage
-            ? $"{folderName}_OCR_Data{Services.EditorService.OcrFileExtension}"
+            ? $"{folderName}_OCR_Data.zip"
             : folderName + TextTable.GetEntry2860();
         string progressMessage = useReviewPackage ? TextTable.GetEntry2862() : TextTable.GetEntry2861();
 

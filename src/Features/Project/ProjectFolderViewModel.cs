@@ -472,15 +472,17 @@ public partial class ProjectFolderViewModel : ViewModelBase
 
             var filePath = files[0].Path.LocalPath;
             var fileNameWithoutExtension = _fileSystem.GetFileNameWithoutExtension(filePath);
-            Host.Files.CurrentFolderPath = _fileSystem.Combine(_fileSystem.GetDirectoryName(filePath) ?? string.Empty, fileNameWithoutExtension);
+            // The current folder stays the open project's until the package opens, so a failed
+            // open leaves that project usable.
+            var folder = _fileSystem.Combine(_fileSystem.GetDirectoryName(filePath) ?? string.Empty, fileNameWithoutExtension);
             // An already unpacked folder of the same name is reused without extracting again.
-            if (_fileSystem.DirectoryExists(Host.Files.CurrentFolderPath))
+            if (_fileSystem.DirectoryExists(folder))
             {
-                await OpenFolderWithProgress(null, isReviewPackage);
+                await OpenFolderWithProgress(null, folder, isReviewPackage);
                 return;
             }
 
-            _fileSystem.CreateDirectory(Host.Files.CurrentFolderPath);
+            _fileSystem.CreateDirectory(folder);
             var progressDialog = new ProgressBarDialogView();
             progressDialog.Show(window);
             progressDialog.UpdateProgress(0, 100, "解压中...");
@@ -489,7 +491,7 @@ public partial class ProjectFolderViewModel : ViewModelBase
             {
                 await Task.Run(delegate ()
                 {
-                    ExtractZip(filePath, Host.Files.CurrentFolderPath, MessageBox.bms, progressDialog);
+                    ExtractZip(filePath, folder, MessageBox.bms, progressDialog);
                 });
 
                 Dispatcher.UIThread.Post(delegate
@@ -497,7 +499,7 @@ public partial class ProjectFolderViewModel : ViewModelBase
                     progressDialog.UpdateProgress(100, 100, "解压完成，正在加载...");
                 });
 
-                await OpenFolderWithProgress(progressDialog, isReviewPackage);
+                await OpenFolderWithProgress(progressDialog, folder, isReviewPackage);
             }
             catch (Exception ex)
             {
@@ -506,9 +508,9 @@ public partial class ProjectFolderViewModel : ViewModelBase
                 await MessageBox.ShowErrorHostAsync("错误", "无法打开工程文件中的文件夹：" + ex.Message);
                 // Extraction or loading failed after the folder was created here, so it is removed
                 // to let a later import start from an empty folder.
-                if (_fileSystem.DirectoryExists(Host.Files.CurrentFolderPath))
+                if (_fileSystem.DirectoryExists(folder))
                 {
-                    _fileSystem.DeleteDirectory(Host.Files.CurrentFolderPath, recursive: true);
+                    _fileSystem.DeleteDirectory(folder, recursive: true);
                 }
             }
         }
@@ -519,12 +521,12 @@ public partial class ProjectFolderViewModel : ViewModelBase
         }
     }
 
-    private async Task OpenFolderWithProgress(ProgressBarDialogView? progressDialog, bool isReviewPackage)
+    private async Task OpenFolderWithProgress(ProgressBarDialogView? progressDialog, string folder, bool isReviewPackage)
     {
         // When a credential file is found the package is rebound to the signed-in user before
         // opening; without a login IdStr the open is refused because the credential cannot be
         // rebound.
-        var text = ReviewPackageService.FindPrfInDirectory(_fileSystem, Host.Files.CurrentFolderPath);
+        var text = ReviewPackageService.FindPrfInDirectory(_fileSystem, folder);
         if (!string.IsNullOrEmpty(text))
         {
             if (string.IsNullOrEmpty(Host.Config.IdStr))
@@ -535,10 +537,10 @@ public partial class ProjectFolderViewModel : ViewModelBase
             }
 
             progressDialog?.UpdateProgress(0, 1, isReviewPackage ? "正在绑定识别凭证..." : "正在导入识别凭证...");
+            await _reviewPackage.ReencryptPrfForCurrentUserAsync(text, Host.Config.IdStr);
             // The current folder is moved to the folder that owns the found file, which may be
             // nested below the unpacked folder.
             Host.Files.CurrentFolderPath = ProjectPathHelper.GetProjectFolder(text);
-            await _reviewPackage.ReencryptPrfForCurrentUserAsync(text, Host.Config.IdStr);
             await Host.OpenDataFolder();
             progressDialog?.Complete();
             var text2 = isReviewPackage
@@ -557,13 +559,14 @@ public partial class ProjectFolderViewModel : ViewModelBase
             return;
         }
 
-        if (_fileSystem.GetFiles(Host.Files.CurrentFolderPath, ".prf", SearchOption.AllDirectories).Length == 0)
+        if (_fileSystem.GetFiles(folder, ".prf", SearchOption.AllDirectories).Length == 0)
         {
             progressDialog?.Complete();
             await MessageBox.ShowErrorHostAsync("错误", "无法打开工程文件中的文件夹");
             return;
         }
 
+        Host.Files.CurrentFolderPath = folder;
         await Host.OpenDataFolder();
         // After a review package opens, each file's cached ".jres" result is read with the user's
         // IdStr, one at a time with progress updates.
@@ -588,7 +591,7 @@ public partial class ProjectFolderViewModel : ViewModelBase
     /// </summary>
     private async Task RunOpenFolderWithProgress(ProgressBarDialogView? progressDialog)
     {
-        await OpenFolderWithProgress(progressDialog, isReviewPackage: true);
+        await OpenFolderWithProgress(progressDialog, Host.Files.CurrentFolderPath, isReviewPackage: true);
     }
 
     [RelayCommand]

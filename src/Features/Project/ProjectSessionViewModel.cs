@@ -26,6 +26,7 @@ public class ProjectSessionViewModel : ViewModelBase
 {
     private readonly ProjectStorageFacade _storage;
     private readonly IToastService _toast;
+    private readonly ILogService _log;
     private IProjectSessionHost? _hostForState;
     private string? _currentProjectName;
 
@@ -36,10 +37,11 @@ public class ProjectSessionViewModel : ViewModelBase
     private IProjectSessionHost Host => _hostForState
         ?? throw new InvalidOperationException("ProjectSessionViewModel requires an attached IProjectSessionHost.");
 
-    public ProjectSessionViewModel(ProjectStorageFacade storage, IToastService toast)
+    public ProjectSessionViewModel(ProjectStorageFacade storage, IToastService toast, ILogService log)
     {
         _storage = storage ?? throw new ArgumentNullException(nameof(storage));
         _toast = toast ?? throw new ArgumentNullException(nameof(toast));
+        _log = log ?? throw new ArgumentNullException(nameof(log));
     }
 
     public void AttachHost(IProjectSessionHost host)
@@ -266,6 +268,8 @@ public class ProjectSessionViewModel : ViewModelBase
         using var _stage = StageTimer.Start("ProjectSession.ResetAllStates");
         try
         {
+            // Runs before every project switch, while the old project is still open for its log.
+            await _log.CloseAsync().ConfigureAwait(false);
             await ClearOpenDocumentStateAsync().ConfigureAwait(false);
             _stage.Mark("ClearOpenDocumentState");
             await UiThread.RunOnUiThreadAsync(() => Files.FileList.Clear()).ConfigureAwait(false);
@@ -286,6 +290,7 @@ public class ProjectSessionViewModel : ViewModelBase
             // either way.
             if (_storage.IsPrfProjectOpen)
             {
+                await _log.CloseAsync().ConfigureAwait(false);
                 await _storage.CloseProjectAsync(cancellationToken).ConfigureAwait(false);
             }
 

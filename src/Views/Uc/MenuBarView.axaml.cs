@@ -67,7 +67,9 @@ public partial class MenuBarView : UserControl
             return new Separator();
         }
 
-        var menuItem = new MenuItem { Header = itemVm.Header };
+        // A parameter header is a folder path: a TextBlock shows it as it is, where a string header
+        // would take "_" for an access-key marker.
+        var menuItem = new MenuItem { Header = itemVm.IsParameter ? new TextBlock { Text = itemVm.Header } : itemVm.Header };
         if (!string.IsNullOrEmpty(itemVm.PathIcon))
         {
             // Case-insensitive match on the icon name; a name that is not a MaterialIconKind
