@@ -1,12 +1,14 @@
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
+using Avalonia.LogicalTree;
 using Avalonia.Styling;
 using AvaloniaEdit;
 using Microsoft.Extensions.DependencyInjection;
 using Peltebex.ProofMate.Abstractions;
 using Peltebex.ProofMate.Features.Search.Views;
 using Peltebex.ProofMate.Features.Shell;
+using Peltebex.ProofMate.Services;
 using Peltebex.ProofMate.ViewModels;
 using Xunit;
 
@@ -46,8 +48,26 @@ public class MainWindowTests
             Assert.Equal(expected, Application.Current!.RequestedThemeVariant);
         }
 
-        main.Shell.ToggleFullScreenCommand.Execute(window);
+        // The toolbar's full-screen button, beside the theme button.
+        var fullScreen = window.GetLogicalDescendants().OfType<Button>().Single(b => b.Content as string == "全屏");
+        fullScreen.Command!.Execute(fullScreen.CommandParameter);
         Assert.Equal(WindowState.FullScreen, window.WindowState);
         window.Close();
+    }
+
+    [AvaloniaFact]
+    public void Editor_TakesTheFontChosenInSettings()
+    {
+        var services = new ServiceCollection();
+        App.ConfigureServices(services);
+        services.AddSingleton<IConfigStore>(new FileConfigStore(AccountTestKit.TempConfigPath()));
+        var provider = services.BuildServiceProvider();
+        var main = provider.GetRequiredService<MainWindowViewModel>();
+        provider.GetRequiredService<IMainWindowComposition>().Wire(main);
+        var editor = provider.GetRequiredService<MainWindow>().FindControl<TextEditor>("TextEditor")!;
+
+        main.Config.FontFamily = "DejaVu Serif";
+
+        Assert.Equal("DejaVu Serif", editor.FontFamily.FamilyNames[0]);
     }
 }

@@ -160,4 +160,17 @@ public class ServerCallTests(StandInServer server)
 
         Assert.False((await Start().GetRequiredService<IUpdateService>().CheckAsync()).HasUpdate);
     }
+
+    [Avalonia.Headless.XUnit.AvaloniaFact]
+    public async Task Update_ManualCheckOffersASkippedVersionAgain()
+    {
+        var (main, config, dialogs) = AccountTestKit.NewApp();
+        config.Config.UpdateSource = server.Url + "/software/update/proofmate/";
+
+        await main.AppCommands.CheckUpdateCommand.ExecuteAsync(null);
+        await Assert.IsType<UpdateViewModel>(Assert.Single(dialogs.Shown)).SkipVersionCommand.ExecuteAsync(null);
+        await main.AppCommands.CheckUpdateCommand.ExecuteAsync(null);
+
+        Assert.Equal("1.1.0", Assert.IsType<UpdateViewModel>(dialogs.Shown[1]).LatestVersion);
+    }
 }

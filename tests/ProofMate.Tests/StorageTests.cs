@@ -4,6 +4,7 @@ using Avalonia.Media.Imaging;
 using Avalonia.Platform;
 using ICSharpCode.SharpZipLib.Zip;
 using Microsoft.Data.Sqlite;
+using Peltebex.ProofMate.Services;
 using Peltebex.ProofMate.Storage.Infrastructure;
 using Peltebex.ProofMate.Storage.Services;
 using Xunit;
@@ -96,5 +97,24 @@ public class StorageTests : IDisposable
         Assert.Equal(["p1", "p2"], result.Logs.Select(l => l.FileName));
         Assert.Equal(1200, result.Logs[1].ProcessingDuration);
         Assert.Equal(1, result.FailedLines);
+    }
+
+    [Fact]
+    public async Task TempCleanup_KeepsTheUpdateAndARunningCopysSession_RemovesEndedOnes()
+    {
+        var root = Path.Combine(Path.GetTempPath(), "ProofMate");
+        var own = AppTempPathHelper.NewSessionDirectory("export");
+        var otherProcess = System.Diagnostics.Process.GetProcesses().First(p => p.Id != Environment.ProcessId).Id;
+        var running = Directory.CreateDirectory(Path.Combine(root, $"session-20240101000000-{otherProcess}")).FullName;
+        var ended = Directory.CreateDirectory(Path.Combine(root, $"session-20240101000000-{int.MaxValue}")).FullName;
+        var update = Directory.CreateDirectory(Path.Combine(root, "update")).FullName;
+        var cleanup = new AppTempCleanupService();
+
+        cleanup.CleanupStaleOnStartup();
+        Assert.Equal((true, true, false, true), (Directory.Exists(own), Directory.Exists(running), Directory.Exists(ended), Directory.Exists(update)));
+
+        await cleanup.CleanupOnShutdownAsync();
+        Assert.Equal((false, true, true), (Directory.Exists(own), Directory.Exists(running), Directory.Exists(update)));
+        Directory.Delete(running, true);
     }
 }

@@ -332,6 +332,7 @@ private async Task CheckUpdate()
         try
 
         {
+            await updateService.ClearSkippedVersionAsync().ConfigureAwait(true);
             var result = await updateService.CheckAsync(true).ConfigureAwait(true);
 
             if (result.CheckFailureReason != null)

@@ -158,9 +158,9 @@ public partial class UpdateViewModel : ViewModelBase
 
     private void OnProgressChanged(double value)
     {
-        DownloadProgress = value;
-        // Example: a report of 42.35 becomes the downloading text followed by the value formatted
-        // with the Common_Number_F1 format string and the percent suffix.
-        StatusText = $"{ProofMate.Resources.Strings.Shell_Dialog_Update_StatusDownloading}{value.ToString(ProofMate.Resources.Strings.Common_Number_F1)}{ProofMate.Resources.Strings.Common_Number_Percent}";
+        DownloadProgress = value * 100;
+        // Example: a report of 0.4235 becomes the downloading text followed by 42.4 (the
+        // Common_Number_F1 format string) and the percent suffix.
+        StatusText = $"{ProofMate.Resources.Strings.Shell_Dialog_Update_StatusDownloading}{DownloadProgress.ToString(ProofMate.Resources.Strings.Common_Number_F1)}{ProofMate.Resources.Strings.Common_Number_Percent}";
     }
 }

@@ -314,6 +314,18 @@ public partial class ToolbarView : UserControl
     }
 
     /// <summary>
+    /// 切换全屏命令
+    /// </summary>
+    public static readonly StyledProperty<ICommand?> ToggleFullScreenCommandProperty =
+        AvaloniaProperty.Register<ToolbarView, ICommand?>(nameof(ToggleFullScreenCommand));
+
+    public ICommand? ToggleFullScreenCommand
+    {
+        get => GetValue(ToggleFullScreenCommandProperty);
+        set => SetValue(ToggleFullScreenCommandProperty, value);
+    }
+
+    /// <summary>
     /// 显示任务详情命令
     /// </summary>
     public static readonly StyledProperty<ICommand?> ShowTaskDetailCommandProperty =
