@@ -181,6 +181,7 @@ public partial class OcrDocument : BaseObservableObject
         NotifyWordUiChanged(index);
         line.Raise(nameof(OcrWord.Words));
         OnPropertyChanged(nameof(IsModified));
+        OnPropertyChanged(nameof(CharCount));
     }
 
     public void InsertStructuralLine(string word, int index)
@@ -197,6 +198,7 @@ public partial class OcrDocument : BaseObservableObject
         MarkContentDirty();
         MarkLinePropertiesDirty();
         OnPropertyChanged(nameof(IsModified));
+        OnPropertyChanged(nameof(CharCount));
     }
 
     public void AddWord(string word, int? index = null)
@@ -216,6 +218,7 @@ public partial class OcrDocument : BaseObservableObject
         NotifyWordUiChanged(mergeTargetIndex);
         target.Raise(nameof(OcrWord.Words));
         OnPropertyChanged(nameof(IsModified));
+        OnPropertyChanged(nameof(CharCount));
 
         // Each removal moves the next row up to mergeTargetIndex + 1. With target 3 and count 2,
         // the original rows 4 and 5 are removed. If fewer rows remain, it stops without error.
@@ -553,6 +556,8 @@ public partial class OcrDocument : BaseObservableObject
             MarkContentDirty();
             MarkLinePropertiesDirty();
             OnPropertyChanged(nameof(IsModified));
+            OnPropertyChanged(nameof(CharCount));
+            OnPropertyChanged(nameof(ActualParagraphCount));
         }
     }
 
@@ -567,6 +572,7 @@ public partial class OcrDocument : BaseObservableObject
             MarkLinePropertiesDirty();
             OnPropertyChanged(nameof(Words));
             OnPropertyChanged(nameof(IsModified));
+            OnPropertyChanged(nameof(ActualParagraphCount));
         }
     }
 

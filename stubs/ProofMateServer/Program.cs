@@ -217,7 +217,9 @@ app.MapGet("/test/sms", (string phone) => smsCodes.TryGetValue(phone, out var c)
 app.MapPost("/api/Spell/Check", (SpellBody r) =>
 {
     var json = r.EncryptedType == 2 ? cipher.DecryptForStorage(r.JsonData, r.IdStr) : r.JsonData;
-    var lines = JsonNode.Parse(json)?["data"]?["words_result"]?.AsArray().Select(w => (string?)w?["words"] ?? "").ToList() ?? new();
+    // The save path sends a bare OcrDocument, the open path and the proof assist the {code,data,msg} envelope.
+    var page = JsonNode.Parse(json);
+    var lines = (page?["data"] ?? page)?["words_result"]?.AsArray().Select(w => (string?)w?["words"] ?? "").ToList() ?? new();
     var errors = new List<object>();
     for (var i = 0; i < lines.Count; i++)
     {
@@ -252,6 +254,8 @@ app.MapPost("/api/Ocr/Ocr", async (HttpContext ctx) =>
     {
         await using (var fs = File.Create(path)) await file.CopyToAsync(fs);
         var psi = new ProcessStartInfo("tesseract") { RedirectStandardOutput = true, RedirectStandardError = true };
+        // One thread a page: tesseract's threads compete on a loaded machine and a page took minutes.
+        psi.Environment["OMP_THREAD_LIMIT"] = "1";
         foreach (var a in new[] { path, "stdout", "-l", lang, "tsv" }) psi.ArgumentList.Add(a);
         using var proc = Process.Start(psi)!;
         var tsv = await proc.StandardOutput.ReadToEndAsync();

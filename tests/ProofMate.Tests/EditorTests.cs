@@ -16,6 +16,7 @@ using AvaloniaEdit.Document;
 using AvaloniaEdit.Rendering;
 using Peltebex.ProofMate.Controls;
 using Peltebex.ProofMate.Models;
+using Peltebex.ProofMate.Views.Uc;
 using Xunit;
 
 namespace Peltebex.ProofMate.Tests;
@@ -139,16 +140,19 @@ public class EditorTests
     }
 
     [AvaloniaFact]
-    public void CtrlP_MarksTheCaretLineAsParagraphStart()
+    public void CtrlP_MarksTheCaretLineAsParagraphStart_AndTheStatusBarCountsFollowTheEdits()
     {
         var (vm, editor, window) = OpenPage("a", "b", "c");
+        var statusBar = new ToolbarView { DataContext = vm };
+        new Window { Content = statusBar }.Show();
         editor.TextArea.Caret.Line = 3;
-        var before = vm.Editor.OcrDocument.ActualParagraphCount;
+        var before = statusBar.ActualParagraphCount;
 
         window.KeyPress(Key.P, RawInputModifiers.Control, PhysicalKey.P, "p");
+        window.KeyTextInput("中文");
 
         Assert.True(vm.Editor.OcrDocument.Words[2].IsParagraphStart);
-        Assert.Equal(before + 1, vm.Editor.OcrDocument.ActualParagraphCount);
+        Assert.Equal((before + 1, 2), (statusBar.ActualParagraphCount, statusBar.CharCount));
     }
 
     [AvaloniaFact]

@@ -113,6 +113,36 @@ public partial class ProjectStorageTests : IDisposable
     }
 
     [AvaloniaFact]
+    public async Task AnsweringNoToTheSaveQuestion_PutsBackTheLastSavedText_AndNoDraftLandsLater()
+    {
+        Start();
+        await OpenRecentAsync(Folder("book", "p1.png", "p2.png"));
+        var imageId = _main.Files.FileList[1].ImageId;
+        var ocr = new OcrDocument();
+        ocr.AddWord("ocr line");
+        await _storage.SaveOcrApiResultAsync(imageId, JsonHelper.ResolveResult(new OcrResult { Code = 200, Data = ocr }, "1001"));
+        await _main.ProjectSession.ReloadFileListAsync();
+
+        // Before any save the OCR text comes back; after one, the saved text.
+        foreach (var saved in new[] { "ocr line", "saved line" })
+        {
+            _main.Files.SelectedFile = _main.Files.FileList[1];
+            await _main.Document.OpenFileAsync();
+            _main.Editor.OcrDocument.SyncLineText(0, saved);
+            await _main.Document.SaveAsync();
+            _main.Editor.OcrDocument.SyncLineText(0, saved + " too");
+            await _storage.FlushPendingChangesAsync(); // the draft lands, as after a pause in typing
+            _main.Editor.OcrDocument.SyncLineText(0, saved + " too!");
+
+            using (AccountTestKit.AnswerMessageBox("否", out _))
+                await _main.Document.PreviousPageCommand.ExecuteAsync(null);
+            await _storage.FlushPendingChangesAsync();
+
+            Assert.Equal(saved, (await _storage.LoadOcrDocumentAsync(imageId))!.GetDocument());
+        }
+    }
+
+    [AvaloniaFact]
     public async Task FilePane_AddReplaceRenameDeleteMoveAndLockedFilter_AreStoredInThePrf()
     {
         Start();

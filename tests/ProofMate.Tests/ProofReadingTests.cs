@@ -108,6 +108,28 @@ public class ProofReadingTests(StandInServer server)
     }
 
     [AvaloniaFact]
+    public async Task SpellCheckOnSave_InAPrfProject_ListsTheErrorsLeftOnThePage()
+    {
+        var (vm, _, _) = OpenPage("x");
+        await SignIn();
+        (vm.Config.EnableProofAssist, vm.Config.SaveCheck) = (true, true);
+        vm.Config.SpellCheckTypeList = [(int)SpellingErrorType.Misspelling];
+        var folder = Directory.CreateTempSubdirectory().FullName;
+        ProjectStorageTests.WritePng(Path.Combine(folder, "p1.png"), 120);
+        await vm.ProjectFolder.OpenHisDataFolderAsync(new object?[] { null, folder }, confirmBeforeSwitch: false);
+        vm.Files.CurrentOpenFile = vm.Files.FileList[0];
+        vm.Files.CurrentOpenFile.IsOcr = true;
+        var document = new OcrDocument();
+        document.AddWord("we chek it");
+        document.ParagraphCount = document.ActualParagraphCount;
+        vm.Editor.OcrDocument = document;
+
+        await vm.Document.SaveAsync();
+
+        Assert.Equal("chek", Assert.Single(vm.ProofAssist.SpellErrors).ErrorWords);
+    }
+
+    [AvaloniaFact]
     public async Task SearchAcrossTheProject_ListsPagesAndHits_AndOpeningAHitSelectsIt()
     {
         var vm = await Project(["the book"], ["no match"], ["a book", "book two"]);

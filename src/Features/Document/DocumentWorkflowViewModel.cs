@@ -627,6 +627,13 @@ public partial class DocumentWorkflowViewModel : ViewModelBase
         }
         else
         {
+            // The draft autosave has already written the edits: the stored page goes back to its
+            // last saved text.
+            if (this.Host.Files.CurrentOpenFile is { ImageId: > 0 } file && this.projectStorage.IsPrfProjectOpen)
+            {
+                await this.projectStorage.DiscardUnsavedChangesAsync(file.ImageId);
+            }
+
             this.Host.Files.CurrentOpenFile?.ClearUnsavedEdits();
             await action();
         }

@@ -25,4 +25,9 @@ public interface IDebouncedTextSaver : IAsyncDisposable
     /// <param name="imageId">保存特定ID的可选参数。为空就全部保存。</param>
     /// <param name="cancellationToken">取消标识</param>
     Task FlushAsync(int? imageId = null, CancellationToken cancellationToken = default);
+
+    /// <summary>
+    /// 丢弃该图片待保存的文本（用户选择不保存时），并等正在进行的写入结束，之后不会再写入它。
+    /// </summary>
+    Task DiscardAsync(int imageId, CancellationToken cancellationToken = default);
 }

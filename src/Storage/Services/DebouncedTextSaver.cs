@@ -57,6 +57,16 @@ public sealed class DebouncedTextSaver : IDebouncedTextSaver
         }
     }
 
+    public async Task DiscardAsync(int imageId, CancellationToken cancellationToken = default)
+    {
+        await _writeGate.WaitAsync(cancellationToken).ConfigureAwait(false);
+        lock (_pendingLock)
+        {
+            _pending.Remove(imageId);
+        }
+        _writeGate.Release();
+    }
+
     private async Task FlushFromTimerAsync()
     {
         try

@@ -7,6 +7,7 @@ using Peltebex.ProofMate.Services;
 using Peltebex.ProofMate.Storage.Abstractions;
 using Peltebex.ProofMate.Storage.Infrastructure;
 using Peltebex.ProofMate.Storage.Models;
+using System.Collections.ObjectModel;
 using System.Diagnostics;
 
 /// <summary>
@@ -334,6 +335,38 @@ public sealed class ProjectStorageFacade
     {
         var edited = OcrDocumentMapper.SerializeEditedDocument(document, _encryption, _userId);
         _debouncedSaver.ScheduleSave(imageId, edited, userName);
+    }
+
+    /// <summary>
+    /// Drops the image's pending draft and writes back the text as last saved: the last revision's
+    /// snapshot, else the OCR result. Each line keeps the stored line of its id (the draft's, else
+    /// the OCR result's) with the saved text. Nothing is written when neither exists.
+    /// </summary>
+    public async Task DiscardUnsavedChangesAsync(int imageId, CancellationToken cancellationToken = default)
+    {
+        await _debouncedSaver.DiscardAsync(imageId, cancellationToken).ConfigureAwait(false);
+        var text = await _repository.GetTextAsync(imageId, cancellationToken).ConfigureAwait(false);
+        var ocr = OcrDocumentMapper.DeserializeRawOcrResult(text?.RawText, _encryption, _userId)?.Data;
+        var document = OcrDocumentMapper.DeserializeEditedDocument(text?.EditedText, _encryption, _userId) ?? ocr;
+        var revision = (await GetTextRevisionsAsync(imageId, cancellationToken).ConfigureAwait(false)).LastOrDefault();
+        var saved = revision is not null
+            ? LineIdJson.Deserialize(revision.SnapshotLineIds).Zip(revision.SnapshotText.Split('\n')).ToList()
+            : ocr?.Words.Select(w => (w.LineId, w.Words)).ToList();
+        if (document is null || saved is null)
+            return;
+
+        var stored = document.Words.Concat(ocr?.Words ?? []).DistinctBy(w => w.LineId).ToDictionary(w => w.LineId);
+        var lines = new ObservableCollection<OcrWord>();
+        foreach (var (lineId, words) in saved)
+        {
+            var line = stored.GetValueOrDefault(lineId) ?? new OcrWord { LineId = lineId, Location = new WordLocation(), IsView = true };
+            line.Words = words;
+            lines.Add(line);
+        }
+
+        document.Words = lines;
+        await _repository.SaveEditedTextAsync(
+            imageId, OcrDocumentMapper.SerializeEditedDocument(document, _encryption, _userId), cancellationToken).ConfigureAwait(false);
     }
 
     /// <summary>
