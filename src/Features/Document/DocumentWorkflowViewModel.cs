@@ -627,8 +627,8 @@ public partial class DocumentWorkflowViewModel : ViewModelBase
         }
         else
         {
-            // The draft autosave has already written the edits: the stored page goes back to its
-            // last saved text.
+            // The draft autosave may already have written the edits, so the stored page goes back
+            // to its last saved text.
             if (this.Host.Files.CurrentOpenFile is { ImageId: > 0 } file && this.projectStorage.IsPrfProjectOpen)
             {
                 await this.projectStorage.DiscardUnsavedChangesAsync(file.ImageId);
