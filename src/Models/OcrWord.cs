@@ -249,7 +249,7 @@ public class OcrWord:BaseObservableObject
         public bool IsSelected
         {
             get{ return _isSelected;}
-            set { _isSelected = value; }
+            set { SetProperty(ref _isSelected, value); }
         }
 
         private bool _spellView = false;

@@ -1,7 +1,11 @@
+using System.Reflection;
 using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Headless.XUnit;
 using Avalonia.Media.Imaging;
 using Avalonia.Platform;
+using Avalonia.VisualTree;
 using Bindings;
 using Microsoft.Extensions.DependencyInjection;
 using Peltebex.ProofMate.Abstractions;
@@ -9,6 +13,7 @@ using Peltebex.ProofMate.Features.Shell;
 using Peltebex.ProofMate.Models;
 using Peltebex.ProofMate.Services;
 using Peltebex.ProofMate.Storage.Services;
+using Peltebex.ProofMate.Views.Uc;
 using Xunit;
 
 namespace Peltebex.ProofMate.Tests;
@@ -24,7 +29,11 @@ public partial class ProjectStorageTests : IDisposable
     internal ProjectStorageFacade _storage = null!;
     internal IServiceProvider _provider = null!;
 
-    public void Dispose() => Directory.Delete(_root, recursive: true);
+    public void Dispose()
+    {
+        UseAsMainWindow(null);
+        Directory.Delete(_root, recursive: true);
+    }
 
     internal void Start()
     {
@@ -38,6 +47,35 @@ public partial class ProjectStorageTests : IDisposable
         provider.GetRequiredService<MainWindow>().Show();
         _storage = provider.GetRequiredService<ProjectStorageFacade>();
         (_main.Config.IdStr, _main.Config.UserName, _main.Config.Token) = ("1001", "alice", "token");
+    }
+
+    /// <summary>
+    /// The file pane opens its pickers on the desktop lifetime's main window. The headless session
+    /// has no lifetime and Application refuses one after setup, so the test puts a stand-in whose main
+    /// window is the given one into its field (Dispose takes it out again).
+    /// </summary>
+    internal static void UseAsMainWindow(Window? window) =>
+        typeof(Application).GetFields(BindingFlags.NonPublic | BindingFlags.Instance)
+            .Single(f => f.FieldType == typeof(IApplicationLifetime))
+            .SetValue(Application.Current, window is null ? null : DesktopLifetime.For(window));
+
+    internal class DesktopLifetime : DispatchProxy
+    {
+        private Window _main = null!;
+
+        public static IClassicDesktopStyleApplicationLifetime For(Window main)
+        {
+            var lifetime = Create<IClassicDesktopStyleApplicationLifetime, DesktopLifetime>();
+            ((DesktopLifetime)(object)lifetime)._main = main;
+            return lifetime;
+        }
+
+        protected override object? Invoke(MethodInfo? method, object?[]? args) => method!.Name switch
+        {
+            "get_MainWindow" => _main,
+            "get_Windows" => new[] { _main },
+            _ => throw new NotSupportedException(method.Name),
+        };
     }
 
     internal string Folder(string name, params string[] images)
@@ -125,6 +163,7 @@ public partial class ProjectStorageTests : IDisposable
         await _storage.AddImageFromFileAsync(extra);
         await _storage.ReplaceImageFromFileAsync(p1.ImageId, extra);
         await _storage.RenameImageAsync(p2.ImageId, "cover");
+        await Assert.ThrowsAsync<InvalidOperationException>(() => _storage.RenameImageAsync(p1.ImageId, "Cover.png"));
         await _storage.SoftDeleteImageAsync(p3.ImageId);
         await _main.ProjectSession.ReloadFileListAsync();
         await _main.Files.MoveFileDownCommand.ExecuteAsync(_main.Files.FileList[0]);
@@ -139,6 +178,49 @@ public partial class ProjectStorageTests : IDisposable
         _main.Files.ToggleShowLockedFilesCommand.Execute(null);
         Assert.NotEqual(shown, Names());
         Assert.Contains("p1", shown.Except(Names()).Concat(Names().Except(shown)));
+    }
+
+    [AvaloniaFact]
+    public async Task ReplaceImage_ReloadsTheThumbnailTheFilePaneShows()
+    {
+        Start();
+        var extra = Path.Combine(_root, "new.png");
+        WritePng(extra, 200);
+        await OpenRecentAsync(Folder("book", "p1.png"));
+        var window = _provider.GetRequiredService<MainWindow>();
+        UseAsMainWindow(window);
+        window.UpdateLayout();
+        var thumbnail = window.GetVisualDescendants().OfType<FilePaneView>().Single()
+            .GetVisualDescendants().OfType<Image>().Single();
+        var before = await AccountTestKit.Eventually(async () => thumbnail.Source);
+
+        Pickers.Answer(window, extra);
+        await _main.Files.UpdateImageCommand.ExecuteAsync(_main.Files.FileList[0]);
+
+        var after = await AccountTestKit.Eventually(async () => thumbnail.Source == before ? null : thumbnail.Source);
+        Assert.Equal(200, after.Size.Width * 160 / after.Size.Height, 1);
+    }
+
+    [AvaloniaFact]
+    public async Task MovingOrAddingAnotherPage_KeepsTheOpenPageOpen()
+    {
+        Start();
+        var extra = Path.Combine(_root, "new.png");
+        WritePng(extra, 200);
+        await OpenRecentAsync(Folder("book", "p1.png", "p2.png"));
+        _main.Files.SelectedFile = _main.Files.FileList[1];
+        await _main.Document.OpenFileAsync();
+        var open = _main.Files.CurrentOpenFile!.ImageId;
+
+        await _main.Files.MoveFileDownCommand.ExecuteAsync(_main.Files.FileList[0]);
+        Assert.Equal(open, _main.Files.CurrentOpenFile?.ImageId);
+        var window = _provider.GetRequiredService<MainWindow>();
+        UseAsMainWindow(window);
+        Pickers.Answer(window, extra);
+        await _main.Files.AddFileCommand.ExecuteAsync(null);
+
+        Assert.Equal(open, _main.Files.CurrentOpenFile?.ImageId);
+        Assert.True(_main.Document.OcrCommand.CanExecute(null));
     }
 
     [AvaloniaFact]

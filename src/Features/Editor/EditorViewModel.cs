@@ -48,6 +48,15 @@ public partial class EditorViewModel : ViewModelBase
 
     #endregion
 
+    /// <summary>
+    /// 图片上只框出选中行：换行时取消上一行的选中
+    /// </summary>
+    partial void OnSelectedWordChanged(OcrWord? oldValue, OcrWord? newValue)
+    {
+        if (oldValue is not null) oldValue.IsSelected = false;
+        if (newValue is not null) newValue.IsSelected = true;
+    }
+
     private IEditorHost Host => _host ?? throw new InvalidOperationException("Editor host is not attached.");
 
     public bool IsCurrentFileLocked => ImageLockPolicy.IsLocked(Host.Files.CurrentOpenFile);

@@ -200,7 +200,7 @@ public partial class FilePaneViewModel : ViewModelBase
         var addedFile = await _storage.AddImageFromFileAsync(result[0].Path.LocalPath);
         // Reloading replaces FileList, so the selection is found again by ImageId, not by
         // reference.
-        await Host.ReloadFileListAsync();
+        await ReloadFileListKeepingOpenFileAsync();
         SelectedFile = FileList.FirstOrDefault(x => x.ImageId == addedFile.ImageId);
         ListBoxSelectedItem = SelectedFile;
         _toast.ShowSuccess(I18nKeys.Toasts.FileAddedPrefix.Translate() + addedFile.FileName);
@@ -373,12 +373,22 @@ public partial class FilePaneViewModel : ViewModelBase
         // The id is kept because the reload swaps in new FileDataInfo instances, and the old
         // reference stops matching.
         var selectedImageId = file.ImageId;
-        await Host.ReloadFileListAsync();
+        await ReloadFileListKeepingOpenFileAsync();
         SelectedFile = FileList.FirstOrDefault(x => x.ImageId == selectedImageId);
         ListBoxSelectedItem = SelectedFile;
-        if (CurrentOpenFile?.ImageId == selectedImageId)
+    }
+
+    /// <summary>
+    /// The reload swaps in new FileDataInfo instances and SyncListSelection closes the old open
+    /// one, so the open page is found again by ImageId, captured before the reload.
+    /// </summary>
+    private async Task ReloadFileListKeepingOpenFileAsync()
+    {
+        var currentImageId = CurrentOpenFile?.ImageId;
+        await Host.ReloadFileListAsync();
+        if (currentImageId is > 0)
         {
-            CurrentOpenFile = SelectedFile;
+            CurrentOpenFile = FileList.FirstOrDefault(x => x.ImageId == currentImageId);
         }
     }
 
@@ -400,15 +410,7 @@ public partial class FilePaneViewModel : ViewModelBase
         }
 
         await _storage.RenameAllImagesByPageIndexAsync();
-        // Captured before the reload, because the reload replaces the object that CurrentOpenFile
-        // points to.
-        var currentImageId = CurrentOpenFile?.ImageId;
-        await Host.ReloadFileListAsync();
-        if (currentImageId is > 0)
-        {
-            CurrentOpenFile = FileList.FirstOrDefault(x => x.ImageId == currentImageId);
-        }
-
+        await ReloadFileListKeepingOpenFileAsync();
         SelectedFile = CurrentOpenFile ?? SelectedFile;
         ListBoxSelectedItem = SelectedFile;
         _toast.ShowSuccess(I18nKeys.Toasts.RenamedOrdered.Translate());

@@ -28,9 +28,14 @@ public sealed class ImageOrderService
         return true;
     }
 
-    public Task RenameImageAsync(IOcrRepository repository, int imageId, string newFileName, CancellationToken cancellationToken = default)
+    /// <summary>新名称已被另一张未删除的图片占用时抛出 InvalidOperationException。</summary>
+    public async Task RenameImageAsync(IOcrRepository repository, int imageId, string newFileName, CancellationToken cancellationToken = default)
     {
-        return repository.UpdateImageFileNameAsync(imageId, ImageFileNameHelper.NormalizeForStorage(newFileName), cancellationToken);
+        var fileName = ImageFileNameHelper.NormalizeForStorage(newFileName);
+        var images = await repository.GetImagesAsync(cancellationToken).ConfigureAwait(false);
+        if (images.Any(i => i.Id != imageId && ImageFileNameHelper.Equals(i.FileName, fileName)))
+            throw new InvalidOperationException($"已有名为「{fileName}」的图片。");
+        await repository.UpdateImageFileNameAsync(imageId, fileName, cancellationToken).ConfigureAwait(false);
     }
 
     /// <summary>按当前页序把全部图片改名为 page_0001、page_0002……</summary>

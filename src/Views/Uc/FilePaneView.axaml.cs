@@ -1,4 +1,5 @@
 using System.Collections.ObjectModel;
+using System.ComponentModel;
 using System.Windows.Input;
 using Avalonia;
 using Avalonia.Controls;
@@ -10,11 +11,13 @@ using Avalonia.Interactivity;
 using Avalonia.LogicalTree;
 using Avalonia.Media;
 using Avalonia.Media.TextFormatting;
+using Avalonia.VisualTree;
 using AvaloniaEdit.Editing;
 using AvaloniaEdit.Rendering;
 using Peltebex.ProofMate.Models;
 using Peltebex.ProofMate.Services;
 using Peltebex.ProofMate.ViewModels;
+using Peltebex.ProofMate.Features.Files;
 using Peltebex.ProofMate.Features.Shell;
 
 namespace Peltebex.ProofMate.Views.Uc;
@@ -79,6 +82,30 @@ public partial class FilePaneView : UserControl
         catch (Exception ex)
         {
             ex.Error();
+        }
+    }
+
+    /// <summary>
+    /// 替换图片后 FilePaneViewModel 提升 ThumbnailEpoch：已显示的缩略图按 ImageId 重新加载
+    /// </summary>
+    protected override void OnDataContextChanged(EventArgs e)
+    {
+        base.OnDataContextChanged(e);
+        if (DataContext is not MainWindowViewModel vm) return;
+        vm.Files.PropertyChanged -= OnFilesPropertyChanged;
+        vm.Files.PropertyChanged += OnFilesPropertyChanged;
+    }
+
+    private void OnFilesPropertyChanged(object? sender, PropertyChangedEventArgs e)
+    {
+        if (e.PropertyName != nameof(FilePaneViewModel.ThumbnailEpoch) || sender is not FilePaneViewModel files) return;
+        // 重新载入或关闭项目时列表先被清空，已离开列表的行不再加载
+        foreach (var image in this.GetVisualDescendants().OfType<Image>())
+        {
+            if (image.DataContext is FileDataInfo file && files.FileList.Contains(file))
+            {
+                OnThumbnailDataContextChanged(image, e);
+            }
         }
     }
 

@@ -198,6 +198,18 @@ public partial class ToolbarView : UserControl
     }
 
     /// <summary>
+    /// 显示/关闭文件列表命令（文件列表关闭后仍可从工具栏打开）
+    /// </summary>
+    public static readonly StyledProperty<ICommand?> SetPanelStatusCommandProperty =
+        AvaloniaProperty.Register<ToolbarView, ICommand?>(nameof(SetPanelStatusCommand));
+
+    public ICommand? SetPanelStatusCommand
+    {
+        get => GetValue(SetPanelStatusCommandProperty);
+        set => SetValue(SetPanelStatusCommandProperty, value);
+    }
+
+    /// <summary>
     /// 前一页命令
     /// </summary>
     public static readonly StyledProperty<ICommand?> PreviousPageCommandProperty =

@@ -202,6 +202,8 @@ public partial class ManualLocationOverlay : UserControl
         // missing-word and empty-box cursors are set. This refreshes the cursor without
         // hit-testing a real pointer position.
         UpdateCursor(new Point(-1, -1));
+        // Render draws the box only while active, so leaving the mode redraws to remove it.
+        InvalidateVisual();
     }
 
     protected override void OnPointerPressed(PointerPressedEventArgs e)
