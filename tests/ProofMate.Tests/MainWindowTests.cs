@@ -2,6 +2,7 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.LogicalTree;
+using Avalonia.VisualTree;
 using Avalonia.Styling;
 using AvaloniaEdit;
 using Microsoft.Extensions.DependencyInjection;
@@ -10,6 +11,7 @@ using Peltebex.ProofMate.Features.Search.Views;
 using Peltebex.ProofMate.Features.Shell;
 using Peltebex.ProofMate.Services;
 using Peltebex.ProofMate.ViewModels;
+using Peltebex.ProofMate.Views.Uc;
 using Xunit;
 
 namespace Peltebex.ProofMate.Tests;
@@ -55,8 +57,8 @@ public class MainWindowTests
         window.Close();
     }
 
-    [AvaloniaFact]
-    public void Editor_TakesTheFontChosenInSettings()
+    // A container of the program's own, with its own config file, wired as at a real start.
+    private static (MainWindowViewModel Main, MainWindow Window) ComposeWithOwnConfig()
     {
         var services = new ServiceCollection();
         App.ConfigureServices(services);
@@ -64,10 +66,39 @@ public class MainWindowTests
         var provider = services.BuildServiceProvider();
         var main = provider.GetRequiredService<MainWindowViewModel>();
         provider.GetRequiredService<IMainWindowComposition>().Wire(main);
-        var editor = provider.GetRequiredService<MainWindow>().FindControl<TextEditor>("TextEditor")!;
+        return (main, provider.GetRequiredService<MainWindow>());
+    }
+
+    [AvaloniaFact]
+    public void Editor_TakesTheFontChosenInSettings()
+    {
+        var (main, window) = ComposeWithOwnConfig();
+        var editor = window.FindControl<TextEditor>("TextEditor")!;
 
         main.Config.FontFamily = "DejaVu Serif";
 
         Assert.Equal("DejaVu Serif", editor.FontFamily.FamilyNames[0]);
+    }
+
+    [AvaloniaFact]
+    public void Toolbar_StatusGroup_StopsShortOfTheLastEditTime_AtTheOpeningSize()
+    {
+        var (_, window) = ComposeWithOwnConfig();
+        window.Show();
+        var toolbar = window.GetLogicalDescendants().OfType<ToolbarView>().Single();
+
+        toolbar.StatusText = "L: 3  Col: 1  Sel: 1 | 58,56";
+        toolbar.LastEditTime = new DateTime(2026, 12, 14, 6, 29, 0);
+        window.UpdateLayout();
+
+        double Left(Visual v) => v.TranslatePoint(default, toolbar)!.Value.X;
+        var texts = toolbar.GetVisualDescendants().OfType<TextBlock>().ToList();
+        var lastEdit = texts.Single(t => t.Text == "最后编辑：2026-12-14 06:29");
+        var status = texts.Single(t => t.Text == toolbar.StatusText);
+        var group = (Panel)status.Parent!;
+        Assert.True(group.ClipToBounds);
+        Assert.True(Left(group) + group.Bounds.Width <= Left(lastEdit));
+        Assert.True(Left(status) + status.Bounds.Width <= Left(lastEdit));
+        window.Close();
     }
 }
