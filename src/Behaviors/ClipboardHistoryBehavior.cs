@@ -216,11 +216,17 @@ public class ClipboardHistoryBehavior : Behavior<TextBox>
                         {
                             // 如果命令没有处理粘贴，则直接插入文本
                             var originalText = AssociatedObject.Text ?? string.Empty;
-                            // The text is inserted at the caret and the caret moves past it. "ab"
-                            // with caret 1 and "X" gives "aXb" with caret 2.
-                            var newText = originalText.Insert(AssociatedObject.CaretIndex, textToInsert);
+                            // The text replaces the selection, or is inserted at the caret when
+                            // nothing is selected, and the caret moves past it. "ab" with caret 1
+                            // and "X" gives "aXb" with caret 2.
+                            var selStart = Math.Min(AssociatedObject.SelectionStart, AssociatedObject.SelectionEnd);
+                            var selEnd = Math.Max(AssociatedObject.SelectionStart, AssociatedObject.SelectionEnd);
+                            var insertAt = selEnd > selStart ? selStart : AssociatedObject.CaretIndex;
+                            var newText = originalText.Remove(insertAt, selEnd > selStart ? selEnd - selStart : 0).Insert(insertAt, textToInsert);
                             AssociatedObject.Text = newText;
-                            AssociatedObject.CaretIndex += textToInsert.Length;
+                            AssociatedObject.CaretIndex = insertAt + textToInsert.Length;
+                            AssociatedObject.SelectionStart = AssociatedObject.CaretIndex;
+                            AssociatedObject.SelectionEnd = AssociatedObject.CaretIndex;
                         }
                         
                         // 确保焦点回到TextBox
