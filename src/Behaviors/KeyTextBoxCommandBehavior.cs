@@ -123,7 +123,7 @@ public class KeyTextBoxCommandBehavior : Behavior<TextBox>
         AssociatedObject.AddHandler(InputElement.KeyDownEvent, OnKeyDown, RoutingStrategies.Tunnel, handledEventsToo: false);
         // handledEventsToo is true so presses still arrive after the TextBox has marked them
         // handled.
-        AssociatedObject.AddHandler(InputElement.PointerPressedEvent, OnPointerPressed, RoutingStrategies.Bubble | RoutingStrategies.Tunnel, handledEventsToo: true);
+        AssociatedObject.AddHandler(InputElement.PointerPressedEvent, OnPointerPressed, RoutingStrategies.Bubble, handledEventsToo: true);
 
         // Avalonia of AssociatedObject doesn’t expose CaretIndexChanged.
         // Use an observable on the styled property instead.
@@ -159,7 +159,7 @@ public class KeyTextBoxCommandBehavior : Behavior<TextBox>
             if (CaretMovedCommand is null) return;
             if (click)
                 return;
-            if (CaretMovedCommand.CanExecute(AssociatedObject))
+            if (CaretMovedCommand.CanExecute(position))
             {
                 CaretMovedCommand.Execute(position);
                 click = false;
