@@ -546,9 +546,9 @@ internal static class EditHistoryDiffBuilder
                 case DiffOperationKind.Insert:
                     if (operation.NewLine is int insertedLineNumber)
                     {
-                        // The key here is the new line number, not an old one. It can overwrite an
-                        // old-line key with the same value, and the last write wins.
-                        map[insertedLineNumber] = insertedLineNumber;
+                        // The key here is the new line number, not an old one. It never replaces
+                        // an old-line key that is already present.
+                        map.TryAdd(insertedLineNumber, insertedLineNumber);
                     }
                     break;
             }
@@ -866,6 +866,7 @@ internal static class EditHistoryDiffBuilder
             if (oldCursor > 0 &&
                 newCursor > 1 &&
                 IsBlankLine(newLines[newCursor - 2]) &&
+                (oldCursor < 2 || !IsBlankLine(oldLines[oldCursor - 2])) &&
                 oldLines[oldCursor - 1] != newLines[newCursor - 1] &&
                 LinesAreVerySimilar(oldLines[oldCursor - 1], newLines[newCursor - 1]))
             {
@@ -894,6 +895,7 @@ internal static class EditHistoryDiffBuilder
             if (oldCursor > 1 &&
                 newCursor > 0 &&
                 SimilarLines(oldLines[oldCursor - 2], newLines[newCursor - 1]) &&
+                oldLines[oldCursor - 1] != newLines[newCursor - 1] &&
                 !SimilarLines(oldLines[oldCursor - 1], newLines[newCursor - 1]))
             {
                 reversedOperations.Add(new DiffOperation
@@ -920,17 +922,18 @@ internal static class EditHistoryDiffBuilder
             {
                 var oldLine = oldLines[oldCursor - 1];
                 var matchOffset = -1;
-                // Scans every new line back to the start of the file and keeps the last match it
-                // finds, which is the largest offset. When the old line appears more than once, it
-                // pairs with the earliest matching new line, and every new line after that match
-                // is emitted as an insert. For example, if old "x" is matched against new lines
-                // "x","a","x" with the cursor at 3, the offset is 2, so the last two new lines
-                // become inserts and "x" pairs with new line 1.
+                // Scans new lines back toward the start of the file and stops at the first match,
+                // which is the smallest offset. When the old line appears more than once, it
+                // pairs with the nearest matching new line, and only the new lines after that
+                // match are emitted as inserts. For example, if old "x" is matched against new
+                // lines "x","a","x" with the cursor at 3, the offset is 0, so no inserts are
+                // emitted and "x" pairs with new line 3.
                 for (var backward = 0; backward < newCursor; backward++)
                 {
                     if (oldLine == newLines[newCursor - 1 - backward])
                     {
                         matchOffset = backward;
+                        break;
                     }
                 }
 

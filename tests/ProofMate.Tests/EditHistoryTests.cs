@@ -41,6 +41,9 @@ public class EditHistoryTests
         Assert.Equal(
             [(EditHistoryChangeKind.None, "111"), (EditHistoryChangeKind.Delete, "222"), (EditHistoryChangeKind.None, "333"), (EditHistoryChangeKind.Insert, "444")],
             result.Lines.Select(l => (l.LineKind, l.Text)));
+
+        var numbered = EditHistoryDiffBuilder.BuildDiffResult("item 1\nitem 2", "item 1\nitem 2", [], EditHistoryCompareMode.OcrOriginal);
+        Assert.All(numbered.Lines, l => Assert.Equal(EditHistoryChangeKind.None, l.LineKind));
     }
 
     [Fact]
