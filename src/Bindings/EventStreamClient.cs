@@ -11,6 +11,7 @@ namespace Bindings;
 internal class EventStreamClient : IDisposable
 {
     private readonly HttpClient httpClient;
+    private readonly bool ownsClient;
     private CancellationTokenSource cancellationSource;
 
     public EventStreamClient(HttpClient client = null)
@@ -25,6 +26,7 @@ internal class EventStreamClient : IDisposable
         }
 
         httpClient = clientToUse;
+        ownsClient = client == null;
     }
 
     public async Task ReadEventsAsync(string url, Func<string, Task> onMessage = null, Func<Exception, Task> onError = null,
@@ -98,6 +100,7 @@ internal class EventStreamClient : IDisposable
     public void Dispose()
     {
         cancellationSource?.Dispose();
-        httpClient?.Dispose();
+        if (ownsClient)
+            httpClient?.Dispose();
     }
 }
