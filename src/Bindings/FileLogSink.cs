@@ -156,11 +156,11 @@ internal sealed class FileLogSink : Avalonia.Logging.ILogSink, IDisposable
                 }
             }
 
-            // Move current -> .log
+            // Move current -> .1.log
             if (System.IO.File.Exists(_currentFilePath))
             {
                 
-                System.IO.File.Move(_currentFilePath, System.IO.Path.Combine(_logDirectory, $"{DateTime.Now:yyyy-MM-dd}.log"));
+                System.IO.File.Move(_currentFilePath, System.IO.Path.Combine(_logDirectory, $"{DateTime.Now:yyyy-MM-dd}.1.log"));
             }
             this.OpenWriter();
         }
