@@ -10,8 +10,9 @@ public class CustomTextBox : Avalonia.Controls.TextBox
 
     protected override void OnKeyDown(KeyEventArgs e)
     {
-        // The base TextBox handles the key first, so the caret index checked below is the one
-        // after its handling.
+        // The caret index is read before the base TextBox handles the key, so the check below
+        // uses the position the key was pressed at.
+        var caretAtStart = CaretIndex == 0;
         base.OnKeyDown(e);
 
         // Enter（新建）
@@ -26,7 +27,7 @@ public class CustomTextBox : Avalonia.Controls.TextBox
 
         // Backspace（光标位于开头）
         if (e.Key == Key.Back
-            && CaretIndex == 0)
+            && caretAtStart)
         {
             e.Handled = true;
             BackspaceAtStart?.Invoke(this, e);
