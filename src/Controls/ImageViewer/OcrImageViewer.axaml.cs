@@ -181,8 +181,8 @@ namespace Peltebex.ProofMate.Controls.ImageViewer
                 double minTY = 200 - H_zoom;
                 double maxTY = vh - 200;
 
-                vm.TranslateX = Math.Clamp(vm.TranslateX, minTX, maxTX);
-                vm.TranslateY = Math.Clamp(vm.TranslateY, minTY, maxTY);
+                vm.TranslateX = Math.Clamp(vm.TranslateX, Math.Min(minTX, maxTX), maxTX);
+                vm.TranslateY = Math.Clamp(vm.TranslateY, Math.Min(minTY, maxTY), maxTY);
                 return;
             }
 
