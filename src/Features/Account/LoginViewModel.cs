@@ -298,7 +298,7 @@ public partial class LoginViewModel : ViewModelBase
                 await Dispatcher.UIThread.InvokeAsync(() => ToastManager?.ShowError(response.Error));
                 // A failed key login fetches a new image captcha, which also replaces the
                 // image-captcha id used by password login.
-                CaptchaImage = await PullCaptcha();
+                await Dispatcher.UIThread.InvokeAsync(async () => { CaptchaImage = await PullCaptcha(); });
                 return;
             }
 
