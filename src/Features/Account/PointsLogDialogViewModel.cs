@@ -60,9 +60,11 @@ public partial class PointsLogDialogViewModel : ViewModelBase
             // start of 1, the first call sends 1 and the second sends 2.
             _pageIndex++;
             await LoadLogsAsync(_isFirstLoad);
-            // This is cleared only after the await. A first load that ends in failure still counts
-            // as the first load and never records the total.
-            _isFirstLoad = false;
+        }
+        catch
+        {
+            _pageIndex--;
+            throw;
         }
         finally
         {
@@ -81,12 +83,14 @@ public partial class PointsLogDialogViewModel : ViewModelBase
         if (response is null)
         {
             LoadingText = TextTable.PointsLogLoadFailed();
+            _pageIndex--;
             return;
         }
 
         if (!response.IsSuccess())
         {
             LoadingText = response.Msg;
+            _pageIndex--;
             return;
         }
 
@@ -94,6 +98,7 @@ public partial class PointsLogDialogViewModel : ViewModelBase
         {
             // 首次加载后，从响应 meta 记下接口「总记录数」，缺失则视为未知
             _total = response.Meta?.Total ?? int.MaxValue;
+            _isFirstLoad = false;
         }
 
         List<UserPointsLogDto> data = response.Data ?? new List<UserPointsLogDto>();
