@@ -176,9 +176,8 @@ public partial class BackgroundTaskInfo : ObservableObject
         _uiDispatcher.Post(() =>
         {
             Status = BackgroundTaskStatus.Completed;
-            // Progress is set to 100, not to Total, so ProgressPercentage is 100 only when Total
-            // is 100.
-            Progress = 100;
+            // Progress is set to Total so ProgressPercentage reads 100; with no Total it is set to 100.
+            Progress = Total > 0 ? Total : 100;
             if (!string.IsNullOrEmpty(message))
             {
                 Message = message;
