@@ -3,7 +3,7 @@ namespace Peltebex.ProofMate.Features.Editor;
 public static class CaretStatusTextLogic
 {
     /// <summary>
-    /// Example: Format(3, 5, 0, 10, 10) gives "L: 3  Col: 5  Sel: 1 | 10,10".
+    /// Example: Format(3, 5, 0, 10, 10) gives "L: 3  Col: 5  Sel: 0 | 10,10".
     /// </summary>
     public static string Format(
         int line,
@@ -12,7 +12,7 @@ public static class CaretStatusTextLogic
         int selectionStart,
         int selectionEnd)
     {
-        var positionText = $"L: {line}  Col: {column}  Sel: {selectionLength + 1}";
+        var positionText = $"L: {line}  Col: {column}  Sel: {selectionLength}";
         return $"{positionText} | {selectionStart},{selectionEnd}";
     }
 }
