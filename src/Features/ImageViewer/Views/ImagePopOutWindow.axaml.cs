@@ -69,7 +69,7 @@ public partial class ImagePopOutWindow : Window
             Width = windowWidth;
             Height = windowHeight;
 
-            if (TryGetSavedWindowBounds(out PixelPoint position))
+            if (TryGetSavedWindowBounds(out PixelPoint position) && GetScreenForPosition(position) != null)
             {
                 // Uses the scaling of the screen that contains the saved centre, so the window
                 // reopens with the same centre even on a monitor with different DPI.
@@ -88,7 +88,7 @@ public partial class ImagePopOutWindow : Window
 
     private void ScheduleRestorePosition()
     {
-        if (!TryGetSavedWindowBounds(out PixelPoint savedCenter))
+        if (!TryGetSavedWindowBounds(out PixelPoint savedCenter) || GetScreenForPosition(savedCenter) == null)
         {
             return;
         }
