@@ -451,8 +451,8 @@ public sealed partial class ProjectMergeCompareViewModel : ViewModelBase
         }
 
         // The index is moved before the rebuild, so BuildDiffAsync reads the new conflict row. If
-        // the rebuild fails, _diff still holds the old file's text while the file name and summary
-        // show the new row.
+        // the rebuild fails, _diff is an empty diff while the file name and summary show the new
+        // row.
         _fileIndex = nextFileIndex;
         ClearSwitchHintState();
 
@@ -497,14 +497,9 @@ public sealed partial class ProjectMergeCompareViewModel : ViewModelBase
                 cancellationToken)
             .ConfigureAwait(false);
 
-        // A failed or empty load leaves the previous diff in place instead of clearing the view.
-        // The caller cannot tell from this method that the load failed.
-        if (diff == null)
-        {
-            return;
-        }
-
-        _diff = diff;
+        // A failed or empty load clears the view with an empty diff instead of keeping the previous
+        // one. The caller cannot tell from this method that the load failed.
+        _diff = diff ?? TextDiffer.Build(string.Empty, string.Empty);
         ApplySummary();
     }
 
