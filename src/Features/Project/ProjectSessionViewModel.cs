@@ -182,9 +182,11 @@ public class ProjectSessionViewModel : ViewModelBase
 
     public void InitConfigData(string path, bool useHis = false)
     {
-        // The task is discarded; failures surface only through whatever InitConfigDataAsync logs,
-        // and the caller continues before opening completes. useHis is not used.
-        _ = InitConfigDataAsync(path);
+        // The task is not awaited; failures are logged when it faults, and the caller continues
+        // before opening completes. useHis is not used.
+        _ = InitConfigDataAsync(path).ContinueWith(
+            t => AvaloniaLogExt.Error(t.Exception!.GetBaseException()),
+            TaskContinuationOptions.OnlyOnFaulted);
     }
 
     public async Task LoadFilesAsync(string folderPath, CancellationToken cancellationToken = default)
@@ -194,7 +196,9 @@ public class ProjectSessionViewModel : ViewModelBase
 
     public void LoadFiles(string folderPath)
     {
-        _ = LoadFilesAsync(folderPath);
+        _ = LoadFilesAsync(folderPath).ContinueWith(
+            t => AvaloniaLogExt.Error(t.Exception!.GetBaseException()),
+            TaskContinuationOptions.OnlyOnFaulted);
     }
 
     /// <summary>
@@ -229,13 +233,13 @@ public class ProjectSessionViewModel : ViewModelBase
         {
             if (_storage.IsPrfProjectOpen)
             {
-                // Only entries already bound to a stored image (ImageId > 0) can match. A match on
-                // the bare file name, ignoring case, is accepted as well as the full path, so two
-                // images with the same name in different folders resolve to the first one in the
-                // list.
+                // Only entries already bound to a stored image (ImageId > 0) can match. An entry
+                // with the full path wins; otherwise a match on the bare file name, ignoring case,
+                // is accepted and resolves to the first such entry in the list.
                 var matched = Files.FileList.FirstOrDefault(f => f.ImageId > 0 &&
-                    (string.Equals(f.FileName, System.IO.Path.GetFileName(filePath), StringComparison.OrdinalIgnoreCase)
-                    || string.Equals(f.FilePath, filePath, StringComparison.OrdinalIgnoreCase)));
+                    string.Equals(f.FilePath, filePath, StringComparison.OrdinalIgnoreCase))
+                    ?? Files.FileList.FirstOrDefault(f => f.ImageId > 0 &&
+                    string.Equals(f.FileName, System.IO.Path.GetFileName(filePath), StringComparison.OrdinalIgnoreCase));
                 if (matched != null)
                 {
                     return await _storage.LoadOcrDocumentAsync(matched.ImageId).ConfigureAwait(false);
