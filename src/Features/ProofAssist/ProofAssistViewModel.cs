@@ -145,7 +145,7 @@ public partial class ProofAssistViewModel(
 
             SelectSpellError = SpellErrors.First();
             // 检查是否有阻断性错误
-            if (rsp.Data.Any(e => e.BlockingAlert))
+            if (sorted.Any(e => e.BlockingAlert))
             {
                  // When automatic page turning runs with the alert dialog, answering Yes closes
                  // the panel and lets paging continue; answering No while AutoNext is on sets
