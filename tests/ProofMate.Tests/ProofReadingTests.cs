@@ -184,6 +184,11 @@ public class ProofReadingTests(StandInServer server)
 
         Assert.Empty(vm.Search.SearchNodes);
         Assert.False(vm.Search.IsReplaceInProgress);
+
+        vm.Files.FileList.Add(vm.Files.SelectedFile!);
+        await vm.Search.SearchAllCommand.ExecuteAsync(null);
+        Assert.Empty(vm.Search.SearchNodes);
+        Assert.False(vm.Search.IsReplaceInProgress);
     }
 
     [AvaloniaFact]

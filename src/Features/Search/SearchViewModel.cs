@@ -260,13 +260,13 @@ public partial class SearchViewModel(
         if (!CanReplaceAll || string.IsNullOrEmpty(SearchText) || Host.Files.FileList.Count == 0)
             return;
         
-        // Only an explicit No aborts; closing the box any other way proceeds with the bulk
+        // Only an explicit Yes proceeds; closing the box any other way aborts the bulk
         // replace.
         var result = await MessageBox.ShowWarningAsync("⚠️ 警告",
             "此操作将直接修改并保存所有文件的数据，原始对照图片保持不变。\n若 PRF 工作流处于封存状态，即使项目已加密，此过程也不会重新加密。\n\n请确认是否继续批量替换？",
             MessageBoxButton.YesNo);
 
-        if (result == MessageBoxResult.No)
+        if (result != MessageBoxResult.Yes)
             return;
 
         try
@@ -581,7 +581,19 @@ public partial class SearchViewModel(
         ReplaceProgressText = "当前页搜索已开始，正在读取本页 OCR 结果...";
         StringComparison comparison = IsCaseSensitive ? StringComparison.Ordinal : StringComparison.OrdinalIgnoreCase;
         RegexOptions regexOptions = IsCaseSensitive ? RegexOptions.None : RegexOptions.IgnoreCase;
-        var searchRegex = new Regex(IsRegex ? SearchText : Regex.Escape(SearchText), regexOptions);
+        Regex searchRegex;
+        try
+        {
+            searchRegex = new Regex(IsRegex ? SearchText : Regex.Escape(SearchText), regexOptions);
+        }
+        catch (RegexParseException ex)
+        {
+            // 无效的正则表达式：提示并结束搜索状态，批量替换不会一直被禁用
+            ((Exception)ex).Error();
+            _toastService.ShowError("SearchText不是有效的正则表达式！");
+            IsReplaceInProgress = false;
+            return;
+        }
         
         var ocrResultNode = new Node(SearchText);
 
