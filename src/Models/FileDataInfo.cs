@@ -10,11 +10,10 @@ namespace Peltebex.ProofMate.Models
     public partial class FileDataInfo : ObservableObject
     {
         /// <summary>
-        /// Captured once when the instance is created. FlushTime measures every duration from this
-        /// point, so each call adds the full time since creation, not the time since the previous
-        /// call.
+        /// Captured when the instance is created and moved forward by each FlushTime call, so each
+        /// call adds only the time since the previous call, or since creation for the first call.
         /// </summary>
-        private readonly DateTime _sessionStartTime = DateTime.Now;
+        private DateTime _sessionStartTime = DateTime.Now;
 
         [ObservableProperty]
         public partial int ImageId { get; set; }
@@ -216,8 +215,9 @@ namespace Peltebex.ProofMate.Models
         public void FlushTime(bool isReview, bool isSave = false)
         {
             DateTime now = DateTime.Now;
-            // Milliseconds since creation, truncated toward zero by the cast.
+            // Milliseconds since the previous flush or creation, truncated toward zero by the cast.
             long durationMs = (long)(now - _sessionStartTime).TotalMilliseconds;
+            _sessionStartTime = now;
 
             if (isReview)
             {
