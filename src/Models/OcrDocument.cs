@@ -543,6 +543,9 @@ public partial class OcrDocument : BaseObservableObject
         Words.Clear();
         // Stored lines are dropped too, so cleared lines cannot be restored by later inserts.
         _ocrData.Clear();
+        MarkContentDirty();
+        MarkLinePropertiesDirty();
+        OnPropertyChanged(nameof(IsModified));
     }
 
     public void RemoveWord(int index)
