@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.Diagnostics.CodeAnalysis;
@@ -70,6 +71,11 @@ public partial class BackgroundTaskManager : ObservableObject, IBackgroundTaskMa
         // still be waiting on the semaphore.
         var backgroundTask = ExecuteTaskAsync(taskInfo);
         _runningTasks[taskId] = backgroundTask;
+        backgroundTask.ContinueWith(t =>
+        {
+            _runningTasks.TryRemove(new KeyValuePair<string, Task>(taskId, t));
+            _uiDispatcher.Post(OnPropertyChanged);
+        }, TaskScheduler.Default);
 
         OnPropertyChanged();
     }
@@ -130,9 +136,9 @@ public partial class BackgroundTaskManager : ObservableObject, IBackgroundTaskMa
                 {
                     _uiDispatcher.Post(() =>
                     {
-                        // Progress is forced to 100 on completion so the bar is full even if the
-                        // job never reported its last step.
-                        taskInfo.Progress = 100;
+                        // Progress is set to Total on completion (100 with no Total) so the bar is
+                        // full even if the job never reported its last step.
+                        taskInfo.Progress = taskInfo.Total > 0 ? taskInfo.Total : 100;
                         taskInfo.UpdateStatus(BackgroundTaskStatus.Completed);
                     });
                 }
@@ -228,7 +234,13 @@ public partial class BackgroundTaskManager : ObservableObject, IBackgroundTaskMa
         });
         // The restarted job goes back through the semaphore, so it may wait behind another running
         // job.
-        _runningTasks[taskInfo.Id] = ExecuteTaskAsync(taskInfo);
+        var resumedTask = ExecuteTaskAsync(taskInfo);
+        _runningTasks[taskInfo.Id] = resumedTask;
+        resumedTask.ContinueWith(t =>
+        {
+            _runningTasks.TryRemove(new KeyValuePair<string, Task>(taskInfo.Id, t));
+            _uiDispatcher.Post(OnPropertyChanged);
+        }, TaskScheduler.Default);
         OnPropertyChanged();
     }
     
