@@ -107,7 +107,6 @@ public partial class ConfigService : BaseObservableObject, IConfigService
             Config = new AppConfig();
             _machineConfig = new MachineConfig { ConfigVersion = 1 };
             _activeUserId = null;
-            SaveConfig();
         }
     }
 
@@ -257,6 +256,7 @@ public partial class ConfigService : BaseObservableObject, IConfigService
         machine.ConfigVersion = 1;
         // A legacy file without a user id is stored under the profile id "local".
         string currentUserId = string.IsNullOrWhiteSpace(profile.IdStr) ? "local" : profile.IdStr!;
+        machine.LastLoggedInUserId = currentUserId;
         _machineConfig = machine;
         _activeUserId = currentUserId;
         Config = legacy;

@@ -26,6 +26,14 @@ public partial class ConfigAndMessageBoxTests
         Assert.Equal(ThemeModeEnum.Dark, second.Config.ThemeMode);
         Assert.Equal(PathExtensions.NormalizeFolderPath(dir), Assert.Single(second.Config.RecentFolders));
 
+        // A profile that fails to read once leaves the stored settings as they were.
+        var profile = new FileConfigStore(path).GetUserProfilePath("u1");
+        var profileJson = File.ReadAllText(profile);
+        File.WriteAllText(profile, "{");
+        Assert.False(NewService(path).Config.IsLoggedIn);
+        File.WriteAllText(profile, profileJson);
+        Assert.Equal(26, NewService(path).Config.FontSize);
+
         await second.ClearSessionAsync();
         Assert.False(NewService(path).Config.IsLoggedIn);
     }
