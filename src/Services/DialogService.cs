@@ -93,6 +93,7 @@ public class DialogService(IServiceProvider serviceProvider, DialogViewRegistry?
         var window = (T)_serviceProvider.GetRequiredService(typeof(T));
         // Clearing DataContext on close drops the window's reference to its view model.
         window.Closed += (_, _) => { window.DataContext = null; };
+        _windows[typeof(T)] = window;
 
         // The new window is owned by the active window, or failing that by the main window.
         // Outside a desktop lifetime _mainWindow.Value throws.
