@@ -65,9 +65,11 @@ public sealed class HttpApiClient : IHttpApiClient
         IReadOnlyDictionary<string, string>? queryParameters = null,
         CancellationToken cancellationToken = default)
     {
-        // This overload builds its query from the app version alone; the queryParameters argument
-        // never reaches the URL.
-        var q = new Dictionary<string, string> { [TextTable.qsf()] = MachineIdentifier.MachineInfoInstance.AppVersion };
+        // This overload adds the app version to the given query parameters.
+        var q = queryParameters is null
+            ? new Dictionary<string, string>()
+            : new Dictionary<string, string>(queryParameters);
+        q[TextTable.qsf()] = MachineIdentifier.MachineInfoInstance.AppVersion;
 
         using var request = new HttpRequestMessage(HttpMethod.Get, ApiClient.bie(url, q));
 
