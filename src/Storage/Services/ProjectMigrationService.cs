@@ -116,9 +116,9 @@ public sealed class ProjectMigrationService : IProjectMigrationService
 
             var fileDataMap = LoadLegacyFileData(sourceFolder);
             var imageFiles = ProjectImageHelper.EnumerateTopLevelImageFiles(sourceFolder);
-            // Resuming starts at the checkpoint's processed count. This assumes the image list
-            // enumerates in the same order as in the interrupted run.
-            var startIndex = checkpoint?.ProcessedCount ?? 0;
+            // Resuming walks the whole image list again. Images already in the project are
+            // skipped below, so images that failed in the interrupted run are retried.
+            var startIndex = 0;
             report.ProcessedImages = startIndex;
 
             for (var index = startIndex; index < imageFiles.Count; index++)
@@ -150,7 +150,7 @@ public sealed class ProjectMigrationService : IProjectMigrationService
                 }
 
                 // A checkpoint is saved after every image, including failed ones. ProcessedImages
-                // excludes failures, so a resume index can lag behind the real position.
+                // excludes failures.
                 await SaveCheckpointAsync(sourceFolder, targetPrfPath, fileName, report.ProcessedImages, report.TotalImages, "Running", null, cancellationToken).ConfigureAwait(false);
                 progress?.Report(report);
             }
