@@ -85,6 +85,12 @@ public sealed class ProjectStorageFacade
 
         if (path.EndsWith(".prf", StringComparison.OrdinalIgnoreCase))
         {
+            if (_repository.IsOpen)
+            {
+                await _debouncedSaver.FlushAsync(cancellationToken: cancellationToken).ConfigureAwait(false);
+                timer.Mark("刷新待写数据");
+            }
+
             await _repository.OpenProjectAsync(path, _userId, _userName, cancellationToken).ConfigureAwait(false);
             timer.Mark("打开 .prf");
             await _activityLogMigration.MigrateIfNeededAsync(
@@ -605,6 +611,7 @@ public sealed class ProjectStorageFacade
         var existingNames = existing
             .Select(c => ImageFileNameHelper.NormalizeForStorage(c.FileName))
             .ToHashSet(StringComparer.OrdinalIgnoreCase);
+        var basePageIndex = existing.Count == 0 ? 0 : existing.Max(c => c.PageIndex) + 1;
 
         var imported = 0;
         var skipped = new List<ImageImportSkip>();
@@ -634,7 +641,7 @@ public sealed class ProjectStorageFacade
                 {
                     FileName = fileName,
                     LocalFilePath = filePath,
-                    PageIndex = i,
+                    PageIndex = basePageIndex + i,
                     Width = width,
                     Height = height,
                     ImageData = imageData,
