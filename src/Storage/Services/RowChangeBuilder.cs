@@ -382,7 +382,10 @@ public static class RowChangeBuilder
         // run become plain inserts.
         string common = LongestCommonPrefix(baseline, runTexts[anchorIndex]);
         string inserted = runTexts[anchorIndex][common.Length..];
-        IReadOnlyList<EditHistoryDiffSegment> anchorSegments = TextDiffer2.BuildRangeInsertAndDeleteSegments(common, inserted);
+        string deleted = baseline[common.Length..];
+        IReadOnlyList<EditHistoryDiffSegment> anchorSegments = deleted.Length == 0
+            ? TextDiffer2.BuildRangeInsertAndDeleteSegments(common, inserted)
+            : TextDiffer2.BuildDiffSegments(baseline, runTexts[anchorIndex]);
 
         records.Add(CreateRecord(
             changeIndex++,
@@ -392,7 +395,7 @@ public static class RowChangeBuilder
             previousText: baseline,
             currentText: runTexts[anchorIndex],
             insertedText: inserted,
-            deletedText: string.Empty,
+            deletedText: deleted,
             anchorSegments));
 
         consumed.Add(anchorId);
