@@ -161,7 +161,7 @@ namespace Peltebex.ProofMate.ViewModels
             Dispatcher.UIThread.Post(() =>
             {
                 Status = BackgroundTaskStatus.Completed;
-                Progress = 100;
+                Progress = Total;
                 // As in UpdateStatus, a null or empty message leaves the last progress message in
                 // place.
                 if (!string.IsNullOrEmpty(message))
