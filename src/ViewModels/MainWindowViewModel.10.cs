@@ -83,7 +83,7 @@ public partial class MainWindowViewModel : ViewModelBase
         {
             // Minutes of work rounded up to one decimal place. For example, 0.43 minutes becomes
             // 4.3, its ceiling is 5, and the estimate is 0.5.
-            var minute = (decimal)(OcrDocument.CharCount / useConfig.Safe(u=>u.CharactersPerPage)) / Convert.ToDecimal(60) *
+            var minute = (decimal)OcrDocument.CharCount / useConfig.Safe(u=>u.CharactersPerPage) / Convert.ToDecimal(60) *
                          10;
             var roundedValue = (Math.Ceiling(minute) / 10);
             EstimatedProcessingTime = roundedValue;
