@@ -46,9 +46,9 @@ public partial class MainWindowViewModel : ViewModelBase
         {
             // 校验
             var uc = await ConfigService.Instance.GetUserConfigAsync();
-            // When IdType is on and the paragraph count check passes, saving stops here with a
+            // When IdType is on and the paragraph count check fails, saving stops here with a
             // warning and nothing is written.
-            if (uc.Safe(x => x.IdType) && OcrDocument.PassParagraphCount())
+            if (uc.Safe(x => x.IdType) && !OcrDocument.PassParagraphCount())
             {
                 WindowToastManager.Instance.ShowWarning(a.nf.kft());
                 return;
@@ -159,7 +159,16 @@ public partial class MainWindowViewModel : ViewModelBase
         var regexOptions = IsCaseSensitive ? RegexOptions.None : RegexOptions.IgnoreCase;
         // SearchText is used as a regex pattern, so characters such as parentheses or dots act as
         // regex syntax and an invalid pattern throws here.
-        var searchRegex = new Regex(SearchText, regexOptions);
+        Regex searchRegex;
+        try
+        {
+            searchRegex = new Regex(SearchText, regexOptions);
+        }
+        catch (ArgumentException)
+        {
+            IsReplaceInProgress = false;
+            throw;
+        }
         var paragraphNode = new Node(SearchText);
 
         // 执行直接替换操作
