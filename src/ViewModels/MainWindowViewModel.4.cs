@@ -67,6 +67,7 @@ public partial class MainWindowViewModel : ViewModelBase
         if (index <= 0)
             return;
 
+        SelectedFile.FlushTime(IsReviewMode, false);
         SelectedFile = FileList[index - 1];
         await LoadSelectedFileAsync(true);
     }
