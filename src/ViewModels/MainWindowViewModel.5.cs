@@ -103,6 +103,7 @@ public partial class MainWindowViewModel : ViewModelBase
                     {
                         ocrData.IsBatchReplaced = true;
                         file.LastEditTime = DateTime.Now;
+                        if (file == SelectedFile) lastProcessedFile = file;
                         // The result is written next to the source file, using the OCR result
                         // extension and wrapped in a success envelope.
                         await JsonFileHelper.SaveAsync(Path.ChangeExtension(file.FilePath, AppConfig.OcrResultFileExt), new OcrResult { Code = 200, Data = ocrData, Msg = "OK" }, Config.IdStr);
