@@ -206,7 +206,7 @@ public partial class MainWindowViewModel : ViewModelBase
                 // before the buffer is copied into a Bgra8888 bitmap. Rows do not overlap, so they
                 // can run in parallel.
                 Parallel.For(0, height, row => ConvertPixelRow(rawBytes, width, row));
-                var bitmap = new WriteableBitmap(new PixelSize(width, height), new Vector(300d, 300d), PixelFormat.Bgra8888, AlphaFormat.Unpremul);
+                using var bitmap = new WriteableBitmap(new PixelSize(width, height), new Vector(300d, 300d), PixelFormat.Bgra8888, AlphaFormat.Unpremul);
                 using (var frameBuffer = bitmap.Lock())
                 {
                     // This copies the whole buffer in one call, which assumes the frame buffer has
