@@ -195,7 +195,7 @@ public partial class MainWindowViewModel : ViewModelBase
             SelectSpellError = SpellErrors.First();
 
             // 检查是否有藏文相关错误
-            bool hasTibetan = response.Data.Any(x => TibetanTextUtils.IsTibetanWord(x.Word[0]));
+            bool hasTibetan = errors.Any(x => TibetanTextUtils.IsTibetanWord(x.Word[0]));
             // A paste with Tibetan errors asks the user; answering Yes clears the error state even
             // though errors were found.
             if (hasTibetan && isAutoSpellCheck && isPaste)
