@@ -48,11 +48,8 @@ namespace Peltebex.ProofMate.ViewModels
             _loadingComplete = true;
             try
             {
-                // Advanced before the request, which sends _page - 1: the first call moves _page
-                // to 2 and asks for page 1.
-                _page++;
+                // The request sends _page, which moves on only after a successful response.
                 await LoadDataAsync(_isFirstLoad);
-                _isFirstLoad = false;
             }
             finally
             {
@@ -63,7 +60,7 @@ namespace Peltebex.ProofMate.ViewModels
         private async Task LoadDataAsync(bool isFirst)
         {
             var token = ConfigService.Instance.Config.Token;
-            var response = await Singleton<UserPointsService>.Instance.GetLogsAsync(token, _page - 1, PageSize, "LoadPointsLogDatasetIds", 1);
+            var response = await Singleton<UserPointsService>.Instance.GetLogsAsync(token, _page, PageSize, "LoadPointsLogDatasetIds", 1);
             if (response == null)
             {
                 LoadingText = "无数据";
@@ -75,11 +72,14 @@ namespace Peltebex.ProofMate.ViewModels
                 return;
             }
 
+            _page++;
+
             // The total is taken only from the first response and stays int.MaxValue if that one
             // has none.
             if (isFirst)
             {
                 _total = response.Meta?.Total ?? int.MaxValue;
+                _isFirstLoad = false;
             }
 
             var list = response.Data ?? [];
