@@ -706,6 +706,8 @@ public partial class DocumentWorkflowViewModel : ViewModelBase
     {
         await this.PromptSaveIfModifiedAsync(async () =>
         {
+            this.Host.Files.SelectedFile?.FlushTime(this.Host.Shell.IsReviewMode, false);
+
             if (this.MoveSelectedFileToEditableNeighborAsync(-1))
             {
                 await this.OpenFileAsync();
