@@ -28,11 +28,9 @@ public static class ApiClient
     /// <summary>
     /// 把参数拼到地址的查询串上（已有查询串时用 &amp; 连接）。
     /// </summary>
-    public static string bie(string url, Dictionary<string, string> parameters) => url.AppendQueryString(parameters);
+    public static string BuildUrl(string url, Dictionary<string, string> parameters) => url.AppendQueryString(parameters);
 
-    public static string BuildUrl(string url, Dictionary<string, string> parameters) => bie(url, parameters);
-
-    public static string CreateCompleteUrl(string url, Dictionary<string, string> parameters) => bie(url, parameters);
+    public static string CreateCompleteUrl(string url, Dictionary<string, string> parameters) => BuildUrl(url, parameters);
 
     public static Task<T> GetJsonAsync<T>(string url, string token) => Client.GetAsync<T>(url, token);
 

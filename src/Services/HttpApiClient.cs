@@ -40,7 +40,7 @@ public sealed class HttpApiClient : IHttpApiClient
         IReadOnlyDictionary<string, string>? queryParameters = null,
         CancellationToken cancellationToken = default)
     {
-        // Copying into a new Dictionary gives ApiClient.bie a mutable map and turns a null
+        // Copying into a new Dictionary gives ApiClient.BuildUrl a mutable map and turns a null
         // argument into an empty query.
         var q = queryParameters is null
             ? new Dictionary<string, string>()
@@ -48,7 +48,7 @@ public sealed class HttpApiClient : IHttpApiClient
 
         // Headers are added one by one rather than through AddAuthHeaders, so no token header is
         // ever sent from this overload.
-        using var request = new HttpRequestMessage(HttpMethod.Get, ApiClient.bie(url, q));
+        using var request = new HttpRequestMessage(HttpMethod.Get, ApiClient.BuildUrl(url, q));
         
         request.Headers.Add(TextTable.pyn(), MachineIdentifier.MachineInfoInstance.AppVersion);
         request.Headers.Add(TextTable.pwc(), Utils.GetRequestClientTypeId().ToString());
@@ -71,7 +71,7 @@ public sealed class HttpApiClient : IHttpApiClient
             : new Dictionary<string, string>(queryParameters);
         q[TextTable.qsf()] = MachineIdentifier.MachineInfoInstance.AppVersion;
 
-        using var request = new HttpRequestMessage(HttpMethod.Get, ApiClient.bie(url, q));
+        using var request = new HttpRequestMessage(HttpMethod.Get, ApiClient.BuildUrl(url, q));
 
         AddAuthHeaders(request, token);
 
@@ -92,7 +92,7 @@ public sealed class HttpApiClient : IHttpApiClient
         // The Dictionary constructor throws ArgumentNullException when queryParameters is null,
         // unlike the GetAsync overload above.
         var q = new Dictionary<string, string>(queryParameters);
-        var response = await dta.GetAsync(ApiClient.bie(url, q), cancellationToken);
+        var response = await dta.GetAsync(ApiClient.BuildUrl(url, q), cancellationToken);
         response.EnsureSuccessStatusCode();
         // The caller owns the returned stream and must dispose it; the response object itself is
         // never disposed here.
@@ -154,7 +154,7 @@ public sealed class HttpApiClient : IHttpApiClient
     }
 
     public Task<ApiResponse<T>> PostFileWithHeaderAsync<T>(string url, Stream fileStream, string fileName, string language, string token, string encryptedType = "2", CancellationToken cancellationToken = default)
-        => PostMultipartAsync<T>(ApiClient.bie(url, new Dictionary<string, string> { ["encryptedType"] = encryptedType }), fileStream, string.Empty, fileName, language, token, token, cancellationToken);
+        => PostMultipartAsync<T>(ApiClient.BuildUrl(url, new Dictionary<string, string> { ["encryptedType"] = encryptedType }), fileStream, string.Empty, fileName, language, token, token, cancellationToken);
 
     public async Task<HttpResponseMessage> PostRawAsync(string url, HttpContent content, CancellationToken cancellationToken = default)
     {
