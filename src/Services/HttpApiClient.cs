@@ -16,8 +16,8 @@ namespace Peltebex.ProofMate.Services;
 /// </summary>
 public sealed class HttpApiClient : IHttpApiClient
 {
-    private readonly HttpClient dta;
-    private readonly JsonSerializerOptions dtb;
+    private readonly HttpClient _httpClient;
+    private readonly JsonSerializerOptions _jsonOptions;
 
     public HttpApiClient(HttpClient? client = null)
     {
@@ -25,8 +25,8 @@ public sealed class HttpApiClient : IHttpApiClient
         // The 180-second timeout is set only on a client built here; a client passed in keeps its
         // own timeout.
         if (client == null) c.Timeout = TimeSpan.FromSeconds(180);
-        dta = c;
-        dtb = new JsonSerializerOptions
+        _httpClient = c;
+        _jsonOptions = new JsonSerializerOptions
         {
             PropertyNamingPolicy       = JsonNamingPolicy.CamelCase,
             PropertyNameCaseInsensitive = true,
@@ -54,9 +54,9 @@ public sealed class HttpApiClient : IHttpApiClient
         request.Headers.Add(TextTable.pwc(), Utils.GetRequestClientTypeId().ToString());
         request.Headers.Add(TextTable.pyo(), TextTable.ohq());
         
-        var response = await dta.SendAsync(request, cancellationToken);
+        var response = await _httpClient.SendAsync(request, cancellationToken);
         response.EnsureSuccessStatusCode();
-        return await response.Content.ReadFromJsonAsync<T>(dtb, cancellationToken);
+        return await response.Content.ReadFromJsonAsync<T>(_jsonOptions, cancellationToken);
     }
 
     public async Task<T> GetAsync<T>(
@@ -77,8 +77,8 @@ public sealed class HttpApiClient : IHttpApiClient
 
         // No status check here, so an error response is still parsed as T and may throw a
         // JsonException instead of HttpRequestException.
-        var response = await dta.SendAsync(request, cancellationToken);
-        return await response.Content.ReadFromJsonAsync<T>(dtb, cancellationToken);
+        var response = await _httpClient.SendAsync(request, cancellationToken);
+        return await response.Content.ReadFromJsonAsync<T>(_jsonOptions, cancellationToken);
     }
 
     public Task<T> GetWithTokenAsync<T>(string url, string token, CancellationToken cancellationToken = default)
@@ -92,7 +92,7 @@ public sealed class HttpApiClient : IHttpApiClient
         // The Dictionary constructor throws ArgumentNullException when queryParameters is null,
         // unlike the GetAsync overload above.
         var q = new Dictionary<string, string>(queryParameters);
-        var response = await dta.GetAsync(ApiClient.BuildUrl(url, q), cancellationToken);
+        var response = await _httpClient.GetAsync(ApiClient.BuildUrl(url, q), cancellationToken);
         response.EnsureSuccessStatusCode();
         // The caller owns the returned stream and must dispose it; the response object itself is
         // never disposed here.
@@ -103,7 +103,7 @@ public sealed class HttpApiClient : IHttpApiClient
     /// Sends none of the version or client-type headers and throws on a non-success status.
     /// </summary>
     public Task<string> GetStringAsync(string url, CancellationToken cancellationToken = default)
-        => dta.GetStringAsync(url, cancellationToken);
+        => _httpClient.GetStringAsync(url, cancellationToken);
 
     public async Task<TResponse> PostAsync<TRequest, TResponse>(
         string url,
@@ -112,9 +112,9 @@ public sealed class HttpApiClient : IHttpApiClient
     {
         // The payload is serialized with the shared camelCase options, so property names on the
         // wire are camelCase.
-        var response = await dta.PostAsJsonAsync(url, payload, dtb, cancellationToken);
+        var response = await _httpClient.PostAsJsonAsync(url, payload, _jsonOptions, cancellationToken);
         response.EnsureSuccessStatusCode();
-        return await response.Content.ReadFromJsonAsync<TResponse>(dtb, cancellationToken);
+        return await response.Content.ReadFromJsonAsync<TResponse>(_jsonOptions, cancellationToken);
     }
 
     public async Task<ApiResponse<T>> PostMultipartAsync<T>(string url, Stream fileStream, string contentType, string fileName, string p1, string p2, string? token,
@@ -137,7 +137,7 @@ public sealed class HttpApiClient : IHttpApiClient
 
         request.Content = content;
         AddAuthHeaders(request, token);
-        var response = await dta.SendAsync(request, cancellationToken);
+        var response = await _httpClient.SendAsync(request, cancellationToken);
 
         // Reads with default options rather than the shared ones, so camelCase names and numbers
         // in strings are handled differently.
@@ -158,7 +158,7 @@ public sealed class HttpApiClient : IHttpApiClient
 
     public async Task<HttpResponseMessage> PostRawAsync(string url, HttpContent content, CancellationToken cancellationToken = default)
     {
-        var response = await dta.PostAsync(url, content, cancellationToken);
+        var response = await _httpClient.PostAsync(url, content, cancellationToken);
         response.EnsureSuccessStatusCode();
         // Returned undisposed; the caller owns the response and its content.
         return response;
@@ -170,13 +170,13 @@ public sealed class HttpApiClient : IHttpApiClient
     {
         using var request = new HttpRequestMessage(HttpMethod.Post, url)
         {
-            Content = JsonContent.Create(payload, options: dtb)
+            Content = JsonContent.Create(payload, options: _jsonOptions)
         };
 
         AddAuthHeaders(request, token);
 
         // A failing status still yields a result; Data then holds the error body stream.
-        var response = await dta.SendAsync(request, cancellationToken);
+        var response = await _httpClient.SendAsync(request, cancellationToken);
         return new ApiResponse<Stream>()
         {
             Data = await response.Content.ReadAsStreamAsync(cancellationToken),
@@ -193,16 +193,16 @@ public sealed class HttpApiClient : IHttpApiClient
     {
         using var request = new HttpRequestMessage(HttpMethod.Post, url)
         {
-            Content = JsonContent.Create(payload, options: dtb)
+            Content = JsonContent.Create(payload, options: _jsonOptions)
         };
 
         // Called without a token, so only the version, client-type and constant headers are sent.
         AddAuthHeaders(request);
 
-        var response = await dta.SendAsync(request, cancellationToken);
+        var response = await _httpClient.SendAsync(request, cancellationToken);
         return new ApiResponse<TResponse>()
         {
-            Data = await response.Content.ReadFromJsonAsync<TResponse>(dtb, cancellationToken),
+            Data = await response.Content.ReadFromJsonAsync<TResponse>(_jsonOptions, cancellationToken),
             Headers = response.Headers,
             ContentHeaders = response.Content.Headers,
             StatusCode = response.StatusCode
