@@ -187,7 +187,7 @@ public sealed class MacDockMenuService : IMacDockMenuService
             // The window is raised first so the confirmation dialog is visible.
             BringToFront();
 
-            var result = ProjectLookup.kcy(null, null) is not null
+            var result = ProjectLookup.FindHostWindow(null, null) is not null
                 ? await MessageBox.ShowQuestionHostAsync(
                     MacDockLocalization.ClearRecent,
                     MacDockLocalization.ConfirmClear,

@@ -11,7 +11,7 @@ public static class ProjectLookup
     /// 返回当前可见的主窗口；没有时返回 null，调用方改用轻提示或独立弹窗。
     /// 调用方按宿主标识和窗口查找时都传 null，即取主窗口。
     /// </summary>
-    public static Window? kcy(string? hostId, int? topLevelHashCode)
+    public static Window? FindHostWindow(string? hostId, int? topLevelHashCode)
     {
         var mainWindow = (Application.Current?.ApplicationLifetime as IClassicDesktopStyleApplicationLifetime)?.MainWindow;
         return mainWindow is { IsVisible: true } ? mainWindow : null;

@@ -135,11 +135,11 @@ public partial class ProjectFolderViewModel : ViewModelBase
     }
 
     /// <summary>
-    /// The message is a toast when ProjectLookup.kcy returns null, otherwise a dialog.
+    /// The message is a toast when ProjectLookup.FindHostWindow returns null, otherwise a dialog.
     /// </summary>
     private async Task ShowProjectMissingError()
     {
-        if (ProjectLookup.kcy(null, null) == null)
+        if (ProjectLookup.FindHostWindow(null, null) == null)
         {
             _toastService.ShowError(ProjectMissingMessage);
             return;
