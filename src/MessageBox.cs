@@ -13,15 +13,9 @@ namespace Peltebex.ProofMate;
 public static class MessageBox
 {
     /// <summary>
-    /// 工程压缩包密码。导出写包、打开工程解包、拆分与合并读包用的是同一个值，三个常量必须相同。
+    /// 工程压缩包密码。导出写包、打开工程解包、拆分与合并读包用的是同一个值。
     /// </summary>
-    public const string bms = "校对宝工程";
-
-    /// <inheritdoc cref="bms"/>
-    public const string PasswordForUnzipping = bms;
-
-    /// <inheritdoc cref="bms"/>
-    public const string Confirm = bms;
+    public const string PasswordForUnzipping = "校对宝工程";
 
     public static Task<MessageBoxResult> ShowErrorHostAsync(string title, string message, MessageBoxButton button = MessageBoxButton.OK)
         => ShowAsync(WindowHelper.GetActiveMainWindow(), message, title, MessageBoxIcon.Error, button);

@@ -62,7 +62,7 @@ public class SplitMergeTests
         using var closed = new OcrRepository(new SqliteConnectionFactory());
 
         var error = await Assert.ThrowsAsync<InvalidOperationException>(() => service.ExecuteAsync(
-            closed, "1002", ["lane.zip"], 0, MessageBox.bms, MergeConflictPolicy.LockBased, null));
+            closed, "1002", ["lane.zip"], 0, MessageBox.PasswordForUnzipping, MergeConflictPolicy.LockBased, null));
 
         Assert.Equal("请先打开或创建合并目标工程。", error.Message);
     }
@@ -117,7 +117,7 @@ public class SplitMergeTests
         var lanes = new List<string[]>();
         foreach (var zip in zips)
         {
-            using var lane = await project._provider.GetRequiredService<ProjectMergeService>().OpenImportZipAsync(zip, 0, "1001", MessageBox.bms);
+            using var lane = await project._provider.GetRequiredService<ProjectMergeService>().OpenImportZipAsync(zip, 0, "1001", MessageBox.PasswordForUnzipping);
             lanes.Add(await PagesAsync(project, lane.Repository));
         }
         Assert.Equal([["p1:one"], ["p3:three", "p4:four"], ["p2:two", "p5:five"]], lanes);

@@ -277,7 +277,7 @@ public partial class ProjectFolderViewModel : ViewModelBase
             {
                 await Task.Run(delegate ()
                 {
-                    ExtractZip(filePath, Host.Files.CurrentFolderPath, MessageBox.bms, progressDialog);
+                    ExtractZip(filePath, Host.Files.CurrentFolderPath, MessageBox.PasswordForUnzipping, progressDialog);
                 });
 
                 // Posted rather than awaited, so the dialog can update while loading continues.
@@ -491,7 +491,7 @@ public partial class ProjectFolderViewModel : ViewModelBase
             {
                 await Task.Run(delegate ()
                 {
-                    ExtractZip(filePath, folder, MessageBox.bms, progressDialog);
+                    ExtractZip(filePath, folder, MessageBox.PasswordForUnzipping, progressDialog);
                 });
 
                 Dispatcher.UIThread.Post(delegate

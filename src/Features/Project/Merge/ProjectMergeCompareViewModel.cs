@@ -257,7 +257,7 @@ public sealed partial class ProjectMergeCompareViewModel : ViewModelBase
                     context.ZipPaths[row.SourceZipIndex],
                     row.SourceZipIndex,
                     context.UserId,
-                    MessageBox.Confirm,
+                    MessageBox.PasswordForUnzipping,
                     cancellationToken)
                 .ConfigureAwait(false);
 

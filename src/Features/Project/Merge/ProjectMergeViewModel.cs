@@ -111,7 +111,7 @@ public partial class ProjectMergeViewModel : ViewModelBase
                 openedProjectPath = await _mergeService.PrepareMergeTargetFromFirstZipAsync(
                     _zipPaths[0],
                     _host.Config.IdStr,
-                    MessageBox.bms).ConfigureAwait(false);
+                    MessageBox.PasswordForUnzipping).ConfigureAwait(false);
                 await _host.OpenProjectAsync(openedProjectPath).ConfigureAwait(false);
             }
 
@@ -124,7 +124,7 @@ public partial class ProjectMergeViewModel : ViewModelBase
                 _host.Config.IdStr,
                 _zipPaths,
                 needsOpenTarget ? 1 : 0,
-                MessageBox.bms,
+                MessageBox.PasswordForUnzipping,
                 policy,
                 progress).ConfigureAwait(false);
 
@@ -402,7 +402,7 @@ public partial class ProjectMergeViewModel : ViewModelBase
                 _zipPaths[row.SourceZipIndex],
                 row.SourceZipIndex,
                 _host.Config.IdStr,
-                MessageBox.bms);
+                MessageBox.PasswordForUnzipping);
 
             await _mergeService.ApplyConflictResolutionAsync(
                 _projectStorage.Repository,

@@ -366,7 +366,7 @@ public partial class ProjectSplitViewModel(
                         _host.Config.IdStr,
                         baseDir,
                         lanes,
-                        MessageBox.bms).ConfigureAwait(false);
+                        MessageBox.PasswordForUnzipping).ConfigureAwait(false);
                     // The progress loop runs only after ExecuteAsync has returned, so the per-part
                     // steps are all reported after the export is done; the callback passed to the
                     // service is empty.
