@@ -92,14 +92,14 @@ public class ProjectSessionViewModel : ViewModelBase
         await ReloadFileListAsync(cancellationToken).ConfigureAwait(false);
         _stage.Mark("ReloadFileList");
         // 导入过程中若有文件因平台/编码限制被跳过，立即以 Toast 告知用户，
-        // 避免"导入多少就有多少"的错觉（详见 #159）。
+        // 避免"导入多少就有多少"的错觉。
         ReportImportSkips(result.ImportResult);
         _stage.Mark("ReportImportSkips");
     }
 
     /// <summary>
     /// 将导入流程收集到的"被跳过原因"汇总为一条 Toast，并写入日志以便排查。
-    /// 没有跳过文件时不弹出，避免干扰用户（详见 #159）。
+    /// 没有跳过文件时不弹出，避免干扰用户。
     /// </summary>
     private void ReportImportSkips(ImageImportResult? result)
     {
@@ -139,7 +139,7 @@ public class ProjectSessionViewModel : ViewModelBase
     }
 
     /// <summary>
-    /// 诊断用：记录不在 prf 包中且本地文件不存在的项，#161。
+    /// 诊断用：记录不在 prf 包中且本地文件不存在的项。
     /// </summary>
     private void LogSuspiciousFiles(System.Collections.Generic.IReadOnlyList<FileDataInfo> files)
     {
@@ -176,7 +176,7 @@ public class ProjectSessionViewModel : ViewModelBase
             return;
         }
 
-        // 已打开项目时只同步工作流，不回写 FileList —— 避免清空已加载的图片列表（#161）
+        // 已打开项目时只同步工作流，不回写 FileList —— 避免清空已加载的图片列表
         await SyncWorkflowsAsync(cancellationToken).ConfigureAwait(false);
     }
 
