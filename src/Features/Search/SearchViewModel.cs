@@ -226,7 +226,7 @@ public partial class SearchViewModel(
                 }
                 catch (RegexParseException ex)
                 {
-                    ((Exception)ex).Error();
+                    ex.Error();
                     _toastService.ShowError("SearchText不是有效的正则表达式！");
                     return;
                 }
@@ -330,7 +330,7 @@ public partial class SearchViewModel(
                             }
                             catch (RegexParseException ex)
                             {
-                                ((Exception)ex).Error();
+                                ex.Error();
                                 _toastService.ShowError("SearchText不是有效的正则表达式！");
                                 // An invalid pattern leaves the whole worker here: nothing is
                                 // saved for any file, info.json or the workflow is not written,
@@ -476,7 +476,7 @@ public partial class SearchViewModel(
         catch (RegexParseException ex)
         {
             // 无效的正则表达式：提示其错误信息，结束搜索状态
-            ((Exception)ex).Error();
+            ex.Error();
             _toastService.ShowError("SearchText不是有效的正则表达式！" + ex.Message);
             IsReplaceInProgress = false;
         }
@@ -589,7 +589,7 @@ public partial class SearchViewModel(
         catch (RegexParseException ex)
         {
             // 无效的正则表达式：提示并结束搜索状态，批量替换不会一直被禁用
-            ((Exception)ex).Error();
+            ex.Error();
             _toastService.ShowError("SearchText不是有效的正则表达式！");
             IsReplaceInProgress = false;
             return;
