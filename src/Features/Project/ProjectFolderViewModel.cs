@@ -135,11 +135,11 @@ public partial class ProjectFolderViewModel : ViewModelBase
     }
 
     /// <summary>
-    /// The message is a toast when ProjectLookup.kcy returns null, otherwise a dialog.
+    /// The message is a toast when ProjectLookup.FindHostWindow returns null, otherwise a dialog.
     /// </summary>
     private async Task ShowProjectMissingError()
     {
-        if (ProjectLookup.kcy(null, null) == null)
+        if (ProjectLookup.FindHostWindow(null, null) == null)
         {
             _toastService.ShowError(ProjectMissingMessage);
             return;
@@ -277,7 +277,7 @@ public partial class ProjectFolderViewModel : ViewModelBase
             {
                 await Task.Run(delegate ()
                 {
-                    ExtractZip(filePath, Host.Files.CurrentFolderPath, MessageBox.bms, progressDialog);
+                    ExtractZip(filePath, Host.Files.CurrentFolderPath, MessageBox.PasswordForUnzipping, progressDialog);
                 });
 
                 // Posted rather than awaited, so the dialog can update while loading continues.
@@ -491,7 +491,7 @@ public partial class ProjectFolderViewModel : ViewModelBase
             {
                 await Task.Run(delegate ()
                 {
-                    ExtractZip(filePath, folder, MessageBox.bms, progressDialog);
+                    ExtractZip(filePath, folder, MessageBox.PasswordForUnzipping, progressDialog);
                 });
 
                 Dispatcher.UIThread.Post(delegate

@@ -92,14 +92,14 @@ public class ProjectSessionViewModel : ViewModelBase
         await ReloadFileListAsync(cancellationToken).ConfigureAwait(false);
         _stage.Mark("ReloadFileList");
         // 导入过程中若有文件因平台/编码限制被跳过，立即以 Toast 告知用户，
-        // 避免"导入多少就有多少"的错觉（详见 #159）。
+        // 避免"导入多少就有多少"的错觉。
         ReportImportSkips(result.ImportResult);
         _stage.Mark("ReportImportSkips");
     }
 
     /// <summary>
     /// 将导入流程收集到的"被跳过原因"汇总为一条 Toast，并写入日志以便排查。
-    /// 没有跳过文件时不弹出，避免干扰用户（详见 #159）。
+    /// 没有跳过文件时不弹出，避免干扰用户。
     /// </summary>
     private void ReportImportSkips(ImageImportResult? result)
     {
@@ -139,7 +139,7 @@ public class ProjectSessionViewModel : ViewModelBase
     }
 
     /// <summary>
-    /// 诊断用：记录不在 prf 包中且本地文件不存在的项，#161。
+    /// 诊断用：记录不在 prf 包中且本地文件不存在的项。
     /// </summary>
     private void LogSuspiciousFiles(System.Collections.Generic.IReadOnlyList<FileDataInfo> files)
     {
@@ -176,15 +176,17 @@ public class ProjectSessionViewModel : ViewModelBase
             return;
         }
 
-        // 已打开项目时只同步工作流，不回写 FileList —— 避免清空已加载的图片列表（#161）
+        // 已打开项目时只同步工作流，不回写 FileList —— 避免清空已加载的图片列表
         await SyncWorkflowsAsync(cancellationToken).ConfigureAwait(false);
     }
 
     public void InitConfigData(string path, bool useHis = false)
     {
-        // The task is discarded; failures surface only through whatever InitConfigDataAsync logs,
-        // and the caller continues before opening completes. useHis is not used.
-        _ = InitConfigDataAsync(path);
+        // The task is not awaited; failures are logged when it faults, and the caller continues
+        // before opening completes. useHis is not used.
+        _ = InitConfigDataAsync(path).ContinueWith(
+            t => AvaloniaLogExt.Error(t.Exception!.GetBaseException()),
+            TaskContinuationOptions.OnlyOnFaulted);
     }
 
     public async Task LoadFilesAsync(string folderPath, CancellationToken cancellationToken = default)
@@ -194,7 +196,9 @@ public class ProjectSessionViewModel : ViewModelBase
 
     public void LoadFiles(string folderPath)
     {
-        _ = LoadFilesAsync(folderPath);
+        _ = LoadFilesAsync(folderPath).ContinueWith(
+            t => AvaloniaLogExt.Error(t.Exception!.GetBaseException()),
+            TaskContinuationOptions.OnlyOnFaulted);
     }
 
     /// <summary>
@@ -229,13 +233,13 @@ public class ProjectSessionViewModel : ViewModelBase
         {
             if (_storage.IsPrfProjectOpen)
             {
-                // Only entries already bound to a stored image (ImageId > 0) can match. A match on
-                // the bare file name, ignoring case, is accepted as well as the full path, so two
-                // images with the same name in different folders resolve to the first one in the
-                // list.
+                // Only entries already bound to a stored image (ImageId > 0) can match. An entry
+                // with the full path wins; otherwise a match on the bare file name, ignoring case,
+                // is accepted and resolves to the first such entry in the list.
                 var matched = Files.FileList.FirstOrDefault(f => f.ImageId > 0 &&
-                    (string.Equals(f.FileName, System.IO.Path.GetFileName(filePath), StringComparison.OrdinalIgnoreCase)
-                    || string.Equals(f.FilePath, filePath, StringComparison.OrdinalIgnoreCase)));
+                    string.Equals(f.FilePath, filePath, StringComparison.OrdinalIgnoreCase))
+                    ?? Files.FileList.FirstOrDefault(f => f.ImageId > 0 &&
+                    string.Equals(f.FileName, System.IO.Path.GetFileName(filePath), StringComparison.OrdinalIgnoreCase));
                 if (matched != null)
                 {
                     return await _storage.LoadOcrDocumentAsync(matched.ImageId).ConfigureAwait(false);
