@@ -69,13 +69,7 @@ public partial class BackgroundTaskManager : ObservableObject, IBackgroundTaskMa
         TaskList.Add(taskInfo);
         // The returned task is stored only to be awaited by pause and cancel; the job itself may
         // still be waiting on the semaphore.
-        var backgroundTask = ExecuteTaskAsync(taskInfo);
-        _runningTasks[taskId] = backgroundTask;
-        backgroundTask.ContinueWith(t =>
-        {
-            _runningTasks.TryRemove(new KeyValuePair<string, Task>(taskId, t));
-            _uiDispatcher.Post(OnPropertyChanged);
-        }, TaskScheduler.Default);
+        TrackRunningTask(taskId, ExecuteTaskAsync(taskInfo));
 
         OnPropertyChanged();
     }
@@ -234,14 +228,22 @@ public partial class BackgroundTaskManager : ObservableObject, IBackgroundTaskMa
         });
         // The restarted job goes back through the semaphore, so it may wait behind another running
         // job.
-        var resumedTask = ExecuteTaskAsync(taskInfo);
-        _runningTasks[taskInfo.Id] = resumedTask;
-        resumedTask.ContinueWith(t =>
+        TrackRunningTask(taskInfo.Id, ExecuteTaskAsync(taskInfo));
+        OnPropertyChanged();
+    }
+
+    /// <summary>
+    /// A job that ends before it is stored here (free semaphore, no await) has already run its
+    /// finally, so the entry is removed again once the task ends, unless a rerun replaced it.
+    /// </summary>
+    private void TrackRunningTask(string taskId, Task task)
+    {
+        _runningTasks[taskId] = task;
+        task.ContinueWith(t =>
         {
-            _runningTasks.TryRemove(new KeyValuePair<string, Task>(taskInfo.Id, t));
+            _runningTasks.TryRemove(new KeyValuePair<string, Task>(taskId, t));
             _uiDispatcher.Post(OnPropertyChanged);
         }, TaskScheduler.Default);
-        OnPropertyChanged();
     }
     
     // 暂停任务

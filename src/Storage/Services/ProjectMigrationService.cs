@@ -118,10 +118,9 @@ public sealed class ProjectMigrationService : IProjectMigrationService
             var imageFiles = ProjectImageHelper.EnumerateTopLevelImageFiles(sourceFolder);
             // Resuming walks the whole image list again. Images already in the project are
             // skipped below, so images that failed in the interrupted run are retried.
-            var startIndex = 0;
-            report.ProcessedImages = startIndex;
+            report.ProcessedImages = 0;
 
-            for (var index = startIndex; index < imageFiles.Count; index++)
+            for (var index = 0; index < imageFiles.Count; index++)
             {
                 cancellationToken.ThrowIfCancellationRequested();
                 var imagePath = imageFiles[index];
