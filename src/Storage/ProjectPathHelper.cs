@@ -70,9 +70,7 @@ public static class ProjectPathHelper
         }
 
         Directory.CreateDirectory(GetProjectFolder(projectFolder));
-        File.Move(legacyPrfPath, defaultPrfPath);
-
-        // 一并清理可能遗留的 WAL / SHM 副产物
-        SqliteProjectFileHelper.DeleteAll(legacyPrfPath);
+        // WAL / SHM 等伴生文件随主文件一起移动，WAL 中尚未检查点的事务不会丢失
+        SqliteProjectFileHelper.MoveAll(legacyPrfPath, defaultPrfPath);
     }
 }

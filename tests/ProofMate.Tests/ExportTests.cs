@@ -137,6 +137,8 @@ public class ExportTests
             Assert.Equal(book, main.Files.CurrentFolderPath);
         }
 
+        // A text field stored unencrypted, that reads as Base64, does not stop the export.
+        await project._storage.Repository.SaveTextAsync(main.Files.FileList[0].ImageId, "word", "word");
         Pickers.Answer(window, review);
         await main.Export.ExportReviewDataCommand.ExecuteAsync(window);
         Assert.True(File.Exists(review));

@@ -12,6 +12,7 @@ using Peltebex.ProofMate.Abstractions;
 using Peltebex.ProofMate.Features.Shell;
 using Peltebex.ProofMate.Models;
 using Peltebex.ProofMate.Services;
+using Peltebex.ProofMate.Storage.Infrastructure;
 using Peltebex.ProofMate.Storage.Services;
 using Peltebex.ProofMate.Views.Uc;
 using Xunit;
@@ -124,6 +125,18 @@ public partial class ProjectStorageTests : IDisposable
         Assert.True(_storage.IsPrfProjectOpen);
         Assert.Equal(["a"], Names());
         Assert.False(File.Exists(Path.Combine(folder, "config.data")));
+
+        // An older .prf beside the folder, whose last change is still only in its write-ahead log.
+        var prf = Path.Combine(folder, "old.prf");
+        await _storage.RenameImageAsync(_main.Files.FileList[0].ImageId, "cover");
+        File.Copy(prf, folder + ".prf");
+        File.Copy(prf + "-wal", folder + ".prf-wal");
+        await _main.ProjectSession.CloseProjectSessionAsync();
+        SqliteProjectFileHelper.DeleteAll(prf);
+
+        await OpenRecentAsync(folder);
+
+        Assert.Equal(["cover"], Names());
     }
 
     [AvaloniaFact]
@@ -178,6 +191,16 @@ public partial class ProjectStorageTests : IDisposable
 
             Assert.Equal(saved, (await _storage.LoadOcrDocumentAsync(imageId))!.GetDocument());
         }
+
+        // A Yes whose save is refused (the page got locked) stays on the page with its edits.
+        _main.Files.SelectedFile = _main.Files.FileList[1];
+        await _main.Document.OpenFileAsync();
+        _main.Editor.OcrDocument.SyncLineText(0, "kept line");
+        _main.Files.CurrentOpenFile!.IsLock = true;
+        using (AccountTestKit.AnswerMessageBox("是", out _))
+            await _main.Document.PreviousPageCommand.ExecuteAsync(null);
+        Assert.Equal(imageId, _main.Files.CurrentOpenFile!.ImageId);
+        Assert.Equal("kept line", _main.Editor.OcrDocument.GetDocument());
     }
 
     [AvaloniaFact]

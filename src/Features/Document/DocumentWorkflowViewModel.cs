@@ -380,7 +380,7 @@ public partial class DocumentWorkflowViewModel : ViewModelBase
         if (this.projectStorage.IsPrfProjectOpen)
         {
             // Only projects track a last-opened image. In folder mode the selector gets null.
-            lastImageBizId = await this.projectStorage.GetLastOpenedImageBizIdAsync().ConfigureAwait(false);
+            lastImageBizId = await this.projectStorage.GetLastOpenedImageBizIdAsync();
         }
 
         var lastFile = LastOpenedFileSelector.Select(this.Host.Files.FileList, lastImageBizId);
@@ -408,7 +408,7 @@ public partial class DocumentWorkflowViewModel : ViewModelBase
 
         // The in-memory list is rebuilt from storage before a file is picked, so the selection
         // refers to fresh instances.
-        var files = await this.projectStorage.LoadFileListAsync().ConfigureAwait(false);
+        var files = await this.projectStorage.LoadFileListAsync();
         if (files.Count == 0)
         {
             return false;
@@ -592,8 +592,8 @@ public partial class DocumentWorkflowViewModel : ViewModelBase
     }
 
     /// <summary>
-    /// If the user answers Yes, the action runs only when the save left CanGoNext set and no
-    /// blocking spell-check panel is open. If the user answers No, the unsaved edits are discarded
+    /// If the user answers Yes, the action runs only when the save went through, left CanGoNext set
+    /// and no blocking spell-check panel is open. If the user answers No, the unsaved edits are discarded
     /// and the action runs anyway.
     /// </summary>
     private async Task PromptSaveIfModifiedAsync(Func<Task> action)
@@ -640,12 +640,13 @@ public partial class DocumentWorkflowViewModel : ViewModelBase
     }
 
     /// <summary>
-    /// Continuing is allowed unless a save warning cleared CanGoNext, or save-time spell checking
-    /// is on and left the proof assist panel open with a width above zero.
+    /// Continuing is allowed unless the save was refused and left the edits unsaved, a save warning
+    /// cleared CanGoNext, or save-time spell checking is on and left the proof assist panel open
+    /// with a width above zero.
     /// </summary>
     private bool CanContinueToNext()
     {
-        if (!this.canGoNext)
+        if (!this.canGoNext || this.Host.Editor.OcrDocument.IsModified)
         {
             return false;
         }

@@ -78,6 +78,17 @@ public static class SqliteProjectFileHelper
         }
     }
 
+    /// <summary>移动 .prf 及其伴生文件；目标处遗留的伴生文件被覆盖。</summary>
+    public static void MoveAll(string path, string destination)
+    {
+        File.Move(path, destination);
+        foreach (var suffix in SidecarSuffixes)
+        {
+            if (File.Exists(path + suffix))
+                File.Move(path + suffix, destination + suffix, overwrite: true);
+        }
+    }
+
     /// <summary>等待 SQLite 句柄释放，直到文件可被独占打开。</summary>
     public static async Task EnsureFileReleasedAsync(string path, CancellationToken cancellationToken = default)
     {

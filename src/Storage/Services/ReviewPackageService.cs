@@ -432,14 +432,13 @@ public sealed class ReviewPackageService
             }
         }
 
-        // After every listed key fails, a null-key decrypt is tried last. For a storage rewrite a
-        // failure here returns null so the field is kept as is; for export the
-        // CryptographicException is not caught and aborts the whole export.
+        // After every listed key fails, a null-key decrypt is tried last. A failure here returns
+        // null so the field is kept as is, for a storage rewrite and for export alike.
         try
         {
             return _encryption.DecryptForStorage(cipher, null);
         }
-        catch (System.Security.Cryptography.CryptographicException) when (!forExport)
+        catch (System.Security.Cryptography.CryptographicException)
         {
             return null;
         }
